@@ -1,0 +1,3 @@
+namespace DalroLia.App.Controls;
+
+public enum CardSpan { Single, Full }

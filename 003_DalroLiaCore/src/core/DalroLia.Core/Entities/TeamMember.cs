@@ -1,0 +1,11 @@
+using System;
+
+namespace DalroLia.Core.Entities;
+
+/// <summary>One local team member for delegation (<c>specs/team-members/spec.md</c>).</summary>
+public sealed class TeamMember
+{
+    public Guid Id { get; set; } = Guid.NewGuid();
+    public string Name { get; set; } = string.Empty;
+    public string Address { get; set; } = string.Empty;
+}

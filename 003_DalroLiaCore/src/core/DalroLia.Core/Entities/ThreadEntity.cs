@@ -1,0 +1,35 @@
+using System;
+using System.Collections.Generic;
+
+namespace DalroLia.Core.Entities;
+
+public sealed class ThreadEntity
+{
+    public Guid Id { get; set; } = Guid.NewGuid();
+    public string Channel { get; set; } = string.Empty;
+    public string ExternalId { get; set; } = string.Empty;
+    public string SubjectOrTitle { get; set; } = string.Empty;
+    /// <summary>JSON array of participant display strings.</summary>
+    public string ParticipantsJson { get; set; } = "[]";
+    public DateTimeOffset? LastMessageAt { get; set; }
+    /// <summary>
+    /// Maintained unread count (<c>specs/performance/spec.md</c>): equals the
+    /// number of inbound messages with <c>IsSeen == false</c>.
+    /// </summary>
+    public int UnreadCount { get; set; }
+    /// <summary>
+    /// True for mail-channel threads located in the newsletter folder (own archive
+    /// of archivable bulk mail, <c>specs/newsletters/spec.md</c>). Sticky while in
+    /// that folder — a user's manual archive/folder-back overrides server changes.
+    /// </summary>
+    public bool IsNewsletter { get; set; }
+
+    /// <summary>
+    /// Provider category labels (Outlook) as a JSON array, e.g.
+    /// <c>["Wichtig","Rechnungen"]</c> (<c>specs/flags/spec.md</c>).
+    /// </summary>
+    public string? Labels { get; set; }
+    public Guid AccountId { get; set; }
+    public Account? Account { get; set; }
+    public ICollection<MessageEntity> Messages { get; set; } = new List<MessageEntity>();
+}

@@ -1,0 +1,16 @@
+using System;
+
+namespace DalroLia.Core.Entities;
+
+/// <summary>
+/// An explicitly trusted sender or domain for inline image loading (local setting,
+/// <c>specs/inline-images/spec.md</c>): email domain (normalized, no "@"), Teams
+/// tenant id, or Teams AAD user id (stable within a tenant).
+/// </summary>
+public sealed class TrustedSender
+{
+    public Guid Id { get; set; } = Guid.NewGuid();
+    public string Value { get; set; } = string.Empty;
+    public TrustedSenderKind Kind { get; set; }
+    public DateTimeOffset CreatedAt { get; set; } = DateTimeOffset.UtcNow;
+}
