@@ -302,7 +302,7 @@ public sealed partial class ComposePage
         try
         {
             var providers = await _aiResolver.ListAvailableAsync().ConfigureAwait(true);
-            hasProvider = providers.Any(kind => kind != AiProviderKind.Mock);
+            hasProvider = providers.Any(kind => kind != AiProviderKind.Demo);
         }
         catch (Exception ex)
         {
@@ -576,7 +576,7 @@ public sealed partial class ComposePage
         try
         {
             var providers = await App.Services.GetRequiredService<IAiProviderResolver>().ListAvailableAsync().ConfigureAwait(true);
-            real = providers.Any(k => k != AiProviderKind.Mock);
+            real = providers.Any(k => k != AiProviderKind.Demo);
         }
         catch (Exception ex)
         {

@@ -87,7 +87,7 @@ public sealed partial class MappePage : Page
         try
         {
             var providers = await App.Services.GetRequiredService<IAiProviderResolver>().ListAvailableAsync();
-            _hasAiKey = providers.Any(kind => kind != AiProviderKind.None);
+            _hasAiKey = providers.Any(kind => kind != AiProviderKind.Demo);
         }
         catch (Exception)
         {

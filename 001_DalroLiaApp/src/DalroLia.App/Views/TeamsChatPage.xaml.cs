@@ -123,7 +123,7 @@ public sealed partial class TeamsChatPage : Page
         try
         {
             var kinds = await App.Services.GetRequiredService<IAiProviderResolver>().ListAvailableAsync().ConfigureAwait(true);
-            real = kinds.Any(kind => kind != AiProviderKind.None);
+            real = kinds.Any(kind => kind != AiProviderKind.Demo);
         }
         catch (Exception ex) { AppLog.Warning("E-Mail", "KI-Provider nicht ermittelt: " + ex.Message); }
         AiPanel.Visibility = real ? Visibility.Visible : Visibility.Collapsed;

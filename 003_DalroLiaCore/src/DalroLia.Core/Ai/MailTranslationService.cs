@@ -21,7 +21,7 @@ public sealed class MailTranslationService : IMailTranslationService
             return null;
         var language = MailLanguages.Find(targetLanguageCode) ?? MailLanguages.All[0];
         var provider = await _resolver.ResolveAsync(cancellationToken).ConfigureAwait(false);
-        if (provider.Kind == AiProviderKind.None)
+        if (provider.Kind == AiProviderKind.Demo)
             return null;
         try
         {

@@ -21,7 +21,7 @@ namespace DalroLia.Core.Automation
         {
             // Ohne echten Anbieter keine Demo-Antwort in ein Postfach.
             var provider = await _resolver.ResolveAsync(cancellationToken).ConfigureAwait(false);
-            if (provider.Kind == AiProviderKind.None)
+            if (provider.Kind == AiProviderKind.Demo)
             {
                 AppLog.Info("E-Mail", "KI-Entwurf übersprungen: kein API-Key.");
                 return null;

@@ -59,7 +59,7 @@ public sealed class ReplySuggestionService : IReplySuggestionService
         {
             raw = await provider.SuggestAsync(aiRequest, cancellationToken).ConfigureAwait(false);
         }
-        catch (Exception ex) when (provider.Kind != VelrorixAiProviderKind.Demo)
+        catch (Exception ex) when (provider.Kind != AiProviderKind.Demo)
         {
             // Fallback: a failing remote provider should not block the reply UI.
             var fallback = new DemoAiProvider();

@@ -198,7 +198,7 @@ public sealed partial class InboxPage
         try
         {
             var kinds = await App.Services.GetRequiredService<IAiProviderResolver>().ListAvailableAsync().ConfigureAwait(true);
-            var real = kinds.Any(k => k != AiProviderKind.None);
+            var real = kinds.Any(k => k != AiProviderKind.Demo);
             var visibility = real ? Visibility.Visible : Visibility.Collapsed;
             TranslateButton.Visibility = visibility;
             TranslatePickButton.Visibility = visibility;

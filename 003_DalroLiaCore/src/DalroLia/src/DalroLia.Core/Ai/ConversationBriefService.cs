@@ -39,7 +39,7 @@ public sealed class ConversationBriefService : IConversationBriefService
             return null;
 
         var provider = await _resolver.ResolveAsync(cancellationToken).ConfigureAwait(false);
-        if (provider.Kind == AiProviderKind.None)
+        if (provider.Kind == AiProviderKind.Demo)
             return null;
 
         var fingerprint = ConversationBriefRules.Fingerprint(ordered.Select(m => (m.Id, m.SentAt)));
