@@ -74,9 +74,9 @@ public sealed partial class TeamsChatPage
         var scopes = string.Join(", ", issue.Scopes);
         return issue.Failure switch
         {
-            GraphAuthFailure.NotSignedIn => Strings.Format("Teams_IssueSignIn", issue.Address),
+            GraphAuthFailure.SignInRequired => Strings.Format("Teams_IssueSignIn", issue.Address),
             GraphAuthFailure.ConsentRequired => Strings.Format("Teams_IssueConsent", issue.Address, scopes),
-            GraphAuthFailure.MissingScopes => Strings.Format("Teams_IssueMissing", issue.Address, scopes),
+            GraphAuthFailure.MissingPermission => Strings.Format("Teams_IssueMissing", issue.Address, scopes),
             _ => issue.Message,
         };
     }
@@ -252,7 +252,7 @@ public sealed partial class TeamsChatPage
             previous = message;
         }
 
-        var toBottom = plan.Scroll == TeamsMessageScroll.ToBottom;
+        var toBottom = plan.Scroll == TeamsMessageScroll.Bottom;
         DispatcherQueue.TryEnqueue(() =>
         {
             MessageScroll.UpdateLayout();

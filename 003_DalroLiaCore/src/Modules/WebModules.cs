@@ -9,7 +9,20 @@ public sealed record WebModule(
     string Url,
     bool OwnProfile = true,
     bool KeepAlive = false,
-    string Glyph = WebModuleIcons.DefaultGlyph);
+    string Glyph = WebModuleIcons.DefaultGlyph)
+{
+    public WebModule() : this(string.Empty, string.Empty, string.Empty) { }
+
+    /// <summary>Im Modulstreifen als Chip zeigen.</summary>
+    public bool ShowChip { get; init; }
+
+    /// <summary>Hinweis, der in Klammern neben dem Titel steht.</summary>
+    public string? Description { get; init; }
+
+    /// <summary>Ein Modul zur eingegebenen Adresse, die Adresse wie <see cref="WebModules.TryNormalizeUrl"/> sie liest.</summary>
+    public static WebModule Of(string url) =>
+        new() { Url = WebModules.TryNormalizeUrl(url, out var normalized) ? normalized : (url ?? string.Empty).Trim() };
+}
 
 /// <summary>
 /// Symbole für den Navigationspunkt — eine kleine kuratierte Auswahl. Die gespeicherte Symbolnummer darf

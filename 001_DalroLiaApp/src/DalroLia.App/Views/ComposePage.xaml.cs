@@ -1442,7 +1442,7 @@ public sealed partial class ComposePage
                 CorrectionStatusText.Text = Strings.Format("Compose_CorrectionFailed", SpellErrorText.Friendly(outcome.Error));
                 CorrectionStatusText.Visibility = Visibility.Visible;
                 break;
-            case SpellCheckStatus.NoSuggestion:
+            case SpellCheckStatus.NoChange:
                 CorrectionStatusText.Visibility = Visibility.Collapsed;
                 break;
         }
@@ -1460,7 +1460,7 @@ public sealed partial class ComposePage
             var run = new Microsoft.UI.Xaml.Documents.Run { Text = segment.Text.Replace("\r\n", "\n").Replace('\r', '\n') };
             switch (segment.Kind)
             {
-                case DiffKind.Deleted:
+                case DiffKind.Removed:
                     run.TextDecorations = Windows.UI.Text.TextDecorations.Strikethrough;
                     run.Foreground = Application.Current.Resources["CoralBrush"] as Microsoft.UI.Xaml.Media.Brush;
                     break;

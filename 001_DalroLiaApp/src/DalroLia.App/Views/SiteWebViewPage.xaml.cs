@@ -216,7 +216,7 @@ namespace DalroLia.App.Views
                 AppLog.Info("WebView", line);
                 HideOffline();
             }
-            else if (outcome.Kind == SiteNavigationKind.Cancelled)
+            else if (outcome.Kind == SiteNavigationKind.Canceled)
             {
                 AppLog.Info("WebView", line);
             }

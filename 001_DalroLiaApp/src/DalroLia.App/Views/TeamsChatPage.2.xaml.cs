@@ -20,7 +20,7 @@ public sealed partial class TeamsChatPage : Page
         // betroffenes Konto, sonst das erste
         var account = issue is null
             ? _accounts.FirstOrDefault()
-            : _accounts.FirstOrDefault(a => a.Id == issue.AccountId) ?? _accounts.FirstOrDefault();
+            : _accounts.FirstOrDefault(a => string.Equals(a.Address, issue.Address, StringComparison.OrdinalIgnoreCase)) ?? _accounts.FirstOrDefault();
         if (account is null) return;
 
         // betrifft das Problem den Dateizugriff, auch Files.* mitfordern

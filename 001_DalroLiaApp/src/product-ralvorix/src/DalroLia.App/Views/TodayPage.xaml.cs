@@ -446,7 +446,7 @@ public sealed partial class TodayPage : Page
     private static string RelativeDue(SellenoRow row, out string brushKey)
     {
         var days = SellenoDue.DaysUntil(row.DueText, DateOnly.FromDateTime(DateTime.Now));
-        var overdue = row.DateTone == SellenoDateTone.Danger || days is < 0;
+        var overdue = row.DateTone == SellenoDateTone.Overdue || days is < 0;
         brushKey = overdue ? (days is <= -7 ? "DangerTextBrush" : "CoralTextBrush") : "NavyMidBrush";
         if (days is null)
         {
