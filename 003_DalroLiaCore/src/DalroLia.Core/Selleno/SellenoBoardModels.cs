@@ -6,8 +6,8 @@ public sealed record SellenoRow(
     string Title,
     string Detail,
     string Link,
-    bool Highlight,
-    bool CountOnly)
+    bool Highlight = false,
+    bool CountOnly = false)
 {
     public string Subject { get; init; }
     public string DueText { get; init; }

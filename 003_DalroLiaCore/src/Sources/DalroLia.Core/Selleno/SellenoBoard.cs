@@ -202,7 +202,7 @@ public static class SellenoBoard
             var pointsText = FormatGrade(grade.Points);
             var sub = Join(" · ", gradeText, pointsText == null ? null : pointsText + " Punkte", SellenoText.GradeSource(grade.Source));
             var link = grade.Link ?? snapshot.Grades.Link ?? snapshot.DashboardLink;
-            rows.Add(new SellenoRow(label, sub, link, clickable: false)
+            rows.Add(new SellenoRow(label, sub, link, Highlight: false)
             {
                 Subject = label,
                 GradeText = gradeText,
@@ -222,7 +222,7 @@ public static class SellenoBoard
         sections.Add(new SellenoSection(
             key,
             link,
-            [new SellenoRow(count.ToString(CultureInfo.InvariantCulture), string.Empty, link, clickable: false, countOnly: true)])
+            [new SellenoRow(count.ToString(CultureInfo.InvariantCulture), string.Empty, link, Highlight: false, CountOnly: true)])
         { Count = count });
     }
 
@@ -431,7 +431,7 @@ public static class SellenoBoard
             string.IsNullOrWhiteSpace(title) ? time ?? string.Empty : title,
             string.Empty,
             link,
-            clickable: state == "next")
+            Highlight: state == "next")
         {
             TimeRange = time,
             Period = period,
@@ -562,7 +562,7 @@ public static class SellenoBoard
             return null;
         }
 
-        return new SellenoRow(title, string.Empty, link, clickable: lesson.IsNext)
+        return new SellenoRow(title, string.Empty, link, Highlight: lesson.IsNext)
         {
             TimeRange = time,
             Period = Blank(lesson.Period),
@@ -616,7 +616,7 @@ public static class SellenoBoard
     {
         if (bucket.IsCountOnly)
         {
-            sections.Add(new SellenoSection(key, sectionLink, [new SellenoRow(bucket.Count!.Value.ToString(CultureInfo.InvariantCulture), string.Empty, sectionLink, clickable: false, countOnly: true)]) { Count = bucket.Count.Value });
+            sections.Add(new SellenoSection(key, sectionLink, [new SellenoRow(bucket.Count!.Value.ToString(CultureInfo.InvariantCulture), string.Empty, sectionLink, Highlight: false, CountOnly: true)]) { Count = bucket.Count.Value });
             return;
         }
 
@@ -636,7 +636,7 @@ public static class SellenoBoard
             }
 
             var sub = Join(" · ", OtherThan(title, item.Subject), OtherThan(title, item.ClassName), OtherThan(title, due), SellenoText.Submission(item.Submitted, item.Completed));
-            rows.Add(new SellenoRow(title, sub, item.LinkRejected ? null : item.Link ?? sectionLink, clickable: false)
+            rows.Add(new SellenoRow(title, sub, item.LinkRejected ? null : item.Link ?? sectionLink, Highlight: false)
             {
                 Subject = Blank(item.Subject),
                 ClassName = Blank(item.ClassName),
