@@ -148,7 +148,7 @@ public sealed class TransportBulkMailSender : IBulkMailSender
                 account.AddressOrId,
                 account.DisplayName,
                 request,
-                saveLocalSentCopy: null,
+                effectiveBcc: null,
                 cancellationToken)
             .ConfigureAwait(false);
     }
