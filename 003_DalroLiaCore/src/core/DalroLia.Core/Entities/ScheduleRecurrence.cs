@@ -1,0 +1,11 @@
+namespace DalroLia.Core.Entities;
+
+public enum ScheduleRecurrence
+{
+    None,
+    Once,
+    Daily,
+    Weekdays,
+    Weekly,
+    Monthly,
+}

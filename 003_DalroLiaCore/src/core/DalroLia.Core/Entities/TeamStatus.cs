@@ -1,0 +1,9 @@
+namespace DalroLia.Core.Entities;
+
+/// <summary>Team moderation status of a thread.</summary>
+public enum TeamStatus
+{
+    Open,
+    InProgress,
+    Done,
+}

@@ -1,0 +1,8 @@
+namespace DalroLia.Core.Entities;
+
+public enum UnsubscribeAttemptStatus
+{
+    Attempted,
+    Succeeded,
+    Failed,
+}
