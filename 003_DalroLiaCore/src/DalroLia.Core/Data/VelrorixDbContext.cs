@@ -1,4 +1,6 @@
+using System.Globalization;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using DalroLia.Core.Entities;
 
 namespace DalroLia.Core.Data;
@@ -46,6 +48,26 @@ public sealed class VelrorixDbContext : DbContext
     public DbSet<UnsubscribeAttempt> UnsubscribeAttempts => Set<UnsubscribeAttempt>();
     public DbSet<VaultCardEntity> VaultCards => Set<VaultCardEntity>();
     public DbSet<VipSender> VipSenders => Set<VipSender>();
+
+    /// <summary>
+    /// SQLite has no date type: DateTimeOffset columns hold UTC text of one fixed
+    /// width, so the store can compare and sort them (EF cannot translate that on
+    /// plain DateTimeOffset columns).
+    /// </summary>
+    protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)
+    {
+        configurationBuilder.Properties<DateTimeOffset>().HaveConversion<UtcTextConverter>();
+    }
+
+    private sealed class UtcTextConverter : ValueConverter<DateTimeOffset, string>
+    {
+        public UtcTextConverter()
+            : base(
+                v => v.UtcDateTime.ToString("yyyy-MM-dd HH:mm:ss.fffffff", CultureInfo.InvariantCulture) + "+00:00",
+                v => DateTimeOffset.Parse(v, CultureInfo.InvariantCulture))
+        {
+        }
+    }
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
