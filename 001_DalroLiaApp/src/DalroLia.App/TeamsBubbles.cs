@@ -22,7 +22,7 @@ public sealed partial class TeamsChatPage
     /// <summary>메시지 한 건의 말풍선 — 내 메시지는 우측, 상대는 좌측(그룹 채팅이면 이니셜 아바타와 발신자명).</summary>
     private FrameworkElement BuildMessageBubble(TeamsMessageViewModel msg, bool first, bool groupChat)
     {
-        var isOut = msg.Direction == MessageDirection.Outgoing;
+        var isOut = msg.Direction == MessageDirection.Out;
         var content = new StackPanel { Spacing = 4 };
         if (!isOut && groupChat && first)
         {

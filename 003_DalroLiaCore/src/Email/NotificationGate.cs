@@ -19,10 +19,10 @@ public sealed class NotificationGate : INotificationGate
     public const string QuietEndKey = "quiet.end";
     public const string QuietWeekendsKey = "quiet.weekends";
 
-    private readonly Func<OmersDbContext> _dbFactory;
+    private readonly Func<VelrorixDbContext> _dbFactory;
     private readonly Func<DateTimeOffset> _clock;
 
-    public NotificationGate(Func<OmersDbContext> dbFactory, Func<DateTimeOffset>? clock = null)
+    public NotificationGate(Func<VelrorixDbContext> dbFactory, Func<DateTimeOffset>? clock = null)
     {
         _dbFactory = dbFactory;
         _clock = clock ?? (() => DateTimeOffset.Now);

@@ -52,8 +52,8 @@ public sealed partial class BulkMailPage : Page
         {
             var all = await _accounts.ListEmailAccountsAsync();
             _accountList = all.Where(a => a.Provider is AccountProvider.Gmail
-                                              or AccountProvider.Microsoft365
-                                              or AccountProvider.Smtp).ToList();
+                                              or AccountProvider.Ms365
+                                              or AccountProvider.Imap).ToList();
             AccountCombo.Items.Clear();
             foreach (var acc in _accountList)
                 AccountCombo.Items.Add($"{acc.DisplayName} · {acc.AddressOrId}");

@@ -23,7 +23,7 @@ public static class LocalStoreStartup
         ArgumentNullException.ThrowIfNull(services);
         var result = await DatabaseBootstrap.EnsureCreatedResilientAsync(cancellationToken: cancellationToken)
             .ConfigureAwait(false);
-        if (result != LocalStoreBootstrapResult.Opened)
+        if (result != LocalStoreBootstrapResult.Ok)
             StartupLog.Info($"Local store DB recovery: {result}");
 
         // Konten und ihre Zugangsdaten werden beim Start einmal geprüft.

@@ -120,7 +120,7 @@ public sealed partial class AddAccountPage : Page
     private async Task LoadForEditAsync(Guid accountId)
     {
         var account = await _accounts.GetAsync(accountId).ConfigureAwait(true);
-        if (account is null || account.Provider is not (AccountProvider.Microsoft365
+        if (account is null || account.Provider is not (AccountProvider.Ms365
             or AccountProvider.Gmail or AccountProvider.Imap))
         {
             StatusText.Text = "Konto nicht gefunden.";
@@ -173,7 +173,7 @@ public sealed partial class AddAccountPage : Page
 
     private static string TagFor(AccountProvider provider) => provider switch
     {
-        AccountProvider.Microsoft365 => "ms365",
+        AccountProvider.Ms365 => "ms365",
         AccountProvider.Gmail => "gmail",
         _ => "imap",
     };
@@ -806,7 +806,7 @@ public sealed partial class AddAccountPage : Page
 
         if (microsoft)
         {
-            draft.Provider = tag == "ms365" ? AccountProvider.Microsoft365 : AccountProvider.Imap;
+            draft.Provider = tag == "ms365" ? AccountProvider.Ms365 : AccountProvider.Imap;
             draft.CredentialKind = EmailCredentialKind.OAuthMicrosoft;
         }
         else

@@ -27,12 +27,12 @@ public sealed partial class AutomationPage : Page
         (AutomationAction.AutoReply, "Automatisch antworten (z. B. Abwesenheitsnotiz)"),
         (AutomationAction.Forward, "An eine Adresse weiterleiten"),
         (AutomationAction.MarkRead, "Als gelesen markieren"),
-        (AutomationAction.Star, "Markieren (Stern)"),
+        (AutomationAction.Flag, "Markieren (Stern)"),
         (AutomationAction.Archive, "Archivieren"),
-        (AutomationAction.Delete, "In den Papierkorb"),
-        (AutomationAction.CreateDraft, "KI schreibt einen Antwortentwurf"),
-        (AutomationAction.InvoiceToFiles, "Rechnung ablegen"),
-        (AutomationAction.ContactToTeam, "Kontaktformular")
+        (AutomationAction.Trash, "In den Papierkorb"),
+        (AutomationAction.AiDraft, "KI schreibt einen Antwortentwurf"),
+        (AutomationAction.FileInvoice, "Rechnung ablegen"),
+        (AutomationAction.ContactForm, "Kontaktformular")
     };
 
     private static readonly (ScheduleRecurrence Recurrence, string Label)[] RecurrenceLabels =
@@ -73,8 +73,8 @@ public sealed partial class AutomationPage : Page
         try
         {
             var accounts = await _accounts.ListEmailAccountsAsync().ConfigureAwait(true);
-            _accountList = accounts.Where(a => a.Provider is AccountProvider.Mailbox
-                or AccountProvider.Graph or AccountProvider.Imap).ToList();
+            _accountList = accounts.Where(a => a.Provider is AccountProvider.Gmail
+                or AccountProvider.Ms365 or AccountProvider.Imap).ToList();
             FillAccountBoxes();
             await ReloadRulesAsync().ConfigureAwait(true);
             await ReloadScheduledAsync().ConfigureAwait(true);
@@ -164,26 +164,26 @@ public sealed partial class AutomationPage : Page
     {
         var action = SelectedAction();
         RuleReplyOptions.Visibility = action == AutomationAction.AutoReply ? Visibility.Visible : Visibility.Collapsed;
-        RuleContactOptions.Visibility = action == AutomationAction.ContactToTeam ? Visibility.Visible : Visibility.Collapsed;
+        RuleContactOptions.Visibility = action == AutomationAction.ContactForm ? Visibility.Visible : Visibility.Collapsed;
         var hasArg = action is AutomationAction.AutoReply or AutomationAction.Forward
-            or AutomationAction.InvoiceToFiles or AutomationAction.CreateDraft or AutomationAction.ContactToTeam;
+            or AutomationAction.FileInvoice or AutomationAction.AiDraft or AutomationAction.ContactForm;
         RuleArgBox.Visibility = hasArg ? Visibility.Visible : Visibility.Collapsed;
         RuleArgBox.Header = action switch
         {
             AutomationAction.Forward => "Weiterleiten an (E-Mail-Adresse)",
-            AutomationAction.InvoiceToFiles => "Buchhaltung (optional, E-Mail-Adresse)",
-            AutomationAction.CreateDraft => "Anweisung an die KI (nur Entwurf, nichts wird gesendet)",
-            AutomationAction.ContactToTeam => "Antwortentwurf (optional, wird nicht gesendet)",
+            AutomationAction.FileInvoice => "Buchhaltung (optional, E-Mail-Adresse)",
+            AutomationAction.AiDraft => "Anweisung an die KI (nur Entwurf, nichts wird gesendet)",
+            AutomationAction.ContactForm => "Antwortentwurf (optional, wird nicht gesendet)",
             _ => "Antworttext"
         };
-        RuleArgBox.AcceptsReturn = action is AutomationAction.AutoReply or AutomationAction.CreateDraft
-            or AutomationAction.ContactToTeam;
+        RuleArgBox.AcceptsReturn = action is AutomationAction.AutoReply or AutomationAction.AiDraft
+            or AutomationAction.ContactForm;
         RuleArgBox.MinHeight = RuleArgBox.AcceptsReturn ? 110 : 0;
         RuleActionHint.Text = action switch
         {
-            AutomationAction.CreateDraft => "Der Entwurf landet in Entwürfe. Es wird nichts gesendet.",
-            AutomationAction.InvoiceToFiles => "Anhänge nach Dokumente/DalroLia/Rechnungen/JJJJ-MM. Die Mail bleibt. Weiterleiten nur an die eingetragene Adresse. Ohne eigene Filter gilt „Rechnung“ in Betreff, Text oder Dateiname.",
-            AutomationAction.ContactToTeam => "Etikett, optional Entwurf, optional lokale Team-Aufgabe. Nichts wird gesendet.",
+            AutomationAction.AiDraft => "Der Entwurf landet in Entwürfe. Es wird nichts gesendet.",
+            AutomationAction.FileInvoice => "Anhänge nach Dokumente/DalroLia/Rechnungen/JJJJ-MM. Die Mail bleibt. Weiterleiten nur an die eingetragene Adresse. Ohne eigene Filter gilt „Rechnung“ in Betreff, Text oder Dateiname.",
+            AutomationAction.ContactForm => "Etikett, optional Entwurf, optional lokale Team-Aufgabe. Nichts wird gesendet.",
             _ => string.Empty
         };
         RuleActionHint.Visibility = string.IsNullOrEmpty(RuleActionHint.Text) ? Visibility.Collapsed : Visibility.Visible;
@@ -390,16 +390,16 @@ public sealed partial class AutomationPage : Page
         rule.RequireAttachment = RuleAttachmentCheck.IsChecked ?? false;
         rule.AttachmentNameContains = NullIfBlank(RuleAttachmentNameBox.Text);
         rule.ActionArg = action is AutomationAction.AutoReply or AutomationAction.Forward
-            or AutomationAction.InvoiceToFiles or AutomationAction.CreateDraft or AutomationAction.ContactToTeam
+            or AutomationAction.FileInvoice or AutomationAction.AiDraft or AutomationAction.ContactForm
             ? RuleArgBox.Text.Trim() : null;
         // Bei Ablage, Entwurf und Kontaktformular ist ein leerer Eintrag erlaubt und wird als kein Wert gespeichert.
         if (string.IsNullOrEmpty(rule.ActionArg) && action != AutomationAction.AutoReply && action != AutomationAction.Forward)
             rule.ActionArg = null;
         rule.ReplySubject = action == AutomationAction.AutoReply ? NullIfBlank(RuleReplySubjectBox.Text) : null;
-        rule.AsDraft = action == AutomationAction.ContactToTeam
+        rule.AsDraft = action == AutomationAction.ContactForm
             || (action == AutomationAction.AutoReply && (RuleDraftCheck.IsChecked ?? false));
-        rule.CreateTeamTask = action == AutomationAction.ContactToTeam && (RuleTeamCheck.IsChecked ?? false);
-        rule.LabelName = action == AutomationAction.ContactToTeam ? NullIfBlank(RuleLabelBox.Text) : null;
+        rule.CreateTeamTask = action == AutomationAction.ContactForm && (RuleTeamCheck.IsChecked ?? false);
+        rule.LabelName = action == AutomationAction.ContactForm ? NullIfBlank(RuleLabelBox.Text) : null;
         if (_saveDisabled) rule.IsEnabled = false;
         rule.CooldownHours = (int)(double.IsNaN(RuleCooldownBox.Value) ? 24 : RuleCooldownBox.Value);
         rule.ActiveFrom = RuleFromDate.Date is { } df ? StartOfLocalDay(df) : null;

@@ -533,7 +533,7 @@ public sealed partial class ComposePage
             {
                 return;
             }
-            var inbound = detail.Messages.LastOrDefault(m => m.Direction == MessageDirection.Inbound)
+            var inbound = detail.Messages.LastOrDefault(m => m.Direction == MessageDirection.In)
                 ?? detail.Messages.LastOrDefault();
             if (inbound is not null && ToBox.Recipients.Count == 0)
             {

@@ -103,7 +103,7 @@ public sealed partial class InboxPage
         var undo = App.Services.GetRequiredService<UndoSendController>();
         if (!undo.Cancel())
         {
-            ShowStatus("Die Nachricht ist bereits auf dem Weg.", AppLogLevel.Warn, persist: true);
+            ShowStatus("Die Nachricht ist bereits auf dem Weg.", AppLogLevel.Warning, persist: true);
             return;
         }
         OpenHeldDraft(undo);
@@ -362,14 +362,14 @@ public sealed partial class InboxPage
             var own = accounts.FirstOrDefault(a => a.MailAccountId == _selectedAccountId) ?? accounts.FirstOrDefault();
             if (own is null)
             {
-                ShowStatus("Kein Microsoft-365-Konto angemeldet. Der Termin kann nicht angelegt werden.", AppLogLevel.Warn, persist: true);
+                ShowStatus("Kein Microsoft-365-Konto angemeldet. Der Termin kann nicht angelegt werden.", AppLogLevel.Warning, persist: true);
                 return;
             }
             var credentials = await App.Services.GetRequiredService<DalroLia.Core.Teams.IMicrosoft365CredentialSource>()
                 .GetCredentialsAsync(own);
             if (credentials is null)
             {
-                ShowStatus("Kein Microsoft-365-Konto angemeldet. Der Termin kann nicht angelegt werden.", AppLogLevel.Warn, persist: true);
+                ShowStatus("Kein Microsoft-365-Konto angemeldet. Der Termin kann nicht angelegt werden.", AppLogLevel.Warning, persist: true);
                 return;
             }
             await App.Services.GetRequiredService<IGraphCalendarClient>()

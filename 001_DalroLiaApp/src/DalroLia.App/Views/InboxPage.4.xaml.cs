@@ -125,7 +125,7 @@ public sealed partial class InboxPage : Page
     // Kartendarstellung (Farben/Rand) — wird beim Auf- und Zuklappen neu gesetzt; Brush() übersetzt die Farben für das dunkle Theme
     private void ApplyCardLook(MessageViewModel msg, MessageCardParts parts, bool expanded)
     {
-        var outgoing = msg.Direction == MessageDirection.Outbound;
+        var outgoing = msg.Direction == MessageDirection.Out;
         parts.Chevron.Glyph = expanded ? "\uE70E" : "\uE70D";
         parts.Preview.Visibility = expanded ? Visibility.Collapsed : Visibility.Visible;
         parts.Body.Visibility = expanded ? Visibility.Visible : Visibility.Collapsed;

@@ -23,7 +23,7 @@ public sealed partial class InboxPage : Page
             var detail = _detail?.Id == threadId
                 ? _detail
                 : await Task.Run(() => _inbox.GetThreadAsync(threadId)).ConfigureAwait(true);
-            var msg = detail?.Messages.LastOrDefault(m => m.Direction == MessageDirection.Incoming)
+            var msg = detail?.Messages.LastOrDefault(m => m.Direction == MessageDirection.In)
                 ?? detail?.Messages.LastOrDefault();
             if (msg is null || string.IsNullOrWhiteSpace(msg.FromAddress))
             {

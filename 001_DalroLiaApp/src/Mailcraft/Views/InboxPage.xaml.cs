@@ -81,7 +81,7 @@ public sealed partial class InboxPage : Page
             {
                 DisplayName = "Demo Inbox",
                 EmailAddress = "demo@demo-mailbox.example",
-                Provider = AccountProvider.Generic,
+                Provider = AccountProvider.Imap,
                 CredentialKind = EmailCredentialKind.Password,
                 ImapHost = "demo.local",
                 SmtpHost = "demo.local",

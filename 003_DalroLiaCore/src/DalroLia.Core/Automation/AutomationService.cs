@@ -461,7 +461,7 @@ public sealed class AutomationService : IAutomationService
         await using var db = _dbFactory();
         var message = await db.Messages.AsNoTracking().FirstOrDefaultAsync(m => m.Id == mail.MessageId, ct).ConfigureAwait(false);
         var account = await db.Accounts.AsNoTracking().FirstOrDefaultAsync(a => a.Id == mail.AccountId, ct).ConfigureAwait(false);
-        if (message is null || account is null || message.Direction != MessageDirection.Incoming)
+        if (message is null || account is null || message.Direction != MessageDirection.In)
         {
             return null;
         }
@@ -570,7 +570,7 @@ public sealed class AutomationService : IAutomationService
 
         await using var db = _dbFactory();
         var message = await db.Messages.AsNoTracking().FirstOrDefaultAsync(m => m.Id == mail.MessageId, ct).ConfigureAwait(false);
-        if (message is null || message.Direction != MessageDirection.Incoming)
+        if (message is null || message.Direction != MessageDirection.In)
         {
             return null;
         }

@@ -77,13 +77,13 @@ public sealed partial class EmailInboxService : IEmailInboxService
             .Select(group => new
             {
                 ThreadId = group.Key,
-                SentFolder = group.Any(m => m.Direction == MessageDirection.Outbound)
-                    ? group.Where(m => m.Direction == MessageDirection.Outbound && m.ReceivedAt != null)
+                SentFolder = group.Any(m => m.Direction == MessageDirection.Out)
+                    ? group.Where(m => m.Direction == MessageDirection.Out && m.ReceivedAt != null)
                         .OrderByDescending(m => m.ReceivedAt)
                         .Select(m => m.SentFolderName)
                         .FirstOrDefault()
                     : null,
-                ToRecipients = group.Where(m => m.Direction == MessageDirection.Outbound && m.ReceivedAt != null)
+                ToRecipients = group.Where(m => m.Direction == MessageDirection.Out && m.ReceivedAt != null)
                     .OrderByDescending(m => m.ReceivedAt)
                     .Select(m => m.ToRecipients)
                     .FirstOrDefault(),
@@ -92,8 +92,8 @@ public sealed partial class EmailInboxService : IEmailInboxService
                     .Select(m => m.ReceivedAt)
                     .FirstOrDefault(),
                 count = group.Count(),
-                HasOutbound = group.Any(m => m.Direction == MessageDirection.Outbound),
-                Inbounds = group.Where(m => m.Direction == MessageDirection.Inbound).OrderByDescending(m => m.ReceivedAt)
+                HasOutbound = group.Any(m => m.Direction == MessageDirection.Out),
+                Inbounds = group.Where(m => m.Direction == MessageDirection.In).OrderByDescending(m => m.ReceivedAt)
                     .Select(m => new
                     {
                         m.ReceivedAt,
@@ -130,9 +130,9 @@ public sealed partial class EmailInboxService : IEmailInboxService
                 thread.NormalizedSubject,
                 aggregate?.count ?? 0,
                 aggregate?.latest,
-                aggregate?.Inbounds.Any(x => x.Direction == MessageDirection.Inbound && x.IsRead == false) == true,
+                aggregate?.Inbounds.Any(x => x.Direction == MessageDirection.In && x.IsRead == false) == true,
                 followUps.TryGetValue(thread.Id, out var followUp) && followUp.AttentionPersistedAt == null,
-                aggregate?.Inbounds.Any(x => x.Direction == MessageDirection.Inbound && x.IsOfferAttentionHandled == false) == true,
+                aggregate?.Inbounds.Any(x => x.Direction == MessageDirection.In && x.IsOfferAttentionHandled == false) == true,
                 !aggregate?.HasOutbound == true && firstMessageFromMap.GetValueOrDefault(thread.Id) is { } fromValue && DalroLiaEmailIdentityFilter.MatchesPrimaryVelrorixMailbox(fromValue),
                 aggregate?.SentFolder,
                 aggregate?.Inbounds.Select(x => new ThreadBubbleDto

@@ -11,7 +11,7 @@ namespace DalroLia.Core.Email;
 /// <summary>Liest die Inbox-Liste aus der lokalen DB (read-only).</summary>
 public sealed partial class EmailInboxService : IEmailInboxService
 {
-    public async Task<IReadOnlyList<ThreadListItem>> GetInboxAsync(DalroLiaDbContext db,
+    public async Task<IReadOnlyList<ThreadListItem>> GetInboxAsync(Data.VelrorixDbContext db,
         Guid? accountId,
         Guid[]? threadIds = null,
         CancellationToken cancellationToken = default)

@@ -11,14 +11,14 @@ namespace DalroLia.Core.Email;
 /// </summary>
 public sealed class EmailSendService : IEmailSendService
 {
-	private readonly Func<OmersDbContext> _dbFactory;
+	private readonly Func<VelrorixDbContext> _dbFactory;
 	private readonly IEmailCredentialStore _credentials;
 	private readonly IEmailTransport _transport;
 	private readonly IEmailSignatureService? _signatures;
 	private readonly string _attachmentRoot;
 
 	public EmailSendService(
-		Func<OmersDbContext> dbFactory,
+		Func<VelrorixDbContext> dbFactory,
 		IEmailCredentialStore credentials,
 		IEmailTransport transport,
 		string? attachmentRoot = null,
@@ -137,7 +137,7 @@ public sealed class EmailSendService : IEmailSendService
 	}
 
 	private static async Task<MessageViewModel?> LoadForwardSourceAsync(
-		OmersDbContext db, Guid messageId, CancellationToken cancellationToken)
+		VelrorixDbContext db, Guid messageId, CancellationToken cancellationToken)
 	{
 		var x = await db.Messages.AsNoTracking()
 			.FirstOrDefaultAsync(m => m.Id == messageId, cancellationToken).ConfigureAwait(false);
@@ -158,7 +158,7 @@ public sealed class EmailSendService : IEmailSendService
 	}
 
 	private static async Task<ThreadEntity> ResolveThreadAsync(
-		OmersDbContext db,
+		VelrorixDbContext db,
 		Account account,
 		ComposeMessageRequest request,
 		CancellationToken cancellationToken)

@@ -12,9 +12,9 @@ public sealed class EmailSignatureService : IEmailSignatureService
 {
 	public const string GlobalSettingKey = "email.signature.global";
 
-	private readonly Func<OmersDbContext> _dbFactory;
+	private readonly Func<VelrorixDbContext> _dbFactory;
 
-	public EmailSignatureService(Func<OmersDbContext> dbFactory)
+	public EmailSignatureService(Func<VelrorixDbContext> dbFactory)
 		=> _dbFactory = dbFactory;
 
 	public async Task<string?> GetGlobalAsync(CancellationToken cancellationToken = default)

@@ -22,7 +22,7 @@ public static class FollowUpRules
         MessageDirection direction,
         DateTimeOffset sentAt)
         => sameConversation
-           && direction == MessageDirection.Incoming
+           && direction == MessageDirection.In
            && sentAt >= armedAt
            && sentAt <= deadline;
 }

@@ -61,6 +61,6 @@ public sealed class Microsoft365AccountSource : IMicrosoft365AccountSource, IMic
     {
         if (creds is not { Kind: EmailCredentialKind.OAuthMsal or EmailCredentialKind.OAuthMicrosoft })
             return false;
-        return account.Provider == EmailProvider.Microsoft || UsesMicrosoftOAuth(creds);
+        return account.Provider == AccountProvider.Ms365 || UsesMicrosoftOAuth(creds);
     }
 }

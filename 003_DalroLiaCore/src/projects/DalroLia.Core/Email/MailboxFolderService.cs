@@ -380,7 +380,7 @@ public sealed class MailboxFolderService : IMailboxFolderService
                 continue;
             }
 
-            thread.UnreadCount = thread.Messages.Count(m => m.Direction == MailDirection.Incoming && !m.IsSeen);
+            thread.UnreadCount = thread.Messages.Count(m => m.Direction == MessageDirection.In && !m.IsSeen);
             thread.LastMessageAt = thread.Messages.Max(m => m.SentAt);
         }
     }
