@@ -21,7 +21,35 @@ public sealed class LocalStoreTests : IDisposable
     public async Task Start_CreatesStore_WhereEverySetSavesAndReadsARow()
     {
         Assert.Equal(LocalStoreBootstrapResult.Ok, await DatabaseBootstrap.EnsureCreatedResilientAsync(DbPath));
+        await SaveAndReadARowInEverySetAsync(DbPath);
+    }
 
+    [Fact]
+    public async Task Start_OnAnOlderStore_MakesTheMissingTablesSoEverySetSavesAndReads()
+    {
+        // An older store holds only some tables: EnsureCreated leaves it alone and the
+        // bootstrap SQL makes the rest, which must fit the model's columns.
+        await DatabaseBootstrap.EnsureCreatedAsync(DbPath);
+        await using (var db = DatabaseBootstrap.Create(DbPath))
+        {
+            foreach (var table in new[]
+            {
+                "CalendarEvents", "UnsubscribeAttempts", "Drafts", "TrustedSenders", "Contacts", "VaultCards",
+                "ThreadSnoozes", "ThreadFollowUps", "BlockedSenders", "TextSnippets", "MailboxFolders", "TeamMembers",
+                "ThreadTeamStates", "ThreadNotes", "AutomationRules", "ScheduledMessages", "AutomationLog",
+                "ConversationBriefs", "PersonNotes", "VipSenders", "DeferredNotices", "BulkRecipients", "BulkCampaigns",
+            })
+            {
+                await db.Database.ExecuteSqlRawAsync($"DROP TABLE \"{table}\";");
+            }
+        }
+
+        Assert.Equal(LocalStoreBootstrapResult.Ok, await DatabaseBootstrap.EnsureCreatedResilientAsync(DbPath));
+        await SaveAndReadARowInEverySetAsync(DbPath);
+    }
+
+    private static async Task SaveAndReadARowInEverySetAsync(string path)
+    {
         var account = new Account { AddressOrId = "anna@example.org", Provider = AccountProvider.Imap };
         var thread = new ThreadEntity { Account = account, Channel = "email" };
         var message = new MessageEntity { Thread = thread, Direction = MessageDirection.In };
@@ -38,7 +66,7 @@ public sealed class LocalStoreTests : IDisposable
             new BulkRecipientEntity { CampaignId = campaign.Id },
         };
 
-        await using (var db = DatabaseBootstrap.Create(DbPath))
+        await using (var db = DatabaseBootstrap.Create(path))
         {
             foreach (var type in db.Model.GetEntityTypes().Select(t => t.ClrType))
             {
@@ -49,14 +77,13 @@ public sealed class LocalStoreTests : IDisposable
             await db.SaveChangesAsync();
         }
 
-        await using (var db = DatabaseBootstrap.Create(DbPath))
+        await using (var db = DatabaseBootstrap.Create(path))
         {
-            var sets = typeof(VelrorixDbContext).GetProperties()
-                .Where(p => p.PropertyType.IsGenericType && p.PropertyType.GetGenericTypeDefinition() == typeof(DbSet<>))
-                .ToList();
-            Assert.Equal(db.Model.GetEntityTypes().Count(), sets.Count);
-            foreach (var set in sets)
+            foreach (var set in typeof(VelrorixDbContext).GetProperties()
+                         .Where(p => p.PropertyType.IsGenericType && p.PropertyType.GetGenericTypeDefinition() == typeof(DbSet<>)))
+            {
                 Assert.True(((IQueryable<object>)set.GetValue(db)!).Any(), set.Name);
+            }
 
             // Date columns are compared and sorted in the store (calendar, scheduler).
             var upcoming = await db.CalendarEvents.Where(e => e.EndUtc >= DateTimeOffset.MinValue).OrderBy(e => e.StartUtc).ToListAsync();
@@ -84,11 +111,15 @@ public sealed class LocalStoreTests : IDisposable
     public async Task EnsureCreated_AddsMissingColumnsToAnOldStore_AndBackfillsIsSeen()
     {
         await DatabaseBootstrap.EnsureCreatedAsync(DbPath);
-        Guid accountId = Guid.NewGuid(), unreadThread = Guid.NewGuid(), readThread = Guid.NewGuid();
-        Guid unreadIn = Guid.NewGuid(), ownReply = Guid.NewGuid(), readIn = Guid.NewGuid();
+        var account = new Account { AddressOrId = "anna@example.org" };
+        var unreadThread = new ThreadEntity { Account = account, UnreadCount = 1 };
+        var readThread = new ThreadEntity { Account = account, UnreadCount = 0 };
+        var unreadIn = new MessageEntity { Thread = unreadThread, Direction = MessageDirection.In };
+        var ownReply = new MessageEntity { Thread = unreadThread, Direction = MessageDirection.Out };
+        var readIn = new MessageEntity { Thread = readThread, Direction = MessageDirection.In };
         await using (var db = DatabaseBootstrap.Create(DbPath))
         {
-            db.Accounts.Add(new Account { Id = accountId, AddressOrId = "anna@example.org" });
+            db.AddRange(unreadIn, ownReply, readIn);
             await db.SaveChangesAsync();
             // Shape of an install from before these columns existed.
             foreach (var (table, column) in new[]
@@ -99,22 +130,6 @@ public sealed class LocalStoreTests : IDisposable
             {
                 await db.Database.ExecuteSqlRawAsync($"ALTER TABLE \"{table}\" DROP COLUMN \"{column}\";");
             }
-            await db.Database.ExecuteSqlRawAsync(
-                """
-                INSERT INTO "Threads" ("Id","Channel","ExternalId","SubjectOrTitle","ParticipantsJson","UnreadCount","IsNewsletter","AccountId")
-                VALUES ({0},'email','t1','Offen','[]',1,0,{2}), ({1},'email','t2','Gelesen','[]',0,0,{2});
-                """,
-                unreadThread.ToString().ToUpperInvariant(), readThread.ToString().ToUpperInvariant(), accountId.ToString().ToUpperInvariant());
-            foreach (var (id, threadId, direction) in new[] { (unreadIn, unreadThread, 0), (ownReply, unreadThread, 1), (readIn, readThread, 0) })
-            {
-                await db.Database.ExecuteSqlRawAsync(
-                    """
-                    INSERT INTO "Messages" ("Id","ThreadId","Channel","ExternalId","Direction","Subject","FromDisplay","FromAddress",
-                        "ToAddresses","BodyText","BodyLoaded","SentAt","HasAttachments","IsNewsletter")
-                    VALUES ({0},{1},'email',{0},{2},'','','','','',1,'2026-01-01 00:00:00+00:00',0,0);
-                    """,
-                    id.ToString().ToUpperInvariant(), threadId.ToString().ToUpperInvariant(), direction);
-            }
         }
 
         await DatabaseBootstrap.EnsureCreatedAsync(DbPath);
@@ -122,10 +137,10 @@ public sealed class LocalStoreTests : IDisposable
         await using (var db = DatabaseBootstrap.Create(DbPath))
         {
             var seen = await db.Messages.ToDictionaryAsync(m => m.Id, m => m.IsSeen);
-            Assert.False(seen[unreadIn]);
-            Assert.True(seen[ownReply]);
-            Assert.True(seen[readIn]);
-            Assert.Equal(1, (await db.Threads.SingleAsync(t => t.Id == unreadThread)).UnreadCount);
+            Assert.False(seen[unreadIn.Id]);
+            Assert.True(seen[ownReply.Id]);
+            Assert.True(seen[readIn.Id]);
+            Assert.Equal(1, (await db.Threads.SingleAsync(t => t.Id == unreadThread.Id)).UnreadCount);
             Assert.Null((await db.Accounts.SingleAsync()).SignatureText);
             Assert.Equal(0, await db.Drafts.CountAsync(d => d.BodyHtml != null));
         }

@@ -79,6 +79,8 @@ public sealed class VelrorixDbContext : DbContext
         modelBuilder.Entity<ThreadFollowUp>().HasKey(f => f.ThreadId);
         modelBuilder.Entity<ThreadSnooze>().HasKey(s => s.ThreadId);
         modelBuilder.Entity<ThreadTeamState>().HasKey(s => s.ThreadId);
+        modelBuilder.Entity<AiSuggestion>()
+            .HasOne(a => a.Message).WithMany(m => m.AiSuggestions).HasForeignKey(a => a.MessageId).OnDelete(DeleteBehavior.SetNull);
         modelBuilder.Entity<BulkRecipientEntity>()
             .HasOne<BulkCampaignEntity>().WithMany().HasForeignKey(r => r.CampaignId).OnDelete(DeleteBehavior.Cascade);
         modelBuilder.Entity<CalendarEvent>()
