@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using DalroLia.Core.Security;
 
 namespace DalroLia.Core.Email
 {

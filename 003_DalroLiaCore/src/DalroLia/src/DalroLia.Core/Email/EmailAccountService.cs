@@ -1,6 +1,5 @@
 using DalroLia.Core.Data;
 using DalroLia.Core.Entities;
-using DalroLia.Core.Identity;
 using Microsoft.EntityFrameworkCore;
 
 namespace DalroLia.Core.Email;
