@@ -56,8 +56,7 @@ public sealed partial class EmailInboxService : IEmailInboxService
             account,
             fetched,
             cancellationToken,
-            contactObservations: observations,
-            allowCreateThreads: mode!.StartsWith("imap", StringComparison.Ordinal)).ConfigureAwait(false);
+            contacts: observations).ConfigureAwait(false);
 
         if (mode.StartsWith("imap", StringComparison.Ordinal))
         {
@@ -89,8 +88,8 @@ public sealed partial class EmailInboxService : IEmailInboxService
 
         return new SyncResult
         {
-            ThreadsTouched = counts.ThreadsTouched,
-            MessagesAdded = counts.MessagesAdded,
+            ThreadsTouched = counts.ServerTotal,
+            MessagesAdded = counts.Imported,
             Mode = mode,
             Warning = warning
         };

@@ -2,9 +2,7 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using DalroLia.Core.Data;
-using DalroLia.Core.Domain;
 using DalroLia.Core.Entities;
-using DalroLia.Core.Telemetry;
 
 namespace DalroLia.Core.Email;
 
@@ -45,11 +43,7 @@ public sealed partial class EmailInboxService : IEmailInboxService
             account,
             page.Messages,
             cancellationToken,
-            afterCreate: null,
-            newUnreadMessageIds: null,
-            fromContactNames: null,
-            isOlderPage: true,
-            outContactObservations: contactObservations).ConfigureAwait(false);
+            contacts: contactObservations).ConfigureAwait(false);
         var nextOffset = page.Messages.Count == 0
             ? Math.Max(serverOffset, page.TotalCount)
             : serverOffset + page.Messages.Count;
@@ -78,32 +72,32 @@ public sealed partial class EmailInboxService : IEmailInboxService
             {
                 ThreadId = group.Key,
                 SentFolder = group.Any(m => m.Direction == MessageDirection.Outbound)
-                    ? group.Where(m => m.Direction == MessageDirection.Outbound && m.ReceivedAt != null)
-                        .OrderByDescending(m => m.ReceivedAt)
-                        .Select(m => m.SentFolderName)
+                    ? group.Where(m => m.Direction == MessageDirection.Outbound && m.SentAt != null)
+                        .OrderByDescending(m => m.SentAt)
+                        .Select(m => m.ImapFolder)
                         .FirstOrDefault()
                     : null,
-                ToRecipients = group.Where(m => m.Direction == MessageDirection.Outbound && m.ReceivedAt != null)
-                    .OrderByDescending(m => m.ReceivedAt)
-                    .Select(m => m.ToRecipients)
+                ToRecipients = group.Where(m => m.Direction == MessageDirection.Outbound && m.SentAt != null)
+                    .OrderByDescending(m => m.SentAt)
+                    .Select(m => m.ToAddresses)
                     .FirstOrDefault(),
-                latest = group.Where(m => m.ReceivedAt != null)
-                    .OrderByDescending(m => m.ReceivedAt)
-                    .Select(m => m.ReceivedAt)
+                latest = group.Where(m => m.SentAt != null)
+                    .OrderByDescending(m => m.SentAt)
+                    .Select(m => m.SentAt)
                     .FirstOrDefault(),
                 count = group.Count(),
                 HasOutbound = group.Any(m => m.Direction == MessageDirection.Outbound),
-                Inbounds = group.Where(m => m.Direction == MessageDirection.Inbound).OrderByDescending(m => m.ReceivedAt)
+                Inbounds = group.Where(m => m.Direction == MessageDirection.Inbound).OrderByDescending(m => m.SentAt)
                     .Select(m => new
                     {
-                        m.ReceivedAt,
+                        m.SentAt,
                         m.Direction,
-                        m.IsRead,
+                        m.IsSeen,
                         m.IsOfferAttentionHandled,
-                        m.FromName,
+                        m.FromDisplay,
                         m.FromAddress,
                         m.Subject,
-                        m.Body
+                        m.BodyText
                     })
                     .ToList()
             })
@@ -114,7 +108,7 @@ public sealed partial class EmailInboxService : IEmailInboxService
         var followUps = (await GetFollowUpsAsync(db, threadIds, cancellationToken)).ToDictionary(f => f.ThreadId);
         var firstMessageFromMap = messages.ToDictionary(
             p => p.Key,
-            p => p.Value.Inbounds.Select(x => x.FromName ?? x.FromAddress).FirstOrDefault());
+            p => p.Value.Inbounds.Select(x => x.FromDisplay ?? x.FromAddress).FirstOrDefault());
 
         var teamByThread = await GetThreadTeamInfoAsync(db, cancellationToken);
 
@@ -122,24 +116,24 @@ public sealed partial class EmailInboxService : IEmailInboxService
         {
             messages.TryGetValue(thread.Id, out var aggregate);
             var latestInboundDisplayName = aggregate?.Inbounds
-                .Select(inbound => inbound.FromName?.Trim())
+                .Select(inbound => inbound.FromDisplay?.Trim())
                 .FirstOrDefault(name => !string.IsNullOrWhiteSpace(name));
 
             return new ThreadListItem(
                 thread.Id,
-                thread.NormalizedSubject,
+                thread.SubjectOrTitle,
                 aggregate?.count ?? 0,
                 aggregate?.latest,
-                aggregate?.Inbounds.Any(x => x.Direction == MessageDirection.Inbound && x.IsRead == false) == true,
-                followUps.TryGetValue(thread.Id, out var followUp) && followUp.AttentionPersistedAt == null,
+                aggregate?.Inbounds.Any(x => x.Direction == MessageDirection.Inbound && x.IsSeen == false) == true,
+                followUps.TryGetValue(thread.Id, out var followUp) && !followUp.Notified,
                 aggregate?.Inbounds.Any(x => x.Direction == MessageDirection.Inbound && x.IsOfferAttentionHandled == false) == true,
                 !aggregate?.HasOutbound == true && firstMessageFromMap.GetValueOrDefault(thread.Id) is { } fromValue && DalroLiaEmailIdentityFilter.MatchesPrimaryVelrorixMailbox(fromValue),
                 aggregate?.SentFolder,
                 aggregate?.Inbounds.Select(x => new ThreadBubbleDto
                 {
-                    From = x.FromName ?? x.FromAddress,
-                    Date = x.ReceivedAt.ToString("dd.MM.yyyy"),
-                    Text = !string.IsNullOrWhiteSpace(x.Body) ? x.Body : x.Subject ?? "",
+                    From = x.FromDisplay ?? x.FromAddress,
+                    Date = x.SentAt.ToString("dd.MM.yyyy"),
+                    Text = !string.IsNullOrWhiteSpace(x.BodyText) ? x.BodyText : x.Subject ?? "",
                     Side = "left"
                 }).ToList(),
                 snoozes.SingleOrDefault(s => s.ThreadId == thread.Id),

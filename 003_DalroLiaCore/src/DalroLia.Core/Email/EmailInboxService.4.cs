@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
+using DalroLia.Core.Data;
 using DalroLia.Core.Entities;
 
 namespace DalroLia.Core.Email;
@@ -11,7 +12,7 @@ namespace DalroLia.Core.Email;
 /// <summary>Liest die Inbox-Liste aus der lokalen DB (read-only).</summary>
 public sealed partial class EmailInboxService : IEmailInboxService
 {
-    public async Task<IReadOnlyList<ThreadListItem>> GetInboxAsync(DalroLiaDbContext db,
+    public static async Task<IReadOnlyList<ThreadListItem>> GetInboxAsync(VelrorixDbContext db,
         Guid? accountId,
         Guid[]? threadIds = null,
         CancellationToken cancellationToken = default)
@@ -94,8 +95,8 @@ public sealed partial class EmailInboxService : IEmailInboxService
             MessageCount = t.Messages.Count,
             HasAttachments = t.Messages.Any(m => m.HasAttachments),
             IsNewsletter = t.IsNewsletter,
-            IsBlockedSender = blocked.Contains(IncomingMailAddressing.Normalize(
-                t.Messages.OrderBy(m => m.SentAt).FirstOrDefault()?.FromAddress) ?? string.Empty),
+            IsBlocked = blocked.Contains(BlockedSenderService.Canonical(
+                t.Messages.OrderBy(m => m.SentAt).FirstOrDefault()?.FromAddress ?? string.Empty)),
             Snippet = Snippet(t.Messages.OrderByDescending(m => m.SentAt).FirstOrDefault()?.TextStart),
             HasInbound = t.Messages.Any(m => m.Direction == MessageDirection.In),
             HasOutbound = t.Messages.Any(m => m.Direction == MessageDirection.Out),
@@ -115,13 +116,5 @@ public sealed partial class EmailInboxService : IEmailInboxService
         if (string.IsNullOrWhiteSpace(json)) return Array.Empty<string>();
         try { return System.Text.Json.JsonSerializer.Deserialize<IReadOnlyList<string>>(json) ?? Array.Empty<string>(); }
         catch { return Array.Empty<string>(); }
-    }
-
-    /// <summary>Einzeilige Vorschau aus dem geschnittenen Textanfang.</summary>
-    private static string Snippet(string? textStart)
-    {
-        if (string.IsNullOrWhiteSpace(textStart)) return string.Empty;
-        var flat = PreviewHelpers.CollapseWhitespace(textStart);
-        return flat.Length <= 120 ? flat : flat[..120].TrimEnd() + "…";
     }
 }

@@ -38,7 +38,7 @@ public sealed partial class EmailInboxService : IEmailInboxService
         CancellationToken cancellationToken = default)
     {
         await using var db = _dbFactory();
-        return await LoadThreadListAsync(db, accountId, null, cancellationToken).ConfigureAwait(false);
+        return await GetInboxAsync(db, accountId, null, cancellationToken).ConfigureAwait(false);
     }
 
     internal static async Task<IReadOnlyList<ThreadListItem>> LoadThreadListAsync(
@@ -94,14 +94,14 @@ public sealed partial class EmailInboxService : IEmailInboxService
 
             RawPresentation? raw = null;
             var snippet = thread.LastMessagePreview;
-            var hasAttachments = thread.HasAttachments == 1;
+            var hasAttachments = thread.HasAttachments;
             var isSeen = false;
             var isFlagged = false;
             var isDraft = false;
 
             if (byThread.TryGetValue(thread.Id, out var msgs))
             {
-                var last = msgs.OrderByDescending(m => m.SentAt).ThenByDescending(m => m.ReceivedAt).First();
+                var last = msgs.OrderByDescending(m => m.SentAt).First();
                 if (string.IsNullOrWhiteSpace(snippet))
                 {
                     snippet = EmailSnippetBuilder.BuildFromBody(
@@ -113,17 +113,17 @@ public sealed partial class EmailInboxService : IEmailInboxService
                 hasAttachments = msgs.Any(m => m.HasAttachments);
                 isSeen = thread.UnreadCount <= 0 && msgs.Any(m => m.IsSeen);
                 isFlagged = msgs.Any(m => m.IsFlagged);
-                isDraft = msgs.Any(m => m.IsDraft);
+                isDraft = msgs.Any(m => m.FolderKey == "drafts");
                 var outbound = msgs.Any(m =>
                     m.Direction == MessageDirection.Out &&
-                    (m.ServerFolderFullName is null ||
-                     !AccountSystemFolderResolver.IsGmailInboxFullName(m.ServerFolderFullName)));
+                    (m.ImapFolder is null ||
+                     !AccountSystemFolderResolver.IsGmailInboxFullName(m.ImapFolder)));
                 raw = EmailServerMailboxPresenter.ResolveListPresentation(
                     participants.FirstOrDefault(),
                     (byte)thread.ProviderFolder,
-                    last.ServerFolderFullName,
+                    last.ImapFolder,
                     thread.Labels ?? string.Empty,
-                    thread.IsNewsletter == 1,
+                    thread.IsNewsletter,
                     last.ListUnsubscribeHeader,
                     last.ListUnsubscribePostHeader,
                     serverHadOutbound: outbound);
@@ -136,12 +136,12 @@ public sealed partial class EmailInboxService : IEmailInboxService
                 AccountId = thread.AccountId,
                 Subject = thread.SubjectOrTitle,
                 ParticipantsPreview = string.Join(", ", participants),
-                LastMessageUtc = thread.LastMessageAt,
+                LastMessageAt = thread.LastMessageAt,
                 UnreadCount = thread.UnreadCount,
-                IsNewsletter = thread.IsNewsletter == 1,
+                IsNewsletter = thread.IsNewsletter,
                 ProviderFolderId = thread.ProviderFolder,
                 Labels = thread.Labels ?? string.Empty,
-                SnippetPlain = snippet,
+                Snippet = snippet ?? string.Empty,
                 HasAttachments = hasAttachments,
                 IsSeen = isSeen,
                 IsFlagged = isFlagged,
@@ -155,7 +155,7 @@ public sealed partial class EmailInboxService : IEmailInboxService
                     _ when isDraft => MailTagPresentation.QuickTagFor(MailQuickTag.Draft),
                     _ => MailTagPresentation.QuickTagFor(MailQuickTag.Inbox),
                 },
-                ListFolderFilterKey = raw?.FolderFilterKey,
+                FolderKey = raw?.FolderFilterKey,
                 ListFolderKind = folderKind,
                 ListFolderDisplayLabel = raw?.FolderDisplayLabel
                     ?? EmailServerMailboxPresenter.DisplayLabelFor(folderKind, null),
@@ -408,7 +408,7 @@ public sealed partial class EmailInboxService : IEmailInboxService
         await gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            return await SyncAccountCoreAsync(accountId, cancellationToken).ConfigureAwait(false);
+            return await FullSyncAccountAsync(accountId, cancellationToken).ConfigureAwait(false);
         }
         finally
         {
@@ -556,7 +556,7 @@ public sealed partial class EmailInboxService : IEmailInboxService
 
         if (credential.Provider == AccountProvider.Ms365 &&
             !string.IsNullOrWhiteSpace(message.ExternalId) &&
-            (message.ProviderFolderRole is null or ProviderFolderRole.Inbox))
+            (message.ProviderFolderRole is null or MailFolderRole.Inbox))
         {
             var candidates = await MailboxNamespaceTrace.ListCandidatesAsync(
                 (uri, ct) => _syncTransport.GetAsync(credential.AccessToken, uri, ct),
@@ -621,7 +621,7 @@ public sealed partial class EmailInboxService : IEmailInboxService
         }
 
         var stored = db.Messages
-            .Where(m => externalIds.Contains(m.ExternalId) && m.AccountId == accountId)
+            .Where(m => externalIds.Contains(m.ExternalId) && m.Thread!.AccountId == accountId)
             .ToDictionary(m => m.ExternalId!, StringComparer.Ordinal);
 
         foreach (var change in changes)
@@ -651,7 +651,7 @@ public sealed partial class EmailInboxService : IEmailInboxService
             }
 
             if (!string.IsNullOrWhiteSpace(change.Message.ServerFolderFullName) &&
-                string.IsNullOrWhiteSpace(row.FolderFullName))
+                string.IsNullOrWhiteSpace(row.ImapFolder))
             {
                 continue;
             }
@@ -683,7 +683,7 @@ public sealed partial class EmailInboxService : IEmailInboxService
     }
 
     /// <summary>MS365 display name → SSoT role (US-005).</summary>
-    private static ProviderFolderRole ResolveMs365SubfolderRole(
+    private static MailFolderRole ResolveMs365SubfolderRole(
         string? displayName,
         string providerId,
         string? fallbackFolderKey)
@@ -697,9 +697,9 @@ public sealed partial class EmailInboxService : IEmailInboxService
 
         if (!string.IsNullOrWhiteSpace(fallbackFolderKey))
         {
-            return MailFolderMapping.ToProviderRole(fallbackFolderKey, ProviderFolderRole.Inbox);
+            return MailFolderMapping.ToProviderRole(fallbackFolderKey, MailFolderRole.Inbox);
         }
 
-        return ProviderFolderRole.Inbox;
+        return MailFolderRole.Inbox;
     }
 }

@@ -193,7 +193,7 @@ public sealed partial class EmailInboxService : IEmailInboxService
         await gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            return await LoadOlderCoreAsync(accountId, pageSize, cancellationToken).ConfigureAwait(false);
+            return await LoadOlderMailAsync(accountId, pageSize, cancellationToken).ConfigureAwait(false);
         }
         finally
         {
@@ -228,7 +228,7 @@ public sealed partial class EmailInboxService : IEmailInboxService
 
                 var added = new List<(MessageEntity Message, bool Updated)>();
                 var contacts = new List<ContactObservation>();
-                await StoreFetchedAsync(db, account, fetched.Messages, cancellationToken, added, null, null, additive: true, contacts).ConfigureAwait(false);
+                await StoreFetchedAsync(db, account, fetched.Messages, cancellationToken, added, null, null, syncFlags: true, contacts).ConfigureAwait(false);
 
                 account.LastSyncAt = DateTimeOffset.UtcNow;
                 await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
@@ -392,12 +392,6 @@ public sealed partial class EmailInboxService : IEmailInboxService
 
         string flat = body.Replace('\r', ' ').Replace('\n', ' ').Trim();
         return flat.Length <= 120 ? flat : flat[..117] + "…";
-    }
-
-    private static IReadOnlyList<string> TryParticipants(string? json)
-    {
-        try { return JsonSerializer.Deserialize<List<string>>(json!) ?? new List<string>(); }
-        catch { return Array.Empty<string>(); }
     }
 
     private static string MergeParticipants(string? existingJson, FetchedEmailMessage mail)
