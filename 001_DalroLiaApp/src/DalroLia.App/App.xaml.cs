@@ -661,7 +661,7 @@ namespace DalroLia.App
                 return new GroqSpellCorrectionClient(
                     sp.GetRequiredService<ISecretVault>(),
                     // This is the user's model choice: read through to the setting on every call.
-                    modelProvider: ct => settings.GetPlainAsync("ai.groq.model", ct));
+                    modelLookup: ct => settings.GetPlainAsync("ai.groq.model", ct));
             });
             services.AddSingleton<IReplySuggestionService>(sp => new ReplySuggestionService(
                 sp.GetRequiredService<Func<VelrorixDbContext>>(),

@@ -39,4 +39,7 @@ public sealed class EmailAccountCredentials
     public string? OAuthTenant { get; set; }
     public string? AccessToken { get; set; }
     public string? RefreshToken { get; set; }
+
+    /// <summary>Anmeldename für Server und Microsoft-Anmeldung (ohne Leerraum).</summary>
+    public string Login => Username?.Trim() ?? string.Empty;
 }
