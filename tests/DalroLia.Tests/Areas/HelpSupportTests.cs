@@ -1,4 +1,4 @@
-using DalroLia.Core.Help;
+using DalroLia.Core.Email;
 using DalroLia.Core.Support;
 using Xunit;
 
