@@ -140,11 +140,11 @@ public sealed partial class TeamsChatPage : Page
 
     private async Task OpenAttachmentAsync(TeamsAttachmentViewModel attachment)
     {
-        if (string.IsNullOrWhiteSpace(attachment.DownloadUrl)) return;
+        if (attachment.Id == Guid.Empty) return;
         try
         {
             SetBusy(Strings.Format("Teams_DownloadingAttachment", attachment.FileName));
-            var path = await _teams.DownloadAttachmentToTempAsync(attachment.DownloadUrl, attachment.FileName);
+            var path = await _teams.EnsureAttachmentFileAsync(attachment.Id);
             Process.Start(new ProcessStartInfo { FileName = path, UseShellExecute = true });
         }
         catch (Exception ex) { ReportFailure("Teams_OpenAttachmentFailed", ex); }
@@ -152,7 +152,7 @@ public sealed partial class TeamsChatPage : Page
 
     private async Task SaveAttachmentAsync(TeamsAttachmentViewModel attachment)
     {
-        if (string.IsNullOrWhiteSpace(attachment.DownloadUrl)) return;
+        if (attachment.Id == Guid.Empty) return;
         try
         {
             var picker = new Windows.Storage.Pickers.FileSavePicker();
@@ -163,7 +163,7 @@ public sealed partial class TeamsChatPage : Page
             if (file is null) return;
 
             SetBusy(Strings.Format("Teams_SavingAttachment", attachment.FileName));
-            var temp = await _teams.DownloadAttachmentToTempAsync(attachment.DownloadUrl, attachment.FileName);
+            var temp = await _teams.EnsureAttachmentFileAsync(attachment.Id);
             await (await Windows.Storage.StorageFile.GetFileFromPathAsync(temp)).CopyAndReplaceAsync(file);
             ShowStatus(Strings.Format("Teams_AttachmentSaved", file.Path));
         }
@@ -177,7 +177,7 @@ public sealed partial class TeamsChatPage : Page
         try
         {
             SetBusy(Strings.Get("Teams_Deleting"));
-            await _teams.SoftDeleteMessageAsync(msg.Id);
+            await _teams.DeleteMessageAsync(msg.Id);
             ShowStatus(Strings.Get("Teams_Deleted"));
             await ReloadAsync();
         }
@@ -221,7 +221,7 @@ public sealed partial class TeamsChatPage : Page
         Shell.TryDecorate(picker);
         var files = await picker.PickMultipleFilesAsync();
         if (files is null) return;
-        foreach (var f in files) _pendingFiles.Add(new TeamsLocalAttachment(f.Path));
+        foreach (var f in files) _pendingFiles.Add(new TeamsLocalAttachment { FileName = f.Name, LocalPath = f.Path });
     }
 
     // ---- Send -------------------------------------------------
