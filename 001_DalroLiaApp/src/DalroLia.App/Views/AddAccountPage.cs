@@ -290,7 +290,7 @@ public sealed partial class AddAccountPage : Page
         var address = EmailBox.Text?.Trim() ?? string.Empty;
         return new EmailAccountCredentials
         {
-            Kind = EmailCredentialKind.OAuthMicrosoft,
+            Kind = EmailCredentialKind.OAuth,
             Username = string.IsNullOrWhiteSpace(UsernameBox.Text) ? address : UsernameBox.Text.Trim(),
             ImapHost = string.IsNullOrWhiteSpace(ImapHostBox.Text)
                 ? MailServerPreset.Microsoft.ImapHost : ImapHostBox.Text.Trim(),
@@ -517,7 +517,7 @@ public sealed partial class AddAccountPage : Page
             return;
         }
 
-        var oauth = draft.CredentialKind == EmailCredentialKind.OAuthMicrosoft;
+        var oauth = draft.CredentialKind == EmailCredentialKind.OAuth;
         var cancel = BeginOperation(cancellable: oauth);
         try
         {
@@ -687,7 +687,7 @@ public sealed partial class AddAccountPage : Page
         }
 
         var cancel = BeginOperation(
-            cancellable: draft.CredentialKind == EmailCredentialKind.OAuthMicrosoft);
+            cancellable: draft.CredentialKind == EmailCredentialKind.OAuth);
         try
         {
             StatusText.Text = "Prüfe IMAP- und SMTP-Verbindung…";
@@ -807,7 +807,7 @@ public sealed partial class AddAccountPage : Page
         if (microsoft)
         {
             draft.Provider = tag == "ms365" ? AccountProvider.Ms365 : AccountProvider.Imap;
-            draft.CredentialKind = EmailCredentialKind.OAuthMicrosoft;
+            draft.CredentialKind = EmailCredentialKind.OAuth;
         }
         else
         {
@@ -833,11 +833,11 @@ public sealed partial class AddAccountPage : Page
     {
         if (!string.IsNullOrWhiteSpace(draft.Password))
         {
-            return EmailCredentialKind.Password;
+            return EmailCredentialKind.ImapPassword;
         }
 
         return _editingAccountId is null
             ? throw new InvalidOperationException(Strings.Get("Account_PasswordRequired"))
-            : EmailCredentialKind.Stored;
+            : EmailCredentialKind.ImapPassword;
     }
 }

@@ -198,9 +198,9 @@ public sealed partial class InboxPage : Page
         {
             var how = msg.UnsubscribeInfo?.PreferredMethod switch
             {
-                DalroLia.Core.Email.UnsubscribeMethod.OneClick => "One-Click",
-                DalroLia.Core.Email.UnsubscribeMethod.Link => "Link",
-                DalroLia.Core.Email.UnsubscribeMethod.Mail => "E-Mail",
+                DalroLia.Core.Email.UnsubscribeMethod.OneClickPost => "One-Click",
+                DalroLia.Core.Email.UnsubscribeMethod.HttpGet => "Link",
+                DalroLia.Core.Email.UnsubscribeMethod.Mailto => "E-Mail",
                 _ => "verfügbar"
             };
             headerInner.Children.Add(new TextBlock { Text = "Newsletter · Abbestellen " + how,

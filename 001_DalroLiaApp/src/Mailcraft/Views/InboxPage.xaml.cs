@@ -82,7 +82,7 @@ public sealed partial class InboxPage : Page
                 DisplayName = "Demo Inbox",
                 EmailAddress = "demo@demo-mailbox.example",
                 Provider = AccountProvider.Imap,
-                CredentialKind = EmailCredentialKind.Password,
+                CredentialKind = EmailCredentialKind.ImapPassword,
                 ImapHost = "demo.local",
                 SmtpHost = "demo.local",
             }).ConfigureAwait(true);

@@ -847,13 +847,13 @@ public sealed class MailKitEmailTransport : IEmailTransport, IEmailSyncTransport
             return false; // OAuth braucht echte Server
         }
 
-        return credentials.Kind is EmailCredentialKind.None or EmailCredentialKind.DemoOAuth
-               || (credentials.Kind == EmailCredentialKind.GmailOAuth && string.IsNullOrWhiteSpace(credentials.AccessToken));
+        return credentials.Kind is EmailCredentialKind.Demo or EmailCredentialKind.OAuthPending
+               || (credentials.Kind == EmailCredentialKind.OAuth && string.IsNullOrWhiteSpace(credentials.AccessToken));
     }
 
     private static void RequirePassword(EmailAccountCredentials credentials, string protocol)
     {
-        if (credentials.Kind == EmailCredentialKind.Password && string.IsNullOrEmpty(credentials.Password))
+        if (credentials.Kind == EmailCredentialKind.ImapPassword && string.IsNullOrEmpty(credentials.Password))
         {
             throw new MailServerException($"{protocol}: Passwort fehlt — bitte unter Konto bearbeiten speichern.");
         }

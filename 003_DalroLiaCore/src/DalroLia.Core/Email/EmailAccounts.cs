@@ -13,7 +13,7 @@ public sealed class EmailAccountDraft
     /// <summary>Optional "ungelesenKopie" address saved as the account default Bcc.</summary>
     public string? AutoBcc { get; set; }
 
-    public EmailCredentialKind CredentialKind { get; set; } = EmailCredentialKind.Password;
+    public EmailCredentialKind CredentialKind { get; set; } = EmailCredentialKind.ImapPassword;
     public string? ImapHost { get; set; }
     public string? SmtpHost { get; set; }
     public string? Username { get; set; }

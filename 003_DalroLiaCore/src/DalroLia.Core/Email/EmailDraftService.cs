@@ -309,7 +309,7 @@ public sealed class EmailDraftService : IEmailDraftService
     }
 
     private static bool UsesDemoData(EmailAccountCredentials creds)
-        => creds.Kind == EmailCredentialKind.DevelopmentFake ||
+        => creds.Kind == EmailCredentialKind.Demo ||
            // OAuth noch ausstehend und kein Microsoft-OAuth: weiterhin Demo-Daten.
            (creds.Kind == EmailCredentialKind.OAuthPending && !EmailAuthPolicy.UsesMicrosoftOAuth(creds));
 

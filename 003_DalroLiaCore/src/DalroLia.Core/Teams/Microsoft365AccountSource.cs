@@ -59,7 +59,7 @@ public sealed class Microsoft365AccountSource : IMicrosoft365AccountSource, IMic
     /// enum is read as <see cref="EmailProvider.Auto"/>.</summary>
     public static bool IsMicrosoftOAuth(Account account, EmailAccountCredentials? creds)
     {
-        if (creds is not { Kind: EmailCredentialKind.OAuthMsal or EmailCredentialKind.OAuthMicrosoft })
+        if (creds is not { Kind: EmailCredentialKind.OAuth })
             return false;
         return account.Provider == AccountProvider.Ms365 || UsesMicrosoftOAuth(creds);
     }

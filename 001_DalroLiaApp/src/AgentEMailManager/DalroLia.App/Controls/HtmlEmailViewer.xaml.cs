@@ -326,7 +326,7 @@ public sealed partial class HtmlEmailViewer : UserControl
     private async Task<RemoteContentDecision> DecideRemoteAsync()
     {
         if (_allowedLocally)
-            return new RemoteContentDecision(true, RemoteContentReason.AllowedThisTime, null);
+            return new RemoteContentDecision(true, RemoteContentReason.ThisMail, null);
         var trust = Trust;
         if (trust is null)
             return RemoteContentDecision.Blocked;
@@ -516,7 +516,7 @@ public sealed partial class HtmlEmailViewer : UserControl
     private void Core_WebResourceRequested(CoreWebView2 sender, CoreWebView2WebResourceRequestedEventArgs args)
     {
         var verdict = MailWebResourceGuard.Apply(sender, args, _allowRemote);
-        if (verdict == RemoteRequestVerdict.Blocked && !_allowRemote)
+        if (verdict == RemoteRequestVerdict.BlockRemote && !_allowRemote)
             UpdateRemoteContentBar(blocked: true);
     }
 

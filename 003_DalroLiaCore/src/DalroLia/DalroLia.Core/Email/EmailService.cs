@@ -268,7 +268,7 @@ public sealed partial class EmailInboxService : IEmailInboxService
 
     /// <summary>Benutzt dieses Konto den festen Demo-Inhalt statt eines echten Servers?</summary>
     internal static bool UsesDemoData(EmailAccountCredentials creds) =>
-        creds.Kind == EmailCredentialKind.InMemory
+        creds.Kind == EmailCredentialKind.Demo
         || (creds.Kind == EmailCredentialKind.OAuthPending && !EmailAuthPolicy.UsesMicrosoftOAuth(creds));
 
     /// <summary>Das ältere-Mails-Blättern-Lesezeichen des Kontos (angelegt, aber nicht gespeichert).</summary>
