@@ -20,7 +20,7 @@ public static partial class InlineImages
     /// <summary>Content-ID ohne Leerraum, spitze Klammern und „cid:“-Präfix.</summary>
     public static string NormalizeContentId(string? contentId)
     {
-        var value = contentId?.Trim() ?? string.Empty;
+        var value = contentId?.Trim().Trim('<', '>').Trim() ?? string.Empty;
         if (value.StartsWith("cid:", StringComparison.OrdinalIgnoreCase))
         {
             value = value[4..];
