@@ -66,7 +66,7 @@ public static partial class InlineImages
     public static string FileNameFor(int index, string? fileName, string? mime)
     {
         var ext = Path.GetExtension(fileName ?? string.Empty);
-        if (string.IsNullOrEmpty(ext) || ext.Length > 6)
+        if (ext.Length is < 2 or > 6 || !ext[1..].All(char.IsLetterOrDigit))
         {
             ext = (mime?.Trim().ToLowerInvariant()) switch
             {
@@ -81,7 +81,7 @@ public static partial class InlineImages
             };
         }
 
-        return MailAttachments.SanitizeFileName($"inline-{index:D2}{ext}", $"inline-{index:D2}.bin");
+        return $"inline-{index:D2}{ext.ToLowerInvariant()}";
     }
 
     /// <summary>Legt das Verzeichnis Content-ID → Datei im Ordner ab und liefert den Satz mit den Adressen für die Ansicht.

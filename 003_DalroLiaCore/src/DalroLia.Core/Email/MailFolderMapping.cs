@@ -126,19 +126,13 @@ public static class MailFolderMapping
     /// Lokaler Ordner-Schlüssel einer abgeglichenen Nachricht: aus der Rolle des Anbieters, sonst aus dem
     /// Ordnernamen (Posteingang, übliche Namen der Sonderordner, sonst „imap:…“).
     /// </summary>
-    public static string ToV1Folder(string fullName, ProviderFolderRole? role)
-    {
-        if (role is { } known && Enum.TryParse<MailFolderRole>(known.ToString(), ignoreCase: true, out var mapped)
-            && FolderKeyFor(mapped, fullName) is { } byRole)
-        {
-            return byRole;
-        }
+    public static string ToV1Folder(string fullName, MailFolderRole? role)
+        => (role is { } known ? FolderKeyFor(known, fullName) : null)
+           ?? FolderKeyFor(RoleOfName(fullName), fullName)
+           ?? "inbox";
 
-        return FolderKeyFor(RoleOfName(fullName), fullName) ?? "inbox";
-    }
-
-    /// <summary>Rolle des Anbieters zu einem Ordner-Schlüssel; unbekannte Schlüssel ergeben <paramref name="fallback"/>.</summary>
-    public static ProviderFolderRole ToProviderRole(string folderKey, ProviderFolderRole fallback)
+    /// <summary>Rolle zu einem Ordner-Schlüssel; Schlüssel ohne Sonderrolle ergeben <paramref name="fallback"/>.</summary>
+    public static MailFolderRole ToProviderRole(string folderKey, MailFolderRole fallback)
     {
         var role = IsServerFolderKey(folderKey)
             ? RoleOfName(folderKey[ServerPrefix.Length..])
@@ -151,10 +145,7 @@ public static class MailFolderMapping
                 "archive" => MailFolderRole.Archive,
                 _ => MailFolderRole.None,
             };
-        return role is not (MailFolderRole.None or MailFolderRole.Custom)
-               && Enum.TryParse<ProviderFolderRole>(role.ToString(), ignoreCase: true, out var provider)
-            ? provider
-            : fallback;
+        return role is MailFolderRole.None or MailFolderRole.Custom ? fallback : role;
     }
 
     private static MailFolderRole RoleOfName(string? fullName)
