@@ -9,7 +9,7 @@ public static class FollowUpOptions
     private const int EndOfDayHour = 18;
 
     public static IReadOnlyList<(string Label, DateTime At)> For(DateTime now) =>
-        new List<(string, DateTime)>
+        new List<(string Label, DateTime At)>
         {
             ("Morgen", EndOf(now.Date.AddDays(1))),
             ("Freitag", EndOf(NextWeekday(now, DayOfWeek.Friday))),
