@@ -97,7 +97,7 @@ public sealed class MailHygieneTests : IAsyncLifetime
     public void Phishing_FlagsABrandNameFromAForeignDomain_NotTheRealOne()
     {
         var spoof = Assert.Single(PhishingHints.Analyze("PayPal Service", "service@paypa1-secure.example", string.Empty));
-        Assert.Equal(PhishingKind.DisplayName, spoof.Kind);
+        Assert.Equal(PhishingKind.DisplayNameSpoof, spoof.Kind);
         Assert.Equal("paypa1-secure.example", spoof.ActualHost);
 
         Assert.Empty(PhishingHints.Analyze("PayPal", "service@mail.paypal.de", string.Empty));

@@ -80,7 +80,7 @@ public static partial class PhishingHints
 
         return brand.Value.Domains.Any(d => RemoteContentPolicy.DomainMatches(domain, d))
             ? null // legitimate sender domain
-            : new PhishingFinding(PhishingKind.DisplayName, shown, domain);
+            : new PhishingFinding(PhishingKind.DisplayNameSpoof, shown, domain);
     }
 
     /// <summary>Anchor text that presents its own host while linking to another one.</summary>
