@@ -5,6 +5,47 @@ namespace DalroLia.Core.Email;
 /// <summary>Row view-model for the available-threads list.</summary>
 public sealed class ThreadListItem
 {
+    public ThreadListItem()
+    {
+    }
+
+    /// <summary>Listenzeile aus den Listenmetadaten eines Threads (siehe <c>GetThreadListItemsAsync</c>).</summary>
+    public ThreadListItem(
+        Guid id,
+        string subject,
+        int messageCount,
+        DateTimeOffset? lastMessageAt,
+        bool hasUnread,
+        bool followUpPending,
+        bool offerAttentionOpen,
+        bool sentFromOwnMailbox,
+        string? sentFolder,
+        IReadOnlyList<ThreadBubbleDto>? bubbles,
+        ThreadSnooze? snooze,
+        ThreadFollowUp? followUp,
+        TeamListInfo? team,
+        string? latestInboundDisplayName,
+        string? toRecipients)
+    {
+        Id = id;
+        Subject = subject;
+        MessageCount = messageCount;
+        LastMessageAt = lastMessageAt;
+        IsSeen = !hasUnread;
+        UnreadCount = hasUnread ? 1 : 0;
+        HasOutbound = sentFromOwnMailbox || sentFolder is not null;
+        HasInbound = bubbles is { Count: > 0 };
+        PreferredOutboundFolderKey = sentFolder;
+        Snippet = bubbles?.FirstOrDefault()?.Text ?? string.Empty;
+        SnoozedUntil = snooze?.WakeAt;
+        FollowUpUntil = followUpPending ? followUp?.Until : null;
+        TeamBadge = team?.Badge ?? string.Empty;
+        TeamState = team?.Status ?? default;
+        TeamAssigneeAddress = team?.AssigneeAddress ?? string.Empty;
+        LastSender = latestInboundDisplayName ?? string.Empty;
+        ParticipantsPreview = toRecipients ?? string.Empty;
+    }
+
     public Guid Id { get; set; }
     public Guid AccountId { get; set; }
     public string AccountLabel { get; set; } = string.Empty;
@@ -60,6 +101,26 @@ public sealed class ThreadListItem
     /// folder membership yet.
     /// </summary>
     public string? FolderKey { get; set; }
+
+    /// <summary>All mails of the thread are read.</summary>
+    public bool IsSeen { get; set; }
+
+    /// <summary>Provider category labels as a JSON array (see <see cref="ThreadEntity.Labels"/>).</summary>
+    public string Labels { get; set; } = string.Empty;
+
+    /// <summary>Server folder number of the thread (0 inbox, 1 sent, 2 archive, 3 spam, 4 trash).</summary>
+    public int ProviderFolderId { get; set; }
+
+    /// <summary>Short folder tag for the row (Posteingang, Gesendet, …).</summary>
+    public string QuickTag { get; set; } = string.Empty;
+
+    public MailListFolderKind ListFolderKind { get; set; }
+    public string ListFolderDisplayLabel { get; set; } = string.Empty;
+    public string? ListOriginFolderFilterKey { get; set; }
+    public MailListFolderKind ListOriginKind { get; set; }
+
+    /// <summary>Folder key where replies in this thread are filed.</summary>
+    public string? PreferredOutboundFolderKey { get; set; }
 }
 
 /// <summary>One message inside the selected thread viewer.</summary>
@@ -129,6 +190,20 @@ public sealed class ThreadDetail
 /// <summary>Per-sync mode + counters for the status bar.</summary>
 public sealed class SyncResult
 {
+    public SyncResult()
+    {
+    }
+
+    /// <summary>Result of a delta sync: the earliest new mail of the run and how many new mails carry attachments.</summary>
+    public SyncResult(DateTimeOffset? earliestNewMail, int newWithAttachments)
+    {
+        EarliestNewMail = earliestNewMail;
+        NewWithAttachments = newWithAttachments;
+    }
+
+    public DateTimeOffset? EarliestNewMail { get; }
+    public int NewWithAttachments { get; }
+
     public string Mode { get; set; } = string.Empty;
     public int ThreadsTouched { get; set; }
     public int MessagesAdded { get; set; }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using DalroLia.Core.Security;
 
 namespace DalroLia.Core.Email
 {
@@ -106,6 +105,36 @@ namespace DalroLia.Core.Email
             CancellationToken cancellationToken = default,
             string? imapFolder = null)
             => Task.FromResult<IReadOnlyCollection<string>>(Array.Empty<string>());
+
+        /// <summary>Eine Seite neuer und geänderter Nachrichten über die Graph-Delta-Abfrage; ohne Umsetzung leer.</summary>
+        public Task<MailSyncPage> GetMailDeltaPageAsync(
+            string accessToken,
+            string? deltaLink,
+            int maxPages = 1,
+            CancellationToken cancellationToken = default)
+            => Task.FromResult(new MailSyncPage(Array.Empty<MailboxChange>(), null, null));
+
+        /// <summary>Eine Seite Nachrichten über die Gmail-API (<paramref name="maxResults"/> 0: ohne Grenze); ohne Umsetzung leer.</summary>
+        public Task<MailSyncPage> GetGmailMessagesPageAsync(
+            string accessToken,
+            int maxResults,
+            string? pageToken,
+            CancellationToken cancellationToken = default)
+            => Task.FromResult(new MailSyncPage(Array.Empty<MailboxChange>(), null, null));
+
+        /// <summary>Ordner einer Gmail-Nachricht aus ihren Labels; ohne Umsetzung <c>null</c>.</summary>
+        public Task<GmailFolderMeta?> GetGmailMessageFolderAsync(
+            string accessToken,
+            string gmailId,
+            CancellationToken cancellationToken = default)
+            => Task.FromResult<GmailFolderMeta?>(null);
+
+        /// <summary>Ein GET gegen die Mail-API des Anbieters; ohne Umsetzung ein leeres Objekt.</summary>
+        public Task<GraphObject> GetAsync(
+            string accessToken,
+            Uri uri,
+            CancellationToken cancellationToken = default)
+            => Task.FromResult(new GraphObject());
     }
 
     /// <summary>

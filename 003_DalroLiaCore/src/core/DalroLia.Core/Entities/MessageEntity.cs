@@ -32,6 +32,8 @@ public sealed class MessageEntity
     public bool IsNewsletter { get; set; }
     public string? ImapUid { get; set; }
     public bool IsFlagged { get; set; }
+    /// <summary>An inbound offer/request whose follow-up the user has dealt with.</summary>
+    public bool IsOfferAttentionHandled { get; set; }
     /// <summary>Local folder key (null = inbox).</summary>
     public string? FolderKey { get; set; }
     public string? ImapFolder { get; set; }

@@ -29,6 +29,14 @@ public sealed class ThreadEntity
     /// <c>["Wichtig","Rechnungen"]</c> (<c>specs/flags/spec.md</c>).
     /// </summary>
     public string? Labels { get; set; }
+
+    /// <summary>Stored one-line preview of the newest message; null means derive it from the body.</summary>
+    public string? LastMessagePreview { get; set; }
+
+    public bool HasAttachments { get; set; }
+
+    /// <summary>Server folder of the thread: 0 inbox, 1 sent, 2 archive, 3 spam, 4 trash.</summary>
+    public int ProviderFolder { get; set; }
     public Guid AccountId { get; set; }
     public Account? Account { get; set; }
     public ICollection<MessageEntity> Messages { get; set; } = new List<MessageEntity>();
