@@ -143,4 +143,13 @@ public sealed partial class EmailInboxService : IEmailInboxService
                 aggregate?.ToRecipients);
         }).ToList();
     }
+
+    private static async Task<IReadOnlyList<ThreadSnooze>> GetSnoozesAsync(VelrorixDbContext db, IReadOnlyCollection<Guid> threadIds, CancellationToken cancellationToken) =>
+        await db.ThreadSnoozes.AsNoTracking().Where(s => threadIds.Contains(s.ThreadId)).ToListAsync(cancellationToken).ConfigureAwait(false);
+
+    private static async Task<IReadOnlyList<ThreadFollowUp>> GetFollowUpsAsync(VelrorixDbContext db, IReadOnlyCollection<Guid> threadIds, CancellationToken cancellationToken) =>
+        await db.ThreadFollowUps.AsNoTracking().Where(f => threadIds.Contains(f.ThreadId)).ToListAsync(cancellationToken).ConfigureAwait(false);
+
+    private static Task<IReadOnlyDictionary<Guid, TeamListInfo>> GetThreadTeamInfoAsync(VelrorixDbContext db, CancellationToken cancellationToken) =>
+        TeamCollaborationService.LoadListInfoAsync(db, cancellationToken);
 }

@@ -168,6 +168,18 @@ public sealed partial class EmailInboxService : IEmailInboxService
         return items;
     }
 
+    private static async Task<List<MessageEntity>> FetchMessagesForThreadsAsync(
+        VelrorixDbContext db,
+        IEnumerable<Guid> threadIds,
+        CancellationToken cancellationToken)
+    {
+        var ids = threadIds.ToList();
+        return await db.Messages.AsNoTracking()
+            .Where(m => ids.Contains(m.ThreadId))
+            .ToListAsync(cancellationToken)
+            .ConfigureAwait(false);
+    }
+
     /// <summary>Email threads grouped by SSoT mail box (Gmail / MS365) for the avalonia tree.</summary>
     public async Task<IReadOnlyList<InboxTreeNode>> GetAccountTreeAsync(CancellationToken cancellationToken = default)
     {
