@@ -302,7 +302,7 @@ public sealed partial class ComposePage
         try
         {
             var providers = await _aiResolver.ListAvailableAsync().ConfigureAwait(true);
-            hasProvider = providers.Any(kind => kind != AiProviderKind.Mock);
+            hasProvider = providers.Any(kind => kind != AiProviderKind.Demo);
         }
         catch (Exception ex)
         {
@@ -533,7 +533,7 @@ public sealed partial class ComposePage
             {
                 return;
             }
-            var inbound = detail.Messages.LastOrDefault(m => m.Direction == MessageDirection.Inbound)
+            var inbound = detail.Messages.LastOrDefault(m => m.Direction == MessageDirection.In)
                 ?? detail.Messages.LastOrDefault();
             if (inbound is not null && ToBox.Recipients.Count == 0)
             {
@@ -576,7 +576,7 @@ public sealed partial class ComposePage
         try
         {
             var providers = await App.Services.GetRequiredService<IAiProviderResolver>().ListAvailableAsync().ConfigureAwait(true);
-            real = providers.Any(k => k != AiProviderKind.Mock);
+            real = providers.Any(k => k != AiProviderKind.Demo);
         }
         catch (Exception ex)
         {
@@ -1442,7 +1442,7 @@ public sealed partial class ComposePage
                 CorrectionStatusText.Text = Strings.Format("Compose_CorrectionFailed", SpellErrorText.Friendly(outcome.Error));
                 CorrectionStatusText.Visibility = Visibility.Visible;
                 break;
-            case SpellCheckStatus.NoSuggestion:
+            case SpellCheckStatus.NoChange:
                 CorrectionStatusText.Visibility = Visibility.Collapsed;
                 break;
         }
@@ -1460,7 +1460,7 @@ public sealed partial class ComposePage
             var run = new Microsoft.UI.Xaml.Documents.Run { Text = segment.Text.Replace("\r\n", "\n").Replace('\r', '\n') };
             switch (segment.Kind)
             {
-                case DiffKind.Deleted:
+                case DiffKind.Removed:
                     run.TextDecorations = Windows.UI.Text.TextDecorations.Strikethrough;
                     run.Foreground = Application.Current.Resources["CoralBrush"] as Microsoft.UI.Xaml.Media.Brush;
                     break;

@@ -71,13 +71,13 @@ public sealed partial class EmailInboxService : IEmailInboxService
             .Select(group => new
             {
                 ThreadId = group.Key,
-                SentFolder = group.Any(m => m.Direction == MessageDirection.Outbound)
-                    ? group.Where(m => m.Direction == MessageDirection.Outbound && m.SentAt != null)
+                SentFolder = group.Any(m => m.Direction == MessageDirection.Out)
+                    ? group.Where(m => m.Direction == MessageDirection.Out && m.SentAt != null)
                         .OrderByDescending(m => m.SentAt)
                         .Select(m => m.ImapFolder)
                         .FirstOrDefault()
                     : null,
-                ToRecipients = group.Where(m => m.Direction == MessageDirection.Outbound && m.SentAt != null)
+                ToRecipients = group.Where(m => m.Direction == MessageDirection.Out && m.SentAt != null)
                     .OrderByDescending(m => m.SentAt)
                     .Select(m => m.ToAddresses)
                     .FirstOrDefault(),
@@ -86,8 +86,8 @@ public sealed partial class EmailInboxService : IEmailInboxService
                     .Select(m => m.SentAt)
                     .FirstOrDefault(),
                 count = group.Count(),
-                HasOutbound = group.Any(m => m.Direction == MessageDirection.Outbound),
-                Inbounds = group.Where(m => m.Direction == MessageDirection.Inbound).OrderByDescending(m => m.SentAt)
+                HasOutbound = group.Any(m => m.Direction == MessageDirection.Out),
+                Inbounds = group.Where(m => m.Direction == MessageDirection.In).OrderByDescending(m => m.SentAt)
                     .Select(m => new
                     {
                         m.SentAt,
@@ -124,9 +124,9 @@ public sealed partial class EmailInboxService : IEmailInboxService
                 thread.SubjectOrTitle,
                 aggregate?.count ?? 0,
                 aggregate?.latest,
-                aggregate?.Inbounds.Any(x => x.Direction == MessageDirection.Inbound && x.IsSeen == false) == true,
+                aggregate?.Inbounds.Any(x => x.Direction == MessageDirection.In && x.IsSeen == false) == true,
                 followUps.TryGetValue(thread.Id, out var followUp) && !followUp.Notified,
-                aggregate?.Inbounds.Any(x => x.Direction == MessageDirection.Inbound && x.IsOfferAttentionHandled == false) == true,
+                aggregate?.Inbounds.Any(x => x.Direction == MessageDirection.In && x.IsOfferAttentionHandled == false) == true,
                 !aggregate?.HasOutbound == true && firstMessageFromMap.GetValueOrDefault(thread.Id) is { } fromValue && DalroLiaEmailIdentityFilter.MatchesPrimaryVelrorixMailbox(fromValue),
                 aggregate?.SentFolder,
                 aggregate?.Inbounds.Select(x => new ThreadBubbleDto
