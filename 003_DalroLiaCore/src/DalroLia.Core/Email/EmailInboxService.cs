@@ -568,7 +568,7 @@ public sealed partial class EmailInboxService : IEmailInboxService
 
         if (credential.Provider == AccountProvider.Ms365 &&
             !string.IsNullOrWhiteSpace(message.ExternalId) &&
-            (message.ProviderFolderRole is null or MailFolderRole.Inbox))
+            (message.ProviderFolderRole is null or ProviderFolderRole.Inbox))
         {
             var candidates = await MailboxNamespaceTrace.ListCandidatesAsync(
                 (uri, ct) => _syncTransport.GetAsync(credential.AccessToken, uri, ct),
@@ -695,7 +695,7 @@ public sealed partial class EmailInboxService : IEmailInboxService
     }
 
     /// <summary>MS365 display name → SSoT role (US-005).</summary>
-    private static MailFolderRole ResolveMs365SubfolderRole(
+    private static ProviderFolderRole ResolveMs365SubfolderRole(
         string? displayName,
         string providerId,
         string? fallbackFolderKey)
@@ -709,9 +709,9 @@ public sealed partial class EmailInboxService : IEmailInboxService
 
         if (!string.IsNullOrWhiteSpace(fallbackFolderKey))
         {
-            return MailFolderMapping.ToProviderRole(fallbackFolderKey, MailFolderRole.Inbox);
+            return MailFolderMapping.ToProviderRole(fallbackFolderKey, ProviderFolderRole.Inbox);
         }
 
-        return MailFolderRole.Inbox;
+        return ProviderFolderRole.Inbox;
     }
 }
