@@ -36,7 +36,7 @@ public sealed partial class EmailInboxService : IEmailInboxService
                 fetched = await _syncTransport.FetchRecentAsync(
                     credentials,
                     account.AddressOrId,
-                    take: 50,
+                    maxMessages: 50,
                     cancellationToken).ConfigureAwait(false);
                 mode = EmailAuthPolicy.UsesMicrosoftOAuth(credentials) ? "imap-oauth" : "imap";
             }

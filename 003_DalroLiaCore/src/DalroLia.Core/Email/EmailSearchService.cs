@@ -49,7 +49,7 @@ public sealed class EmailSearchService : IEmailSearchService
         if (merged.Count == 0)
             return Array.Empty<ThreadListItem>();
 
-        IEnumerable<ThreadListItem> items = await EmailInboxService.LoadThreadListAsync(db, accountId, merged, cancellationToken)
+        IEnumerable<ThreadListItem> items = await EmailInboxService.GetInboxAsync(db, accountId, merged.ToArray(), cancellationToken)
             .ConfigureAwait(false);
 
         if (!request.AllFolders && !string.IsNullOrWhiteSpace(request.FolderKey))
@@ -279,10 +279,10 @@ public sealed class EmailSearchService : IEmailSearchService
                 account,
                 page.Messages,
                 cancellationToken,
-                folderKeyOverride: isInboxFetch
+                folderKey: isInboxFetch
                     ? null
                     : MailFolderMapping.FolderKeyFor(page.Role, page.Folder),
-                remoteFolderFull: isInboxFetch ? null : page.Folder,
+                imapFolder: isInboxFetch ? null : page.Folder,
                 contacts: contactObservations)
             .ConfigureAwait(false);
 
