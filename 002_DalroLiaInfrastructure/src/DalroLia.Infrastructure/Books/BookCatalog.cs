@@ -26,6 +26,7 @@ public sealed class BooksManifest
 public sealed class BookManifestEntry
 {
     public string Id { get; set; } = string.Empty;
+    public string? Title { get; set; }
     public string Path { get; set; } = string.Empty;
     public string? Archive { get; set; }
     public string? PagePattern { get; set; }
