@@ -1,0 +1,97 @@
+using System.Globalization;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+using DalroLia.Core.Entities;
+
+namespace DalroLia.Core.Data;
+
+/// <summary>
+/// The local SQLite store. Table and column names match the raw SQL in
+/// <see cref="DatabaseBootstrap"/>, which creates the tables of an older store
+/// that EnsureCreated leaves alone and adds indexes and later columns.
+/// </summary>
+public sealed class VelrorixDbContext : DbContext
+{
+    public VelrorixDbContext(DbContextOptions<VelrorixDbContext> options)
+        : base(options)
+    {
+    }
+
+    public DbSet<Account> Accounts => Set<Account>();
+    public DbSet<Attachment> Attachments => Set<Attachment>();
+    public DbSet<AiSuggestion> AiSuggestions => Set<AiSuggestion>();
+    public DbSet<AutomationLogEntry> AutomationLog => Set<AutomationLogEntry>();
+    public DbSet<AutomationRule> AutomationRules => Set<AutomationRule>();
+    public DbSet<BlockedSender> BlockedSenders => Set<BlockedSender>();
+    public DbSet<BulkCampaignEntity> BulkCampaigns => Set<BulkCampaignEntity>();
+    public DbSet<BulkRecipientEntity> BulkRecipients => Set<BulkRecipientEntity>();
+    public DbSet<CalendarEvent> CalendarEvents => Set<CalendarEvent>();
+    public DbSet<ContactEntity> Contacts => Set<ContactEntity>();
+    public DbSet<ConversationBriefEntity> ConversationBriefs => Set<ConversationBriefEntity>();
+    public DbSet<DeferredNotice> DeferredNotices => Set<DeferredNotice>();
+    public DbSet<DraftEntity> Drafts => Set<DraftEntity>();
+    public DbSet<MailboxFolderEntity> MailboxFolders => Set<MailboxFolderEntity>();
+    public DbSet<MessageEntity> Messages => Set<MessageEntity>();
+    public DbSet<PersonNote> PersonNotes => Set<PersonNote>();
+    public DbSet<ScheduledMessage> ScheduledMessages => Set<ScheduledMessage>();
+    public DbSet<Setting> Settings => Set<Setting>();
+    public DbSet<StyleSample> StyleSamples => Set<StyleSample>();
+    public DbSet<SyncCursor> SyncCursors => Set<SyncCursor>();
+    public DbSet<TeamMember> TeamMembers => Set<TeamMember>();
+    public DbSet<TextSnippet> TextSnippets => Set<TextSnippet>();
+    public DbSet<ThreadEntity> Threads => Set<ThreadEntity>();
+    public DbSet<ThreadFollowUp> ThreadFollowUps => Set<ThreadFollowUp>();
+    public DbSet<ThreadNote> ThreadNotes => Set<ThreadNote>();
+    public DbSet<ThreadSnooze> ThreadSnoozes => Set<ThreadSnooze>();
+    public DbSet<ThreadTeamState> ThreadTeamStates => Set<ThreadTeamState>();
+    public DbSet<TrustedSender> TrustedSenders => Set<TrustedSender>();
+    public DbSet<UnsubscribeAttempt> UnsubscribeAttempts => Set<UnsubscribeAttempt>();
+    public DbSet<VaultCardEntity> VaultCards => Set<VaultCardEntity>();
+    public DbSet<VipSender> VipSenders => Set<VipSender>();
+
+    /// <summary>
+    /// SQLite has no date type: DateTimeOffset columns hold UTC text of one fixed
+    /// width, so the store can compare and sort them (EF cannot translate that on
+    /// plain DateTimeOffset columns).
+    /// </summary>
+    protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)
+    {
+        configurationBuilder.Properties<DateTimeOffset>().HaveConversion<UtcTextConverter>();
+    }
+
+    private sealed class UtcTextConverter : ValueConverter<DateTimeOffset, string>
+    {
+        public UtcTextConverter()
+            : base(
+                v => v.UtcDateTime.ToString("yyyy-MM-dd HH:mm:ss.fffffff", CultureInfo.InvariantCulture) + "+00:00",
+                v => DateTimeOffset.Parse(v, CultureInfo.InvariantCulture))
+        {
+        }
+    }
+
+    protected override void OnModelCreating(ModelBuilder modelBuilder)
+    {
+        // Table names are the set names above; keys of the entities without Id and
+        // the foreign keys that DatabaseBootstrap's SQL declares.
+        modelBuilder.Entity<ContactEntity>().HasKey(c => c.Address);
+        modelBuilder.Entity<ConversationBriefEntity>().HasKey(b => b.ThreadId);
+        modelBuilder.Entity<Setting>().HasKey(s => s.Key);
+        modelBuilder.Entity<ThreadFollowUp>().HasKey(f => f.ThreadId);
+        modelBuilder.Entity<ThreadSnooze>().HasKey(s => s.ThreadId);
+        modelBuilder.Entity<ThreadTeamState>().HasKey(s => s.ThreadId);
+        modelBuilder.Entity<AiSuggestion>()
+            .HasOne(a => a.Message).WithMany(m => m.AiSuggestions).HasForeignKey(a => a.MessageId).OnDelete(DeleteBehavior.SetNull);
+        modelBuilder.Entity<BulkRecipientEntity>()
+            .HasOne<BulkCampaignEntity>().WithMany().HasForeignKey(r => r.CampaignId).OnDelete(DeleteBehavior.Cascade);
+        modelBuilder.Entity<CalendarEvent>()
+            .HasOne<Account>().WithMany().HasForeignKey(e => e.AccountId).OnDelete(DeleteBehavior.SetNull);
+        modelBuilder.Entity<MailboxFolderEntity>()
+            .HasOne<Account>().WithMany().HasForeignKey(f => f.AccountId).OnDelete(DeleteBehavior.Cascade);
+
+        // Keys are caller-side values, never generated by the store.
+        modelBuilder.Entity<ThreadFollowUp>().Property(f => f.ThreadId).ValueGeneratedNever();
+        modelBuilder.Entity<ThreadSnooze>().Property(s => s.ThreadId).ValueGeneratedNever();
+        modelBuilder.Entity<ThreadTeamState>().Property(s => s.ThreadId).ValueGeneratedNever();
+        modelBuilder.Entity<ConversationBriefEntity>().Property(b => b.ThreadId).ValueGeneratedNever();
+    }
+}
