@@ -28,7 +28,7 @@ public sealed partial class SettingsPage : Page
             return;
         try
         {
-            await LayoutStore.DeleteAsync(module.Id);
+            await LayoutStore.RemoveWebModuleAsync(WebModules.NavTag(module));
             if (module.OwnProfile)
             {
                 try { Directory.Delete(AppDataPaths.GetWebView2WebModuleUserDataFolder(module.Id), recursive: true); }
