@@ -9,7 +9,6 @@ using DalroLia.App.Services;
 using DalroLia.Core.Diagnostics;
 using DalroLia.Core.Email;
 using DalroLia.Core.Entities;
-using DalroLia.Core.Mail;
 using WinRT.Interop;
 using Windows.Storage.Pickers;
 

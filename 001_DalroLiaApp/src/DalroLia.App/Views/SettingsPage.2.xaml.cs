@@ -15,16 +15,10 @@ using DalroLia.App.Services;
 using DalroLia.Core.Calendar;
 using DalroLia.Core.Data;
 using DalroLia.Core.Email;
-using DalroLia.Core.Email.Providers;
-using DalroLia.Core.Email.RemoteContent;
 using DalroLia.Core.Entities;
-using DalroLia.Core.Import;
 using DalroLia.Core.Teams;
-using DalroLia.Core.WhatsApp;
 using DalroLia.Infrastructure.Selleno;
 using DalroLia.Infrastructure.Teams;
-using DalroLia.Infrastructure.WhatsApp;
-using MessageLanguageSetting = DalroLia.App.Services.MessageLanguageSetting;
 
 namespace DalroLia.App.Views;
 

@@ -5,7 +5,6 @@ using Microsoft.UI.Xaml.Navigation;
 using Microsoft.UI.Xaml.Documents;
 using DalroLia.App.Services;
 using DalroLia.Core.Email;
-using DalroLia.Infrastructure.Localization;
 using DalroLia.Core.Ai;
 
 using Windows.System;
@@ -13,8 +12,6 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using System.Text.Json.Nodes;
 using DalroLia.Core.Modules;
-using DalroLia.Core.Attention;
-using DalroLia.Core.Snippets;
 using Microsoft.UI.Xaml.Media;
 using Windows.UI;
 

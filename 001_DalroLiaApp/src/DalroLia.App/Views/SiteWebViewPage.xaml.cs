@@ -132,7 +132,7 @@ namespace DalroLia.App.Views
 
         private async Task EnsureCoreAsync()
         {
-            var environment = await WebView2Environments.GetSitesAsync().ConfigureAwait(true);
+            var environment = await (_startUri.Host == "web.whatsapp.com" ? WebView2Environments.GetWhatsAppAsync() : WebView2Environments.GetSitesAsync()).ConfigureAwait(true);
             await WebView2Environments.EnsureAsync(WebView, environment).ConfigureAwait(true);
             AttachCoreHandlers(WebView.CoreWebView2);
         }

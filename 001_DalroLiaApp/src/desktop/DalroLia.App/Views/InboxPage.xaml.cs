@@ -16,6 +16,7 @@ using DalroLia.Infrastructure.Email;
 using Windows.System;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Storage.Streams;
+using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
 
 namespace DalroLia.App.Views;
 
@@ -59,7 +60,7 @@ public sealed partial class InboxPage : Page
     private int _serverSearchEpoch;
     private DispatcherQueueTimer? _serverDebounce;
 
-    private TeamFilter _teamFilter = TeamFilter.Empty;
+    private TeamFilter _teamFilter = TeamFilter.All;
 
     private const int MaxBodyDownloads = 30;
 

@@ -5,8 +5,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
-using DalroLia.App.Automation;
-using DalroLia.App.Menus;
 using DalroLia.App.Services;
 using DalroLia.Core.Ai;
 using DalroLia.Core.Diagnostics;

@@ -6,12 +6,9 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Navigation;
 using DalroLia.App.Controls;
 using DalroLia.App.Services;
-using DalroLia.App.Utils;
 using DalroLia.Core.Ai;
 using DalroLia.Core.Diagnostics;
 using DalroLia.Core.Entities;
-using DalroLia.Core.Interfaces;
-using DalroLia.Core.Reports;
 using DalroLia.Core.Teams;
 
 // ReSharper disable AsyncVoidEventHandlerMethod
