@@ -317,7 +317,7 @@ public sealed partial class InboxPage : Page
         return new SolidColorBrush(Windows.UI.Color.FromArgb(255, r, g, b));
     }
 
-    private void ShowStatus(string text, DalroLia.Core.Diagnostics.AppLogLevel level = DalroLia.Core.Diagnostics.AppLogLevel.Info, bool log = true) => _banner.Show(text, level, log);
+    private void ShowStatus(string text, DalroLia.Core.Diagnostics.AppLogLevel level = DalroLia.Core.Diagnostics.AppLogLevel.Info, bool persist = true) => _banner.Show(text, level, persist);
 
     private void HideStatus() => _banner.Hide();
 }

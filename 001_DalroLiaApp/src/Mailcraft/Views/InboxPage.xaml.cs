@@ -120,7 +120,7 @@ public sealed partial class InboxPage : Page
 
             await ReloadAsync().ConfigureAwait(true);
             EmailSyncSummary.Log(outcomes);
-            ShowStatus(EmailSyncSummary.Format(outcomes), EmailSyncSummary.Level(outcomes), persistent: false);
+            ShowStatus(EmailSyncSummary.Format(outcomes), EmailSyncSummary.Level(outcomes), persist: false);
         }
         catch (Exception ex)
         {
@@ -208,7 +208,7 @@ public sealed partial class InboxPage : Page
             UnsubscribeButton.IsEnabled = false;
             var result = await _unsubscribe.UnsubscribeAsync(messageId).ConfigureAwait(true);
             UnsubscribeButton.IsEnabled = true;
-            ShowStatus(result.Message, result.Succeeded ? AppLogLevel.Success : AppLogLevel.Warning, persistent: false);
+            ShowStatus(result.Message, result.Succeeded ? AppLogLevel.Success : AppLogLevel.Warning, persist: false);
             if (result.Succeeded)
             {
                 SetUnsubscribeAvailable(null);

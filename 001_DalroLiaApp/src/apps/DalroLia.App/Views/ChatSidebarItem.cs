@@ -8,8 +8,14 @@ using DalroLia.Core.Chat;
 namespace DalroLia.App.Views;
 
 /// <summary>Ein sichtbarer Tree-Eintrag für die WinUI-Sidebar.</summary>
-public sealed class ChatSidebarItem
+public sealed class ChatSidebarItem : DalroLia.App.ViewModels.AccountTreeItem
     {
+        public bool IsAccountHeader => IsAccount;
+
+        public string AccountLabel => Title;
+
+        public string BranchGlyph => ChevronGlyph;
+
         public ChatTreeNodeKind Kind { get; init; }
 
         public string Key { get; init; } = string.Empty;

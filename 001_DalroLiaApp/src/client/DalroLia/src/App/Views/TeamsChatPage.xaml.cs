@@ -133,54 +133,6 @@ public sealed partial class TeamsChatPage : Page
         return new SolidColorBrush(Windows.UI.Color.FromArgb(255, r, g, b));
     }
 
-    // ---- Open / save attachment -------------------------
-
-    private async Task OpenAttachmentAsync(TeamsAttachmentViewModel attachment)
-    {
-        if (string.IsNullOrWhiteSpace(attachment.DownloadUrl)) return;
-        try
-        {
-            SetBusy(Strings.Format("Teams_DownloadingAttachment", attachment.FileName));
-            var path = await _teams.DownloadAttachmentToTempAsync(attachment.DownloadUrl, attachment.FileName);
-            Process.Start(new ProcessStartInfo { FileName = path, UseShellExecute = true });
-        }
-        catch (Exception ex) { ReportFailure("Teams_OpenAttachmentFailed", ex); }
-    }
-
-    private async Task SaveAttachmentAsync(TeamsAttachmentViewModel attachment)
-    {
-        if (string.IsNullOrWhiteSpace(attachment.DownloadUrl)) return;
-        try
-        {
-            var picker = new Windows.Storage.Pickers.FileSavePicker();
-            picker.FileTypeChoices.Add(attachment.FileName, [System.IO.Path.GetExtension(attachment.FileName)]);
-            picker.SuggestedFileName = attachment.FileName;
-            Shell.TryDecorate(picker);
-            var file = await picker.PickSaveFileAsync();
-            if (file is null) return;
-
-            SetBusy(Strings.Format("Teams_SavingAttachment", attachment.FileName));
-            var temp = await _teams.DownloadAttachmentToTempAsync(attachment.DownloadUrl, attachment.FileName);
-            await (await Windows.Storage.StorageFile.GetFileFromPathAsync(temp)).CopyAndReplaceAsync(file);
-            ShowStatus(Strings.Format("Teams_AttachmentSaved", file.Path));
-        }
-        catch (Exception ex) { ReportFailure("Teams_SaveAttachmentFailed", ex); }
-    }
-
-    // ---- Delete message ------------------------------------
-
-    private async Task DeleteMessageAsync(TeamsMessageViewModel msg)
-    {
-        try
-        {
-            SetBusy(Strings.Get("Teams_Deleting"));
-            await _teams.SoftDeleteMessageAsync(msg.Id);
-            ShowStatus(Strings.Get("Teams_Deleted"));
-            await ReloadAsync();
-        }
-        catch (Exception ex) { ReportFailure("Teams_DeleteFailed", ex); }
-    }
-
     // ---- Edit message (in-place edit, like Teams) --------------
 
     private void BeginEdit(TeamsMessageViewModel msg)
@@ -215,7 +167,7 @@ public sealed partial class TeamsChatPage : Page
     {
         var picker = new Windows.Storage.Pickers.FileOpenPicker();
         picker.FileTypeFilter.Add("*");
-        Shell.TryDecorate(picker);
+        WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(App.MainWindowInstance));
         var files = await picker.PickMultipleFilesAsync();
         if (files is null) return;
         foreach (var f in files) _pendingFiles.Add(new TeamsLocalAttachment(f.Path));
