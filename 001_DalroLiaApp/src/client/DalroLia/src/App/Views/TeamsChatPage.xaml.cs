@@ -170,7 +170,7 @@ public sealed partial class TeamsChatPage : Page
         WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(App.MainWindowInstance));
         var files = await picker.PickMultipleFilesAsync();
         if (files is null) return;
-        foreach (var f in files) _pendingFiles.Add(new TeamsLocalAttachment(f.Path));
+        foreach (var f in files) _pendingFiles.Add(new TeamsLocalAttachment { FileName = f.Name, LocalPath = f.Path });
     }
 
     // ---- Send -------------------------------------------------
