@@ -12,6 +12,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.UI.Xaml.Input;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Storage;
+using DalroLia.App.Controls;
 using DalroLia.App.Navigation;
 using DalroLia.App.Services;
 using DalroLia.Core.Ai;
