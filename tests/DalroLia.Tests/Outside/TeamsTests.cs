@@ -98,7 +98,7 @@ public sealed class TeamsTests : IDisposable
     }
 
     [Fact]
-    public async Task ANewGroupChat_IsCreated_AndAFileAColleaguePostsThereIsDownloaded()
+    public async Task ANewGroupChat_IsCreated_AndAFileAndAnInlineImageColleaguesPostThereAreDownloaded()
     {
         var account = await GraphMailTests.AddMicrosoftAccountAsync(_accounts, "anna@contoso.test", "Anna Berg");
         var chatId = await _teams.CreateChatAsync(new TeamsNewChatRequest
@@ -116,14 +116,17 @@ public sealed class TeamsTests : IDisposable
         await benApi.SendMessageAsync(benToken, created.Id, $"Der Plan{TeamsHtml.AttachmentTag(uploaded.AttachmentId)}", true,
             [new GraphOutgoingAttachment { Id = uploaded.AttachmentId, Name = uploaded.Name, ContentUrl = uploaded.ShareUrl }], default);
 
+        _graph.PostAs(_cleo, created.Id, "<p>Whiteboard</p>", [1, 2, 3, 4]);
+
         await _teams.RefreshChatAsync(chatId);
-        var attachment = Assert.Single(Assert.Single((await _teams.GetChatAsync(chatId)).Messages).Attachments);
-        Assert.Equal("Plan.xlsx", attachment.FileName);
-        Assert.Equal([7, 8, 9], File.ReadAllBytes(await _teams.EnsureAttachmentFileAsync(attachment.Id)));
+        var attachments = (await _teams.GetChatAsync(chatId)).Messages.SelectMany(m => m.Attachments).ToList();
+        Assert.Equal(["Plan.xlsx", "Bild 1.png"], attachments.Select(a => a.FileName));
+        Assert.Equal([7, 8, 9], File.ReadAllBytes(await _teams.EnsureAttachmentFileAsync(attachments[0].Id)));
+        Assert.Equal([1, 2, 3, 4], File.ReadAllBytes(await _teams.EnsureAttachmentFileAsync(attachments[1].Id)));
     }
 
     [Fact]
-    public async Task AnExpiredToken_AndThrottling_AreReportedPerAccount_AndAFileWithoutConsentIsLeftOut()
+    public async Task AnExpiredToken_AndThrottling_AreReportedPerAccount_ARefusedQuoteGoesAsText_AndAFileWithoutConsentIsLeftOut()
     {
         var (account, chatId, external) = await ChatWithBenAsync("Hallo");
 
@@ -137,6 +140,13 @@ public sealed class TeamsTests : IDisposable
 
         _graph.Throttle(1);
         Assert.Contains("429", Assert.Single((await _teams.SyncAsync()).Issues).Message);
+
+        _graph.RejectMessageReferences = true;
+        var question = Assert.Single((await _teams.GetChatAsync(chatId)).Messages);
+        var reply = await _teams.SendMessageAsync(chatId, "Hallo zurück", replyToMessageId: question.Id);
+        var quotedAsText = _graph.Messages(external).Single(m => m.Id == reply.ExternalId);
+        Assert.Empty(quotedAsText.AttachmentTypes);
+        Assert.StartsWith("<blockquote><b>Ben Kurz</b><br>Hallo</blockquote>", quotedAsText.Content);
 
         _graph.RevokeConsent(_anna, "Files.ReadWrite");
         var file = Path.Combine(_store.Folder, "Foto.jpg");
