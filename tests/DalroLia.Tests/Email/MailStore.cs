@@ -1,6 +1,7 @@
 using DalroLia.Core.Data;
 using DalroLia.Core.Entities;
 using Microsoft.Data.Sqlite;
+using Xunit;
 
 namespace DalroLia.Tests.Email;
 
