@@ -56,6 +56,8 @@ public sealed class MailHygieneTests : IAsyncLifetime
         var spam = await _store.AddMailAsync(account, "Gewinn", "Spammer <Spam@Example.com>");
         var friend = await _store.AddMailAsync(account, "Hallo", "anna@example.com");
         var blocked = new BlockedSenderService(_store.Db);
+        // Listing reads only the store: the credential store and the server transport stay unused.
+        var inbox = new EmailInboxService(_store.Db, null!, null!);
 
         await blocked.BlockAsync("Spammer <Spam@Example.com>", "Spammer");
 
@@ -63,12 +65,16 @@ public sealed class MailHygieneTests : IAsyncLifetime
         Assert.True(await blocked.IsBlockedAsync("SPAM@example.com"));
         Assert.Equal("blocked", await FolderOfAsync(spam.Id));
         Assert.Null(await FolderOfAsync(friend.Id));
+        var listed = await inbox.GetThreadsAsync(account.Id);
+        Assert.True(Assert.Single(listed, t => t.Id == spam.ThreadId).IsBlocked);
+        Assert.False(Assert.Single(listed, t => t.Id == friend.ThreadId).IsBlocked);
 
         await blocked.UnblockAsync("spam@example.com");
 
         Assert.Empty(await blocked.ListAsync());
         Assert.False(await blocked.IsBlockedAsync("spam@example.com"));
         Assert.Null(await FolderOfAsync(spam.Id));
+        Assert.False(Assert.Single(await inbox.GetThreadsAsync(account.Id), t => t.Id == spam.ThreadId).IsBlocked);
     }
 
     [Fact]
