@@ -78,6 +78,16 @@ public sealed class MailHygieneTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Block_RefusesSomethingThatIsNoAddress()
+    {
+        var blocked = new BlockedSenderService(_store.Db);
+
+        await Assert.ThrowsAsync<ArgumentException>(() => blocked.BlockAsync("Spammer ohne Adresse", null));
+        Assert.False(await blocked.IsBlockedAsync(string.Empty));
+        Assert.Empty(await blocked.ListAsync());
+    }
+
+    [Fact]
     public async Task RemoteContent_IsBlockedUntilTheSenderOrTheirDomainIsTrusted()
     {
         var trust = new RemoteContentTrustService(_store.Db);
