@@ -10,27 +10,14 @@ using Microsoft.Windows.AppLifecycle;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Storage.Pickers;
 using DalroLia.App.Controls;
-using DalroLia.App.Desktop;
 using DalroLia.App.Services;
-using DalroLia.Infrastructure.Accounts;
-using DalroLia.Core.Accounts;
-using DalroLia.Core.Abstractions;
 using DalroLia.Core.Data;
 using DalroLia.Core.Diagnostics;
 using DalroLia.Core.Email;
 using DalroLia.Core.Entities;
-using DalroLia.Core.Printing;
 using DalroLia.Infrastructure.Email;
-using DalroLia.Infrastructure.Notifications;
-using DalroLia.Core.Outbox;
-using DalroLia.Infrastructure.Outbox;
-using DalroLia.Core.Sync;
 using System.Net.Http;
 using System.Security.Cryptography;
-using DalroLia.Infrastructure.Security;
-using DalroLia.Core.Reports;
-using DalroLia.Core.Security;
-using DalroLia.Core.Settings;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace DalroLia.App.Views;
@@ -198,9 +185,9 @@ public sealed partial class InboxPage : Page
         {
             var how = msg.UnsubscribeInfo?.PreferredMethod switch
             {
-                DalroLia.Core.Email.UnsubscribeMethod.OneClick => "One-Click",
-                DalroLia.Core.Email.UnsubscribeMethod.Link => "Link",
-                DalroLia.Core.Email.UnsubscribeMethod.Mail => "E-Mail",
+                DalroLia.Core.Email.UnsubscribeMethod.OneClickPost => "One-Click",
+                DalroLia.Core.Email.UnsubscribeMethod.HttpGet => "Link",
+                DalroLia.Core.Email.UnsubscribeMethod.Mailto => "E-Mail",
                 _ => "verfügbar"
             };
             headerInner.Children.Add(new TextBlock { Text = "Newsletter · Abbestellen " + how,
@@ -330,7 +317,7 @@ public sealed partial class InboxPage : Page
         return new SolidColorBrush(Windows.UI.Color.FromArgb(255, r, g, b));
     }
 
-    private void ShowStatus(string text, DalroLia.Core.Diagnostics.AppLogLevel level = DalroLia.Core.Diagnostics.AppLogLevel.Info, bool log = true) => _banner.Show(text, level, log);
+    private void ShowStatus(string text, DalroLia.Core.Diagnostics.AppLogLevel level = DalroLia.Core.Diagnostics.AppLogLevel.Info, bool persist = true) => _banner.Show(text, level, persist);
 
     private void HideStatus() => _banner.Hide();
 }
