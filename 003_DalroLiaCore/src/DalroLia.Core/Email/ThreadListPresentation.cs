@@ -1,5 +1,3 @@
-using DalroLia.Core.Entities;
-
 namespace DalroLia.Core.Email;
 
 /// <summary>Ordnerart einer Listenzeile (aus der Serverablage des Threads).</summary>
