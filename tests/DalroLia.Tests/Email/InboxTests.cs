@@ -1,7 +1,7 @@
 using DalroLia.Core.Data;
 using DalroLia.Core.Email;
 using DalroLia.Core.Entities;
-using Microsoft.Data.Sqlite;
+using DalroLia.Tests.Mail;
 using Xunit;
 
 namespace DalroLia.Tests.Email;
@@ -9,24 +9,16 @@ namespace DalroLia.Tests.Email;
 /// <summary>Job 3: the thread list and the account/folder tree, read from mails in the local store.</summary>
 public sealed class InboxTests : IAsyncLifetime
 {
-    private readonly string _folder = Directory.CreateTempSubdirectory("dalrolia-inbox-").FullName;
+    // EmailInboxService with the credential store and MailKit transport as App.xaml.cs joins them; the mail is put
+    // straight into the temporary store, so no server is asked.
+    private readonly MailRig _rig = new();
     private readonly DateTimeOffset _now = DateTimeOffset.UtcNow;
 
-    private string DbPath => Path.Combine(_folder, DatabaseBootstrap.DatabaseFileName);
+    private Func<VelrorixDbContext> Db => _rig.Db;
 
-    private Func<VelrorixDbContext> Db => () => DatabaseBootstrap.Create(DbPath);
+    public Task InitializeAsync() => Task.CompletedTask;
 
-    public Task InitializeAsync() => DatabaseBootstrap.EnsureCreatedAsync(DbPath);
-
-    public Task DisposeAsync()
-    {
-        SqliteConnection.ClearAllPools();
-        Directory.Delete(_folder, recursive: true);
-        return Task.CompletedTask;
-    }
-
-    // Listing and the tree read only the store: the credential store and the server transport (Infrastructure) stay unused.
-    private EmailInboxService Inbox() => new(Db, null!, null!, Path.Combine(_folder, "attachments"));
+    public Task DisposeAsync() => _rig.DisposeAsync().AsTask();
 
     [Fact]
     public async Task ThreadListAndTree_PlaceStoredMailInTheirFolders()
@@ -48,7 +40,7 @@ public sealed class InboxTests : IAsyncLifetime
             await db.SaveChangesAsync();
         }
 
-        var list = await Inbox().GetThreadsAsync(me.Id);
+        var list = await _rig.Inbox.GetThreadsAsync(me.Id);
 
         Assert.Equal(6, list.Count);
         Assert.DoesNotContain(list, t => t.AccountId != me.Id);
@@ -59,7 +51,7 @@ public sealed class InboxTests : IAsyncLifetime
         Assert.True(row.HasInbound && row.HasOutbound);
         Assert.True(Assert.Single(list, t => t.Id == spam).IsBlocked);
 
-        var tree = await Inbox().GetAccountTreeAsync();
+        var tree = await _rig.Inbox.GetAccountTreeAsync();
 
         Assert.Equal(new[] { "Ich", "Zweit" }, tree.Select(a => a.Title));
         var account = tree[0];
@@ -87,7 +79,7 @@ public sealed class InboxTests : IAsyncLifetime
             await db.SaveChangesAsync();
         }
 
-        var folders = Assert.Single(await Inbox().GetAccountTreeAsync()).Children;
+        var folders = Assert.Single(await _rig.Inbox.GetAccountTreeAsync()).Children;
 
         var kunden = Assert.Single(folders, f => f.FolderKey == "imap:Kunden");
         Assert.Equal(("Kunden", 0, "leer"), (kunden.Title, kunden.ChildCount, kunden.Subtitle));
