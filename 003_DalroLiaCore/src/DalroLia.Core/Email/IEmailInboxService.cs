@@ -7,6 +7,8 @@ public interface IEmailInboxService
 
     Task<ThreadDetail?> GetThreadAsync(Guid threadId, CancellationToken cancellationToken = default);
 
+    Task<IReadOnlyList<InboxTreeNode>> GetAccountTreeAsync(CancellationToken cancellationToken = default);
+
     Task<SyncResult> SyncAccountAsync(Guid accountId, CancellationToken cancellationToken = default);
 
     Task<IReadOnlyList<AccountSyncOutcome>> SyncAllAsync(CancellationToken cancellationToken = default);
