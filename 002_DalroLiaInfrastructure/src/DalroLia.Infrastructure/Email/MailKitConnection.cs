@@ -108,7 +108,7 @@ public static class MailKitConnection
 
     private static bool UsesToken(EmailAccountCredentials credentials)
         => !string.IsNullOrWhiteSpace(credentials.AccessToken)
-           && (EmailAuthPolicy.UsesMicrosoftOAuth(credentials) || credentials.Kind == EmailCredentialKind.GmailOAuth);
+           && credentials.Kind is EmailCredentialKind.OAuth or EmailCredentialKind.OAuthPending;
 
     private static string RequireHost(string? host, string protocol)
         => string.IsNullOrWhiteSpace(host)
