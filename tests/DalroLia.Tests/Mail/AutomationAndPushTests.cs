@@ -31,7 +31,7 @@ public sealed class AutomationAndPushTests
         Assert.Single(await MailRig.WaitOnServerAsync(bob.AddressOrId, "INBOX", "Privat " + tag));
         var entry = Assert.Single(await automation.GetLogAsync());
         Assert.True(entry.Success);
-        Assert.Contains("Rechnung " + tag, entry.Summary + entry.Target);
+        Assert.Contains("Rechnungen ablegen", entry.Summary);
     }
 
     [Fact]
@@ -42,20 +42,21 @@ public sealed class AutomationAndPushTests
         using var network = new SystemNetworkStatus();
         await using var push = new MailPushService(rig.Db, rig.Credentials, rig.Inbox,
             credentials => new MailKitPushConnector(credentials, rig.Tokens), MailKitEmailTransport.ImapPoolKey, network);
+        var caughtUp = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         var arrived = new TaskCompletionSource<MailArrivedEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
         push.MailArrived += (_, e) =>
         {
-            if (e.Result.Unread.Count > 0) arrived.TrySetResult(e);
+            caughtUp.TrySetResult(); // the first pass after connecting, before the session idles
+            if (e.ShouldNotify) arrived.TrySetResult(e);
         };
 
         await push.RefreshAccountsAsync();
-        await Task.Delay(1000); // the IDLE session is open before the mail comes
+        await caughtUp.Task.WaitAsync(TimeSpan.FromSeconds(30));
         var subject = "Eilig " + Guid.NewGuid().ToString("N")[..8];
         await MailRig.DeliverAsync(bob.AddressOrId, subject);
 
         var e = await arrived.Task.WaitAsync(TimeSpan.FromSeconds(30));
         Assert.Equal(bob.Id, e.AccountId);
-        Assert.True(e.ShouldNotify);
         Assert.Equal(subject, Assert.Single(e.Result.Unread).Subject);
     }
 }

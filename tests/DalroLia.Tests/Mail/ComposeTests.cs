@@ -63,6 +63,6 @@ public sealed class ComposeTests
         Assert.Equal(1, await automation.RunDueScheduledAsync(due.AddMinutes(1)));
 
         Assert.Single(await MailRig.WaitOnServerAsync(bob.AddressOrId, "INBOX", subject));
-        Assert.Empty(await automation.ListScheduledAsync().ContinueWith(t => t.Result.Where(s => s.IsEnabled).ToList()));
+        Assert.Equal(1, Assert.Single(await automation.ListScheduledAsync()).SentCount);
     }
 }

@@ -48,11 +48,11 @@ public sealed class MailActionTests
         var trashed = await arrive("Papierkorb " + tag);
         Assert.True((await rig.Actions.MoveToTrashAsync([trashed])).Ok);
         Assert.Single(await MailRig.WaitOnServerAsync(address, "Trash", "Papierkorb " + tag));
+        Assert.Empty(await MailRig.WaitOnServerAsync(address, "INBOX", "Papierkorb " + tag, count: 0));
 
-        var gone = await arrive("Endgültig " + tag);
-        Assert.True((await rig.Actions.DeletePermanentlyAsync([gone])).Ok);
-        Assert.Empty(await MailRig.WaitOnServerAsync(address, "INBOX", "Endgültig " + tag, count: 0));
-        Assert.Empty(await MailRig.WaitOnServerAsync(address, "Trash", "Endgültig " + tag, count: 0));
+        // Endgültig gelöscht wird nur im Papierkorb.
+        Assert.True((await rig.Actions.DeletePermanentlyAsync([trashed])).Ok);
+        Assert.Empty(await MailRig.WaitOnServerAsync(address, "Trash", "Papierkorb " + tag, count: 0));
     }
 
     [Fact]

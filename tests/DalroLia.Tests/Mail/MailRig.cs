@@ -25,6 +25,10 @@ public sealed class MailRig : IAsyncDisposable
     public const string Domain = "dalrolia.test";
     public const string Password = "secret";
 
+    /// <summary>The servers' certificate for 127.0.0.1, trusted on this machine by tests/servers/start-mail-servers.sh.</summary>
+    public const string CertificatePath = "/etc/dovecot/private/dalrolia-mail.crt";
+    public const string KeyPath = "/etc/dovecot/private/dalrolia-mail.key";
+
     private readonly string _folder = Directory.CreateTempSubdirectory("dalrolia-mail-").FullName;
 
     public MailRig()

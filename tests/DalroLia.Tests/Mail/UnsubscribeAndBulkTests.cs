@@ -1,5 +1,7 @@
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using DalroLia.Core.Bulk;
 using DalroLia.Core.Email;
 using DalroLia.Core.Entities;
@@ -28,18 +30,16 @@ public sealed class UnsubscribeAndBulkTests
     {
         await using var rig = new MailRig();
         var bob = await rig.AddAccountAsync();
-        using var listener = FreeListener(out var url);
-        var posted = listener.GetContextAsync();
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var posted = ServeOneRequestAsync(listener);
 
-        var oneClick = await NewsletterAsync(rig, bob, $"<{url}abmelden?id=42>", "List-Unsubscribe=One-Click");
-        var unsubscribing = rig.Unsubscribe.UnsubscribeAsync(oneClick);
-        var context = await posted.WaitAsync(TimeSpan.FromSeconds(30));
-        Assert.Equal("POST", context.Request.HttpMethod);
-        Assert.Equal("List-Unsubscribe=One-Click", await new StreamReader(context.Request.InputStream).ReadToEndAsync());
-        context.Response.StatusCode = 200;
-        context.Response.Close();
-        var result = await unsubscribing;
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        var oneClick = await NewsletterAsync(rig, bob, $"<https://127.0.0.1:{port}/abmelden?id=42>", "List-Unsubscribe=One-Click");
+        var result = await rig.Unsubscribe.UnsubscribeAsync(oneClick);
         Assert.Equal(UnsubscribeAttemptStatus.Succeeded, result.Status);
+        Assert.Equal(("POST /abmelden?id=42 HTTP/1.1", "List-Unsubscribe=One-Click"), await posted);
+        listener.Stop();
 
         var mailto = await NewsletterAsync(rig, bob, "<mailto:abmelden@" + MailRig.Domain + "?subject=unsubscribe>", null);
         var byMail = await rig.Unsubscribe.UnsubscribeAsync(mailto);
@@ -48,17 +48,25 @@ public sealed class UnsubscribeAndBulkTests
         Assert.Equal(UnsubscribeAttemptStatus.Attempted, (await rig.Unsubscribe.GetLatestAttemptAsync(mailto))!.Status);
     }
 
-    private static HttpListener FreeListener(out string url)
+    /// <summary>The list's HTTPS endpoint: answers one request with 200, under the test servers' trusted certificate.</summary>
+    private static async Task<(string RequestLine, string Body)> ServeOneRequestAsync(TcpListener listener)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        url = $"http://127.0.0.1:{port}/";
-        var listener = new HttpListener();
-        listener.Prefixes.Add(url);
-        listener.Start();
-        return listener;
+        using var client = await listener.AcceptTcpClientAsync();
+        using var certificate = X509Certificate2.CreateFromPemFile(MailRig.CertificatePath, MailRig.KeyPath);
+        await using var tls = new SslStream(client.GetStream());
+        await tls.AuthenticateAsServerAsync(certificate);
+        using var reader = new StreamReader(tls, leaveOpen: true);
+        var requestLine = await reader.ReadLineAsync() ?? string.Empty;
+        var length = 0;
+        for (var line = await reader.ReadLineAsync(); !string.IsNullOrEmpty(line); line = await reader.ReadLineAsync())
+        {
+            if (line.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase)) length = int.Parse(line[15..].Trim());
+        }
+
+        var body = new char[length];
+        await reader.ReadBlockAsync(body);
+        await tls.WriteAsync("HTTP/1.1 200 OK\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"u8.ToArray());
+        return (requestLine, new string(body));
     }
 
     [Fact]
