@@ -42,16 +42,19 @@ public sealed class AutomationAndPushTests
         using var network = new SystemNetworkStatus();
         await using var push = new MailPushService(rig.Db, rig.Credentials, rig.Inbox,
             credentials => new MailKitPushConnector(credentials, rig.Tokens), MailKitEmailTransport.ImapPoolKey, network);
-        var caughtUp = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var earlier = "Vorher " + Guid.NewGuid().ToString("N")[..8];
+        await MailRig.DeliverAsync(bob.AddressOrId, earlier);
+        await MailRig.WaitOnServerAsync(bob.AddressOrId, "INBOX", earlier);
+        var caughtUp = new TaskCompletionSource<MailArrivedEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
         var arrived = new TaskCompletionSource<MailArrivedEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
         push.MailArrived += (_, e) =>
         {
-            caughtUp.TrySetResult(); // the first pass after connecting, before the session idles
+            caughtUp.TrySetResult(e); // the pass right after connecting fetches what came before
             if (e.ShouldNotify) arrived.TrySetResult(e);
         };
 
         await push.RefreshAccountsAsync();
-        await caughtUp.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.False((await caughtUp.Task.WaitAsync(TimeSpan.FromSeconds(30))).ShouldNotify);
         var subject = "Eilig " + Guid.NewGuid().ToString("N")[..8];
         await MailRig.DeliverAsync(bob.AddressOrId, subject);
 
