@@ -168,6 +168,18 @@ public sealed partial class EmailInboxService : IEmailInboxService
         return items;
     }
 
+    private static async Task<List<MessageEntity>> FetchMessagesForThreadsAsync(
+        VelrorixDbContext db,
+        IEnumerable<Guid> threadIds,
+        CancellationToken cancellationToken)
+    {
+        var ids = threadIds.ToList();
+        return await db.Messages.AsNoTracking()
+            .Where(m => ids.Contains(m.ThreadId))
+            .ToListAsync(cancellationToken)
+            .ConfigureAwait(false);
+    }
+
     /// <summary>Email threads grouped by SSoT mail box (Gmail / MS365) for the avalonia tree.</summary>
     public async Task<IReadOnlyList<InboxTreeNode>> GetAccountTreeAsync(CancellationToken cancellationToken = default)
     {
@@ -556,7 +568,7 @@ public sealed partial class EmailInboxService : IEmailInboxService
 
         if (credential.Provider == AccountProvider.Ms365 &&
             !string.IsNullOrWhiteSpace(message.ExternalId) &&
-            (message.ProviderFolderRole is null or MailFolderRole.Inbox))
+            (message.ProviderFolderRole is null or ProviderFolderRole.Inbox))
         {
             var candidates = await MailboxNamespaceTrace.ListCandidatesAsync(
                 (uri, ct) => _syncTransport.GetAsync(credential.AccessToken, uri, ct),
@@ -683,7 +695,7 @@ public sealed partial class EmailInboxService : IEmailInboxService
     }
 
     /// <summary>MS365 display name → SSoT role (US-005).</summary>
-    private static MailFolderRole ResolveMs365SubfolderRole(
+    private static ProviderFolderRole ResolveMs365SubfolderRole(
         string? displayName,
         string providerId,
         string? fallbackFolderKey)
@@ -697,9 +709,9 @@ public sealed partial class EmailInboxService : IEmailInboxService
 
         if (!string.IsNullOrWhiteSpace(fallbackFolderKey))
         {
-            return MailFolderMapping.ToProviderRole(fallbackFolderKey, MailFolderRole.Inbox);
+            return MailFolderMapping.ToProviderRole(fallbackFolderKey, ProviderFolderRole.Inbox);
         }
 
-        return MailFolderRole.Inbox;
+        return ProviderFolderRole.Inbox;
     }
 }
