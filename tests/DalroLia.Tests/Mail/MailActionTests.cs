@@ -56,10 +56,14 @@ public sealed class MailActionTests
     }
 
     [Fact]
-    public async Task Folders_AreCreatedRenamedAndDeletedOnTheServer_SystemFoldersProtected()
+    public async Task Folders_AreCreatedRenamedAndDeletedOnTheServer_SystemFoldersKnownByRoleAndProtected()
     {
         var (rig, account, address, _) = await SetUpAsync();
         await using var _ = rig;
+        var roles = (await rig.Actions.ListFoldersAsync(account)).ToDictionary(f => f.FullName, f => f.Role);
+        Assert.Equal(MailFolderRole.Inbox, roles["INBOX"]);
+        Assert.Equal((MailFolderRole.Drafts, MailFolderRole.Sent, MailFolderRole.Trash, MailFolderRole.Junk, MailFolderRole.Archive),
+            (roles["Drafts"], roles["Sent"], roles["Trash"], roles["Junk"], roles["Archive"]));
 
         var created = await rig.Folders.CreateAsync(account, "Projekte");
         var renamed = await rig.Folders.RenameAsync(account, "imap:" + created.FullName, "Projekte 2026");
