@@ -49,7 +49,7 @@ public sealed partial class InboxPage : Page
         if (targets.Count == 1)
         {
             var mute = new MenuFlyoutItem { Text = Strings.Get("Reading_BlockSender"), Icon = new FontIcon { Glyph = "\uE8F8" } };
-            mute.Click += (_, _) => BlockThreadAsync(targets[0].Id);
+            mute.Click += (_, _) => _ = ToggleBlockSenderAsync(targets[0].Id);
             _rowMenu.Items.Add(mute);
         }
         if (targets.Count == 1 && !targets[0].IsDraft)
@@ -76,12 +76,12 @@ public sealed partial class InboxPage : Page
         foreach (var (label, at) in LaterOptions.For(DateTime.Now))
         {
             var entry = new MenuFlyoutItem { Text = $"{label}  ·  {at:ddd dd.MM. HH:mm}" };
-            entry.Click += (_, _) => SnoozeSelectedAsync(at, targets);
+            entry.Click += (_, _) => _ = SnoozeSelectedAsync(at, targets);
             item.Items.Add(entry);
         }
         item.Items.Add(new MenuFlyoutSeparator());
         var custom = new MenuFlyoutItem { Text = "Datum und Uhrzeit wählen …" };
-        custom.Click += (_, _) => SnoozeSelectedUntilDateTimeAsync(targets);
+        custom.Click += (_, _) => _ = SnoozeWithDialogAsync(targets);
         item.Items.Add(custom);
         if (targets.Any(t => t.SnoozedUntil is not null))
         {

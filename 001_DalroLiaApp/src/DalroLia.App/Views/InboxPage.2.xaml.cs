@@ -140,7 +140,7 @@ public sealed partial class InboxPage
 
         FollowUpMenu.Items.Add(new MenuFlyoutSeparator());
         var pick = new MenuFlyoutItem { Text = "Datum wählen …" };
-        pick.Click += async (_, _) => await PickFollowUpAsync();
+        pick.Click += async (_, _) => await RemindIfNoReplyWithDialogAsync();
         FollowUpMenu.Items.Add(pick);
 
         // Eine aufhebbare Erinnerung gibt's nur, wo an der Nachricht eine steht.
@@ -169,7 +169,7 @@ public sealed partial class InboxPage
 
         sub.Items.Add(new MenuFlyoutSeparator());
         var pick = new MenuFlyoutItem { Text = "Datum wählen …" };
-        pick.Click += async (_, _) => await PickFollowUpAsync();
+        pick.Click += async (_, _) => await RemindIfNoReplyWithDialogAsync();
         sub.Items.Add(pick);
 
         if (targets.Any(t => t.FollowUpUntil is not null))
@@ -212,7 +212,7 @@ public sealed partial class InboxPage
 
     private async void BlockSender_Click(object sender, RoutedEventArgs e)
     {
-        if (_selectedThreadId is { } id) await BlockThreadAsync(id);
+        if (_selectedThreadId is { } id) await ToggleBlockSenderAsync(id);
     }
 }
 public sealed partial class InboxPage

@@ -55,7 +55,7 @@ public sealed partial class InboxPage
                 return;
             }
 
-            await CopyFileAsync(localPath, file).ConfigureAwait(true);
+            await CopyToPickedFileAsync(localPath, file).ConfigureAwait(true);
             ShowStatus(
                 Strings.Format("Reading_AttachmentSaved", attachment.FileName, file.Path),
                 AppLogLevel.Success,

@@ -256,7 +256,7 @@ public sealed partial class InboxPage
         }
 
         // trashed rows are purged only after confirmation
-        if (trashed.Count > 0 && await ConfirmPermanentDeleteAsync(trashed.Count).ConfigureAwait(true))
+        if (trashed.Count > 0 && await ConfirmDeleteAsync(trashed.Count).ConfigureAwait(true))
         {
             await RunActionAsync(
                 trashed,

@@ -208,8 +208,8 @@ public sealed partial class InboxPage : Page
             UnsubscribeButton.IsEnabled = false;
             var result = await _unsubscribe.UnsubscribeAsync(messageId).ConfigureAwait(true);
             UnsubscribeButton.IsEnabled = true;
-            ShowStatus(result.Message, result.Succeeded ? AppLogLevel.Success : AppLogLevel.Warning, persist: false);
-            if (result.Succeeded)
+            ShowStatus(result.Message, result.Status == UnsubscribeAttemptStatus.Succeeded ? AppLogLevel.Success : AppLogLevel.Warning, persist: false);
+            if (result.Status == UnsubscribeAttemptStatus.Succeeded)
             {
                 SetUnsubscribeAvailable(null);
                 NewsletterFilterChip.IsChecked = false;
@@ -234,7 +234,7 @@ public sealed partial class InboxPage : Page
         }
         SnoozeMenu.Items.Add(new MenuFlyoutSeparator());
         var custom = new MenuFlyoutItem { Text = "Datum und Uhrzeit wählen …" };
-        custom.Click += async (_, _) => await PickAndSnoozeAsync().ConfigureAwait(true);
+        custom.Click += async (_, _) => await SnoozeWithDialogAsync().ConfigureAwait(true);
         SnoozeMenu.Items.Add(custom);
         if (_folderThreads.FirstOrDefault(t => t.Id == _selectedThreadId)?.SnoozedUntil is not null)
         {
@@ -244,21 +244,7 @@ public sealed partial class InboxPage : Page
         }
     }
 
-    private async Task PickAndSnoozeAsync()
-    {
-        if (Shell.XamlRoot is not { } xamlRoot)
-        {
-            return;
-        }
-        var at = await DalroLia.App.Controls.SnoozeDialog.ShowAsync(xamlRoot, DateTimeOffset.Now.AddHours(4))
-            .ConfigureAwait(true);
-        if (at is not null)
-        {
-            await SnoozeSelectedAsync(at.Value).ConfigureAwait(true);
-        }
-    }
-
-    private async Task SnoozeSelectedAsync(DateTimeOffset at)
+    private async Task SnoozeSelectedAsync(DateTimeOffset at, IReadOnlyList<ThreadListItem>? targets = null)
     {
         if (_selectedIds.Count == 0 && _selectedThreadId is { } single)
         {
@@ -267,7 +253,7 @@ public sealed partial class InboxPage : Page
         try
         {
             var snooze = App.Services.GetRequiredService<ISnoozeService>();
-            foreach (var threadId in _selectedIds.ToList())
+            foreach (var threadId in targets?.Select(t => t.Id).ToList() ?? _selectedIds.ToList())
             {
                 await snooze.SnoozeAsync(threadId, at).ConfigureAwait(true);
             }
@@ -306,7 +292,7 @@ public sealed partial class InboxPage : Page
     {
         try
         {
-            if (await DalroLia.App.Controls.TeamDialog.ShowAsync(XamlRoot!, threadId, subject).ConfigureAwait(true))
+            if (await TeamDialog.ShowAsync(XamlRoot!, threadId, subject).ConfigureAwait(true))
             {
                 DalroLia.App.Navigation.InboxShellState.NotifyMailboxesChanged();
             }
@@ -323,7 +309,6 @@ public sealed partial class InboxPage : Page
     {
         _selectedThreadId = threadId;
         _selectedAccountId = accountId;
-        DalroLia.App.Navigation.InboxShellState.AccountId = accountId;
         ReplyButton.IsEnabled = true;
         ReplyAllButton.IsEnabled = false;
         ReplyWithAiButton.IsEnabled = true;

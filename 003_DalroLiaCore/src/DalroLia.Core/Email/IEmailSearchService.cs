@@ -4,4 +4,6 @@ namespace DalroLia.Core.Email;
 public interface IEmailSearchService
 {
     Task<IReadOnlyList<ThreadListItem>> SearchLocalAsync(MailSearchRequest request, CancellationToken cancellationToken = default);
+
+    Task<ServerSearchResult> SearchServerAsync(MailSearchRequest request, CancellationToken cancellationToken = default, IProgress<IReadOnlyList<Guid>>? partial = null);
 }

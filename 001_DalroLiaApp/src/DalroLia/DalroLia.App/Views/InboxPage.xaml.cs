@@ -33,7 +33,7 @@ public sealed partial class InboxPage : Microsoft.UI.Xaml.Controls.Page
     // ---------- Server search ----------
     private static readonly Dictionary<Guid, bool> ServerHasMore = new();
 
-    private async void FollowUp_Click(object sender, RoutedEventArgs e) => await PickFollowUpAsync();
+    private async void FollowUp_Click(object sender, RoutedEventArgs e) => await RemindIfNoReplyWithDialogAsync();
     private async void ClearFollowUp_Click(object sender, RoutedEventArgs e) => await ClearFollowUpAsync();
 
     // ---------- Attachments ----------

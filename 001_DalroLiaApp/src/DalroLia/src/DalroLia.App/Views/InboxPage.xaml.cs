@@ -91,7 +91,7 @@ public sealed partial class InboxPage : Page
 
     // ------------------------------------------------------- Lesefenster: Aktionen
 
-    private async Task SnoozeWithDialogAsync()
+    private async Task SnoozeWithDialogAsync(IReadOnlyList<ThreadListItem>? targets = null)
     {
         var datePicker = new CalendarDatePicker
         {
@@ -128,7 +128,7 @@ public sealed partial class InboxPage : Page
             return;
         }
 
-        await SnoozeSelectedAsync(until).ConfigureAwait(true);
+        await SnoozeSelectedAsync(until, targets).ConfigureAwait(true);
     }
 
     private async Task RemindIfNoReplyWithDialogAsync()
