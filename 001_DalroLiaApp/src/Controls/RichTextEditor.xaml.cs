@@ -18,6 +18,7 @@ using DalroLia.Core.Email;
 using DalroLia.Core.Spelling;
 using WinRT.Interop;
 using Windows.System;
+using DispatcherQueuePriority = Microsoft.UI.Dispatching.DispatcherQueuePriority;
 
 namespace DalroLia.App.Controls;
 
@@ -112,7 +113,7 @@ public sealed partial class RichTextEditor : UserControl
     public bool TryExpandTypedTrigger(string? blockId, string text, int caret)
     {
         if (Interlocked.CompareExchange(ref _snippetGate, 1, 0) != 0) return false;
-        if (!SnippetExpander.TryExpand(text, caret, _snippets, allowsColonTail: true, out var edit))
+        if (!SnippetExpander.TryExpand(text, caret, _snippets, triggerInserted: true, out var edit))
         {
             _snippetGate = 0;
             return false;
@@ -829,7 +830,7 @@ public sealed partial class RichTextEditor : UserControl
         if (e.Key != VirtualKey.Tab || e.KeyStatus.RepeatCount > 1) return;
 
         var text = FallbackBox.Text ?? string.Empty;
-        if (!SnippetExpander.TryExpand(text, FallbackBox.SelectionStart, _snippets, allowsColonTail: false, out var edit))
+        if (!SnippetExpander.TryExpand(text, FallbackBox.SelectionStart, _snippets, triggerInserted: false, out var edit))
         {
             return;
         }
@@ -840,7 +841,7 @@ public sealed partial class RichTextEditor : UserControl
 
     private void ExpandTabSnippet(string? blockId, string text, int caret)
     {
-        if (!SnippetExpander.TryExpand(text, caret, _snippets, allowsColonTail: false, out var edit))
+        if (!SnippetExpander.TryExpand(text, caret, _snippets, triggerInserted: false, out var edit))
             {
                 return;
             }

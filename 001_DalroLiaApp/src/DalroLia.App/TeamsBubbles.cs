@@ -259,7 +259,7 @@ public sealed partial class TeamsChatPage
             var more = IconButton("\uE712", "Teams_ReactMore", (_, _) => { });
             more.Click += (_, _) => ShowReactionPicker(more, msg);
             bar.Children.Add(more);
-            bar.Children.Add(IconButton(SymbolGlyph(Symbol.Reply), "Teams_Reply", (_, _) => BeginReply(msg)));
+            bar.Children.Add(IconButton(SymbolGlyph(Symbol.MailReply), "Teams_Reply", (_, _) => BeginReply(msg)));
         }
 
         if (msg.CanModify)
@@ -301,7 +301,7 @@ public sealed partial class TeamsChatPage
 
         if (msg.CanReact)
         {
-            var reply = new MenuFlyoutItem { Text = Strings.Get("Teams_Reply"), Icon = new SymbolIcon(Symbol.Reply) };
+            var reply = new MenuFlyoutItem { Text = Strings.Get("Teams_Reply"), Icon = new SymbolIcon(Symbol.MailReply) };
             reply.Click += (_, _) => BeginReply(msg);
             menu.Items.Add(reply);
         }

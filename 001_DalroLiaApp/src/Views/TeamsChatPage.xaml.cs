@@ -23,8 +23,8 @@ public sealed partial class TeamsChatPage
             Strings.Get("Teams_SetupBody"),
             Strings.Get("Teams_SetupChecklist"),
             Strings.Get("Teams_SetupPrimary"),
-            showEntra: false,
-            secondaryText: "Demo laden");
+            showSecondary: false,
+            secondaryLabel: "Demo laden");
         SetupPanel.Visibility = Visibility.Visible;
         WorkspaceGrid.Visibility = Visibility.Collapsed;
         HeaderActions.Visibility = Visibility.Collapsed;
@@ -102,7 +102,7 @@ public sealed partial class TeamsChatPage
             ShowStatus(Strings.Get("Teams_Syncing"));
             var result = await _teams.SyncAsync().ConfigureAwait(true);
             ShowStatus(result.Message);
-            await ReloadAsync(sync: true).ConfigureAwait(true);
+            await ReloadAsync().ConfigureAwait(true);
         }
         catch (Exception ex)
         {

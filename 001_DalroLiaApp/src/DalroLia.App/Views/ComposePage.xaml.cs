@@ -1305,9 +1305,9 @@ public sealed partial class ComposePage
                 data.Id = existingId;
             }
             var saved = await _drafts.SaveAsync(data).ConfigureAwait(true);
-            if (!saved.WasSaved || saved.Value is not { } id)
+            if (saved.DraftId is not { } id)
             {
-                AppLog.Warning("E-Mail", "Entwurf nicht gespeichert: " + saved.Status);
+                AppLog.Warning("E-Mail", "Entwurf nicht gespeichert: " + (saved.Warning ?? saved.Server.ToString()));
                 return false;
             }
             _draftId = id;

@@ -35,7 +35,7 @@ public sealed partial class TeamsChatPage : Page
         {
             var outcome = await InteractiveSignIn.RunAsync(
                 account.Address,
-                ct => _teams.AuthorizeAsync(account, includeFiles, ct),
+                ct => _teams.AuthorizeAsync(account.MailAccountId, includeFiles, ct),
                 cancel,
                 doneText: Strings.Format("Teams_AuthorizeDone", account.Address),
                 label: "Teams");
@@ -51,7 +51,7 @@ public sealed partial class TeamsChatPage : Page
                 AuthorizeIcon.Glyph = "\uE72C"; // Neu laden
                 Loc.Apply(AuthorizeButton, "Teams_AuthorizeRetry");
             }
-            await ReloadAsync(userInitiated: false);
+            await ReloadAsync();
         }
         catch (Exception ex)
         {
@@ -156,7 +156,7 @@ public sealed partial class TeamsChatPage : Page
             });
             _selectedChatId = chatId;
             ShowStatus(Strings.Get("Teams_NewChatDone"));
-            await ReloadAsync(userInitiated: false);
+            await ReloadAsync();
         }
         catch (Exception ex) { ReportFailure("Teams_NewChatFailed", ex); }
     }

@@ -25,6 +25,7 @@ using Windows.Data.Pdf;
 using Windows.Graphics;
 using Windows.Storage.Streams;
 using Windows.System;
+using DispatcherQueuePriority = Microsoft.UI.Dispatching.DispatcherQueuePriority;
 
 namespace DalroLia.App.Views;
 

@@ -52,8 +52,8 @@ public sealed partial class InboxPage : Page
             "Noch kein Postfach verbunden. Hinterlege Microsoft 365, Gmail oder IMAP — oder starte mit Demo-Daten.",
             "Benötigt: M365 Client-ID (OAuth) · oder Gmail Client-ID / App-Passwort · oder IMAP/SMTP-Zugangsdaten. Secrets bleiben lokal (DPAPI).",
             "Konto hinzufügen",
-            primaryVisible: true,
-            secondaryText: "Demo-Konto anlegen");
+            showSecondary: true,
+            secondaryLabel: "Demo-Konto anlegen");
         SetupPanel.Visibility = Visibility.Visible;
         WorkspaceGrid.Visibility = Visibility.Collapsed;
         HeaderActions.Visibility = Visibility.Collapsed;

@@ -34,6 +34,7 @@ public sealed partial class HtmlEmailViewer : UserControl
     private bool _coreReady;
     private bool _handlersAttached;
     private bool _loadStarted;
+    internal const string InlineHost = "inline.velrorix.localhost";
     private string? _inlineFolder;
     private RemoteContentSource? _source;
     private bool _allowedLocally;
