@@ -10,7 +10,7 @@ namespace DalroLia.App.Views;
 /// </summary>
 public sealed partial class SettingsPage : Page
 {
-    private static readonly (string Tag, string Label)[] NavItems =
+    private static readonly (string Id, string Title)[] NavItems =
     [
         ("accounts", "Konten"),
         ("snippets", "Textbausteine und Signaturen"),

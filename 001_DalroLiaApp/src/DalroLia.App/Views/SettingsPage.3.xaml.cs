@@ -135,8 +135,8 @@ public sealed partial class SettingsPage : Page
         catch (Exception exception)
         {
             StatusText.Text = "Einstellungen laden: " + exception.Message;
-            await RefreshModulesAsync();
         }
+        await RefreshModulesAsync();
     }
 
     private void AddNavButton(string id)

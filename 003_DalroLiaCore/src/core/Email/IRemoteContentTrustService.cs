@@ -12,4 +12,12 @@ public interface IRemoteContentTrustService
     Task<TrustedSender> TrustAddressAsync(string address, CancellationToken cancellationToken = default);
 
     Task<TrustedSender> TrustDomainAsync(string domain, CancellationToken cancellationToken = default);
+
+    Task<bool> IsAutoLoadEnabledAsync(CancellationToken cancellationToken = default);
+
+    Task SetAutoLoadEnabledAsync(bool enabled, CancellationToken cancellationToken = default);
+
+    Task<IReadOnlyList<TrustedSender>> ListAsync(CancellationToken cancellationToken = default);
+
+    Task RemoveAsync(Guid id, CancellationToken cancellationToken = default);
 }
