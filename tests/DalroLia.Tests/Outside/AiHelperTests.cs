@@ -70,7 +70,7 @@ public sealed class AiHelperTests : IDisposable
     }
 
     [Fact]
-    public async Task Translation_ProviderList_AndModelCatalog()
+    public async Task Translation_ProviderListAndChoice_AndModelCatalog()
     {
         var translated = await new MailTranslationService(_resolver).TranslateAsync("Guten Morgen, bis bald.", "en");
         Assert.Equal("[Englisch] Guten Morgen, bis bald.", translated);
@@ -83,6 +83,15 @@ public sealed class AiHelperTests : IDisposable
         Assert.True(refreshed.Success);
         Assert.Equal(["claude-sonnet-4-5", "claude-haiku-4-5"], await catalog.GetCachedAsync(ModelSource.Anthropic));
         Assert.Empty(await catalog.RefreshIfStaleAsync());
+
+        // Choosing xAI sends the same work to its chat completions.
+        var xai = new AiStandIn { ApiKey = "xai-test" };
+        await _store.Secrets.SaveAsync("ai.xai.api_key", "xai-test");
+        await _store.SetAsync("ai.preferred_provider", "grok");
+        var chosen = new AiProviderResolver(_store.Secrets, _store.Db, () => new HttpClient(xai));
+        Assert.Equal(AiProviderKind.Grok, (await chosen.ResolveAsync()).Kind);
+        Assert.Equal("[Englisch] Danke!", await new MailTranslationService(chosen).TranslateAsync("Danke!", "en"));
+        Assert.Equal(["POST /v1/chat/completions"], xai.Requests);
     }
 
     [Fact]
