@@ -20,7 +20,6 @@ public sealed class SellenoStandIn : StandInHandler
     private readonly Dictionary<Guid, SellenoVaultItem> _items = new();
     private readonly Dictionary<Guid, SellenoVaultFile> _files = new();
     private readonly List<SellenoTicket> _tickets = new();
-    private (int Status, string Code)? _failNext;
 
     /// <summary>The one token the server accepts.</summary>
     public string Token { get; set; } = string.Empty;
@@ -30,9 +29,6 @@ public sealed class SellenoStandIn : StandInHandler
 
     /// <summary>Puts the board of one day (the Today JSON document) on the server.</summary>
     public void SetDay(DateOnly date, string todayJson) => Locked(() => _days[date] = JsonNode.Parse(todayJson)!.ToJsonString());
-
-    /// <summary>The next request is answered with this status and Selleno error code.</summary>
-    public void FailNext(int status, string code) => Locked(() => _failNext = (status, code));
 
     /// <summary>A card as another device left it on the server.</summary>
     public void PutItem(Guid id, long updatedAtMs, bool deleted, string? data) => Locked(() => _items[id] = new SellenoVaultItem(id, updatedAtMs, deleted, data));
@@ -45,12 +41,6 @@ public sealed class SellenoStandIn : StandInHandler
 
     protected override HttpResponseMessage Handle(HttpRequestMessage request, byte[] body)
     {
-        if (_failNext is { } fail)
-        {
-            _failNext = null;
-            return Error((HttpStatusCode)fail.Status, fail.Code);
-        }
-
         var bearer = Bearer(request);
         if (string.IsNullOrEmpty(Token) || bearer != Token)
             return Error(HttpStatusCode.Unauthorized, "invalid_token");
