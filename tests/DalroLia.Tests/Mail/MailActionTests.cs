@@ -48,18 +48,22 @@ public sealed class MailActionTests
         var trashed = await arrive("Papierkorb " + tag);
         Assert.True((await rig.Actions.MoveToTrashAsync([trashed])).Ok);
         Assert.Single(await MailRig.WaitOnServerAsync(address, "Trash", "Papierkorb " + tag));
+        Assert.Empty(await MailRig.WaitOnServerAsync(address, "INBOX", "Papierkorb " + tag, count: 0));
 
-        var gone = await arrive("Endgültig " + tag);
-        Assert.True((await rig.Actions.DeletePermanentlyAsync([gone])).Ok);
-        Assert.Empty(await MailRig.WaitOnServerAsync(address, "INBOX", "Endgültig " + tag, count: 0));
-        Assert.Empty(await MailRig.WaitOnServerAsync(address, "Trash", "Endgültig " + tag, count: 0));
+        // Endgültig gelöscht wird nur im Papierkorb.
+        Assert.True((await rig.Actions.DeletePermanentlyAsync([trashed])).Ok);
+        Assert.Empty(await MailRig.WaitOnServerAsync(address, "Trash", "Papierkorb " + tag, count: 0));
     }
 
     [Fact]
-    public async Task Folders_AreCreatedRenamedAndDeletedOnTheServer_SystemFoldersProtected()
+    public async Task Folders_AreCreatedRenamedAndDeletedOnTheServer_SystemFoldersKnownByRoleAndProtected()
     {
         var (rig, account, address, _) = await SetUpAsync();
         await using var _ = rig;
+        var roles = (await rig.Actions.ListFoldersAsync(account)).ToDictionary(f => f.FullName, f => f.Role);
+        Assert.Equal(MailFolderRole.Inbox, roles["INBOX"]);
+        Assert.Equal((MailFolderRole.Drafts, MailFolderRole.Sent, MailFolderRole.Trash, MailFolderRole.Junk, MailFolderRole.Archive),
+            (roles["Drafts"], roles["Sent"], roles["Trash"], roles["Junk"], roles["Archive"]));
 
         var created = await rig.Folders.CreateAsync(account, "Projekte");
         var renamed = await rig.Folders.RenameAsync(account, "imap:" + created.FullName, "Projekte 2026");
