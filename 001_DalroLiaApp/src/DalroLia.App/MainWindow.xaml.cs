@@ -165,11 +165,21 @@ public sealed partial class MainWindow : Window
 
         _currentTag = tag;
         SelectNavItem(tag);
+        if (tag == "omers")
+        {
+            // Ömers Team: die Mailliste mit den mir zugewiesenen Unterhaltungen.
+            InboxShellState.RequestTeamFilter(TeamFilter.Mine);
+        }
+
         if (ContentFrame.Content?.GetType() == page && Equals(parameter, _lastParameter))
         {
             if (ContentFrame.Content is TeamsChatPage teams)
             {
                 teams.OpenRequestedChat();
+            }
+            else if (ContentFrame.Content is InboxPage inbox)
+            {
+                inbox.ApplyRequestedTeamFilter();
             }
 
             return;

@@ -24,7 +24,4 @@ public interface IEmailInboxService
     Task<AttachmentViewModel> EnsureAttachmentFileAsync(Guid attachmentId, CancellationToken cancellationToken = default);
 
     Task<InlineImageSet?> EnsureInlineImagesAsync(Guid messageId, CancellationToken cancellationToken = default);
-
-    /// <summary>Konten mit ihren Ordnern für die Postfach-Seitenleiste des Hauptfensters.</summary>
-    Task<IReadOnlyList<InboxTreeNode>> GetAccountTreeAsync(CancellationToken cancellationToken = default);
 }
