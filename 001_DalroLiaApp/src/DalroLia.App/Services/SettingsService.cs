@@ -57,8 +57,8 @@ public sealed class SettingsService
     }
 
     /// <summary>True, wenn im Tresor ein nicht leeres Geheimnis unter diesem Schlüssel liegt.</summary>
-    public async Task<bool> HasKeyAsync(string secretKey) =>
-        !string.IsNullOrWhiteSpace(await _vault.TryGetAsync(secretKey).ConfigureAwait(false));
+    public async Task<bool> HasKeyAsync(string secretKey, CancellationToken ct = default) =>
+        !string.IsNullOrWhiteSpace(await _vault.TryGetAsync(secretKey, ct).ConfigureAwait(false));
 
     /// <summary>Löscht ein Geheimnis aus dem Tresor.</summary>
     public Task DeleteSecretAsync(string key) => _vault.DeleteAsync(key);
