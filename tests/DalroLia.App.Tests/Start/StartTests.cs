@@ -53,6 +53,29 @@ public sealed class StartTests : IDisposable
         }
     }
 
+    /// <summary>Job 6: the undo-send window of the controller App registers.</summary>
+    [Fact]
+    public void HeldMessage_CanBeTakenBackOnlyOnce_AndTheNextMessageCanBeHeldAgain()
+    {
+        var configure = typeof(App).GetMethod("ConfigureServices", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var undo = ((IServiceProvider)configure.Invoke(null, null)!).GetRequiredService<UndoSendController>();
+        var changes = 0;
+        undo.Changed += (_, _) => changes++;
+        var draft = Guid.NewGuid();
+        var request = new ComposeMessageRequest { AccountId = Guid.NewGuid(), To = "anna@example.org", Subject = "Hallo" };
+
+        Assert.True(undo.TryArm(request, draft));
+        Assert.True(undo.IsHolding);
+        Assert.False(undo.TryArm(request, Guid.NewGuid()));
+        Assert.True(undo.Cancel());
+        Assert.False(undo.Cancel());
+        Assert.False(undo.IsHolding);
+        Assert.Equal((draft, (string?)null, 2), (undo.DraftId, undo.Error, changes));
+
+        Assert.True(undo.TryArm(request, draft));
+        Assert.True(undo.Cancel());
+    }
+
     /// <summary>Every service type App.xaml.cs registers.</summary>
     private static readonly Type[] Registered =
     [
