@@ -27,12 +27,10 @@ public sealed class MailPrintLabels
     public string Attachments { get; init; } = "Anhänge";
 }
 
-/// <summary>
-/// Baut die HTML-Druckvorlage einer Nachricht: Kopf, Text, Anhangsliste. Drucken und PDF nutzen dieselbe Vorlage;
-/// ob Inhalte von außen laden, entscheidet der Druck-Host (<paramref name="allowRemoteContent"/> steht für die Vorlage nur fest).
-/// </summary>
+/// <summary>Baut die HTML-Druckvorlage einer Nachricht: Kopf, Text, Anhangsliste. Drucken und PDF nutzen dieselbe Vorlage.</summary>
 public static class MailPrintDocument
 {
+    /// <param name="allowRemoteContent">Ob Inhalte von außen laden dürfen; das setzt der Druck-Host durch, die Vorlage bleibt dieselbe.</param>
     public static string Build(MailPrintModel model, MailPrintLabels labels, bool allowRemoteContent)
     {
         var sb = new StringBuilder();
