@@ -367,7 +367,7 @@ public sealed partial class SettingsPage : Page
             var edit = IconButton("\uE70F", "Bearbeiten", true, async () => await EditWebModuleAsync(web));
             Grid.SetColumn(edit, column++);
             row.Children.Add(edit);
-            var remove = IconButton("\uE74D", "Entfernen", true, async () => await DeleteWebModuleAsync(web));
+            var remove = IconButton("\uE74D", "Entfernen", true, async () => await RemoveWebModuleAsync(web));
             Grid.SetColumn(remove, column);
             row.Children.Add(remove);
         }
