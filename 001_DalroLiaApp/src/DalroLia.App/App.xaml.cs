@@ -60,6 +60,7 @@ namespace DalroLia.App
         /// </summary>
         public App()
         {
+            Core.Data.StartupLog.UseFile(Core.Data.StartupLog.LogPath);
             Core.Data.StartupLog.Info($"App starting (pid {Environment.ProcessId}, {typeof(App).Assembly.GetName().Version}).");
             AppDomain.CurrentDomain.UnhandledException += (_, e) =>
             {
