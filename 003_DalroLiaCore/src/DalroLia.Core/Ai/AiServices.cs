@@ -29,6 +29,7 @@ public sealed class ReplySuggestionResult
 public sealed class ReplyDecisionResult
 {
     public SuggestionStatus Status { get; init; }
+    public string FinalText { get; init; } = string.Empty;
 }
 
 /// <summary>KI-Antwortvorschläge und die Entscheidung darüber.</summary>

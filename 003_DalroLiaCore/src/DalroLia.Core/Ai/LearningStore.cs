@@ -57,21 +57,23 @@ public sealed class LearningStore : ILearningStore
             ?? throw new InvalidOperationException("KI-Vorschlag nicht gefunden.");
 
         var status = intendedStatus;
+        var finalText = suggestion.SuggestedText;
         if (status is SuggestionStatus.Accepted or SuggestionStatus.AcceptedWithEdits)
         {
             var edited = !string.IsNullOrWhiteSpace(editedText)
                          && !string.Equals(editedText.Trim(), suggestion.SuggestedText.Trim(), StringComparison.Ordinal);
             status = edited ? SuggestionStatus.AcceptedWithEdits : SuggestionStatus.Accepted;
+            finalText = edited ? editedText!.Trim() : suggestion.SuggestedText;
             db.StyleSamples.Add(new StyleSample
             {
                 Channel = channel,
-                AcceptedText = edited ? editedText!.Trim() : suggestion.SuggestedText,
+                AcceptedText = finalText,
                 SourceSuggestionId = suggestion.Id,
                 EditDeltaSummary = edited ? "vom Nutzer bearbeitet" : null,
             });
             await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
         }
 
-        return new ReplyDecisionResult { Status = status };
+        return new ReplyDecisionResult { Status = status, FinalText = finalText };
     }
 }

@@ -258,7 +258,7 @@ public sealed partial class TeamsChatPage : Page
 
             var final = await _suggestions.DecideAsync(id, decision, edited, "teams");
 
-            ComposeBox.Text = edited; // apply into the compose box (not auto-sent)
+            ComposeBox.Text = final.FinalText; // apply into the compose box (not auto-sent)
             AiStatusText.Text = final.Status == SuggestionStatus.AcceptedWithEdits ? Strings.Get("Teams_AiAcceptedEdited") : Strings.Get("Teams_AiAccepted");
             ShowStatus(Strings.Get("Teams_AiInCompose"));
             ClearPendingSuggestion(keepText: true);
