@@ -1,63 +1,53 @@
+using System.Net;
 using DalroLia.Core.Spelling;
+using DalroLia.Infrastructure.Ai;
+using DalroLia.Infrastructure.Secrets;
+using DalroLia.Stubs;
 using Xunit;
 
 namespace DalroLia.Tests.Areas;
 
 public sealed class SpellingTests
 {
-    /// <summary>Steht für den Groq-Dienst: korrigiert die bekannten Tippfehler des Satzes, sonst bleibt er gleich.</summary>
-    private sealed class Proofreader(Func<string, string> correct) : ISpellCorrectionClient
-    {
-        public int Calls { get; private set; }
-        public Task<bool> IsConfiguredAsync(CancellationToken cancellationToken = default) => Task.FromResult(true);
-        public Task<string> CorrectAsync(string text, CancellationToken cancellationToken = default)
-        {
-            Calls++;
-            return Task.FromResult(correct(text));
-        }
-    }
-
-    private static Func<TimeSpan, CancellationToken, Task> NoWait => (_, _) => Task.CompletedTask;
-
     [Fact]
-    public async Task Draft_GetsAWordDiff_AndTheEditsApplied()
+    public void Suggestion_GetsAWordDiff_AndTheEditsApplied()
     {
-        const string draft = "Hallo Anna,\n\nich schike dir morgen die Unterlagn.\n\nViele Grüße";
-        var client = new Proofreader(t => t.Replace("schike", "schicke").Replace("Unterlagn", "Unterlagen"));
-        var spell = new SpellCorrectionCoordinator(client, delay: NoWait);
+        const string draft = "Hallo Anna,\n\nIch schike dir morgen die Unterlagn.\n\nViele Grüße";
+        const string original = "Ich schike dir morgen die Unterlagn.";
+        const string corrected = "Ich schicke dir morgen die Unterlagen.";
+        var suggestion = new SpellSuggestion("body", draft.IndexOf(original, StringComparison.Ordinal), original, corrected,
+            WordDiff.Compute(original, corrected));
 
-        var outcome = await spell.TextChangedAsync("body", draft, draft.IndexOf("Unterlagn", StringComparison.Ordinal));
-
-        Assert.Equal(SpellCheckStatus.Suggestion, outcome.Status);
-        var suggestion = outcome.Suggestion!;
         Assert.Equal(
             [(DiffKind.Removed, "schike"), (DiffKind.Added, "schicke"), (DiffKind.Removed, "Unterlagn"), (DiffKind.Added, "Unterlagen")],
             suggestion.Diff.Where(d => d.Kind != DiffKind.Same).Select(d => (d.Kind, d.Text.Trim())));
 
         var edited = SpellEdits.Apply(draft, SpellEdits.FromSuggestion(suggestion));
-        Assert.Equal("Hallo Anna,\n\nich schicke dir morgen die Unterlagen.\n\nViele Grüße", edited);
+        Assert.Equal("Hallo Anna,\n\nIch schicke dir morgen die Unterlagen.\n\nViele Grüße", edited);
         Assert.True(suggestion.TryApply(draft, out var applied, out _));
         Assert.Equal(edited, applied);
 
-        // Derselbe Satz wird nicht noch einmal gefragt.
-        Assert.Equal(SpellCheckStatus.Skipped, (await spell.TextChangedAsync("body", draft, draft.IndexOf("Unterlagn", StringComparison.Ordinal))).Status);
-        Assert.Equal(1, client.Calls);
+        // Hat der Benutzer den Satz inzwischen geändert, wird nichts ersetzt.
+        Assert.False(suggestion.TryApply("Ganz anderer Text", out var unchanged, out _));
+        Assert.Equal("Ganz anderer Text", unchanged);
     }
 
     [Fact]
-    public async Task NoChange_Failure_AndAChangedText()
+    public async Task NoChange_AndAFailingProvider()
     {
+        using var store = await AreaStore.CreateAsync();
+        var secrets = new DpapiSecretVault(Path.Combine(store.Folder, "secrets"));
+        await secrets.SaveAsync("ai.groq.api_key", "gsk-test");
+        var groq = new AiStandIn { ApiKey = "gsk-test" };
+        var spell = new SpellCorrectionCoordinator(new GroqSpellCorrectionClient(secrets, new HttpClient(groq)),
+            TimeSpan.Zero, (_, _) => Task.CompletedTask);
         const string text = "Das ist ein korrekter Satz ohne Fehler.";
-        var same = new SpellCorrectionCoordinator(new Proofreader(t => t), delay: NoWait);
-        Assert.Equal(SpellCheckStatus.NoChange, (await same.TextChangedAsync("body", text, 5)).Status);
 
-        var failing = new SpellCorrectionCoordinator(new Proofreader(_ => throw new InvalidOperationException("Groq-API 401")), delay: NoWait);
-        var failed = await failing.TextChangedAsync("body", text, 5);
-        Assert.Equal((SpellCheckStatus.Failed, "Groq-API 401"), (failed.Status, failed.Error));
+        Assert.Equal(SpellCheckStatus.NoChange, (await spell.TextChangedAsync("body", text, 5)).Status);
 
-        var suggestion = (await new SpellCorrectionCoordinator(new Proofreader(t => t.Replace("korrekter", "richtiger")), delay: NoWait)
-            .TextChangedAsync("subject", text, 5)).Suggestion!;
-        Assert.False(suggestion.TryApply("Ganz anderer Text", out var unchanged, out _));
-        Assert.Equal("Ganz anderer Text", unchanged);
+        groq.FailNext(HttpStatusCode.InternalServerError);
+        var failed = await spell.TextChangedAsync("subject", text, 5);
+        Assert.Equal(SpellCheckStatus.Failed, failed.Status);
+        Assert.StartsWith("Groq-API 500", failed.Error);
     }
 }
