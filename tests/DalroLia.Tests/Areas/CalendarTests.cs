@@ -1,20 +1,12 @@
 using DalroLia.Core.Calendar;
+using DalroLia.Infrastructure.Calendar;
+using DalroLia.Infrastructure.Secrets;
 using Xunit;
 
 namespace DalroLia.Tests.Areas;
 
 public sealed class CalendarTests
 {
-    /// <summary>Google ohne Client-ID und Token: so steht der Kalender da, bis Google eingerichtet ist.</summary>
-    private sealed class GoogleNotConnected : IGoogleCalendarClient
-    {
-        public Task<bool> HasClientIdAsync(CancellationToken cancellationToken = default) => Task.FromResult(false);
-        public Task<bool> HasOAuthTokensAsync(CancellationToken cancellationToken = default) => Task.FromResult(false);
-        public Task<string?> BeginOAuthStubAsync(CancellationToken cancellationToken = default) => Task.FromResult<string?>(null);
-        public Task<GoogleCalendarFetchResult> TryFetchEventsAsync(CancellationToken cancellationToken = default) =>
-            Task.FromResult(new GoogleCalendarFetchResult { UsedDemoFallback = true, Message = "Kein Google-Token." });
-    }
-
     private const string Ics = """
         BEGIN:VCALENDAR
         BEGIN:VEVENT
@@ -36,11 +28,15 @@ public sealed class CalendarTests
         END:VCALENDAR
         """;
 
+    /// <summary>Wie App.xaml.cs: Google ohne Client-ID und Token, so steht der Kalender da, bis Google eingerichtet ist.</summary>
+    private static CalendarService Calendar(AreaStore store) =>
+        new(store.Factory, new GoogleCalendarClient(store.Factory, new DpapiSecretVault(Path.Combine(store.Folder, "secrets"))));
+
     [Fact]
     public async Task IcsFile_ImportsTheValidEvents_ListsThemUpcoming_AndAddsDemoEvents()
     {
         using var store = await AreaStore.CreateAsync();
-        ICalendarService calendar = new CalendarService(store.Factory, new GoogleNotConnected());
+        ICalendarService calendar = Calendar(store);
         var file = Path.Combine(store.Folder, "termine.ics");
         await File.WriteAllTextAsync(file, Ics);
 
@@ -67,7 +63,7 @@ public sealed class CalendarTests
     public async Task Import_ErrorPaths()
     {
         using var store = await AreaStore.CreateAsync();
-        var calendar = new CalendarService(store.Factory, new GoogleNotConnected());
+        var calendar = Calendar(store);
 
         await Assert.ThrowsAsync<FileNotFoundException>(() => calendar.ImportIcsFileAsync(Path.Combine(store.Folder, "fehlt.ics")));
         await Assert.ThrowsAsync<ArgumentException>(() => calendar.ImportIcsUrlAsync("ftp://example.org/kalender.ics"));
@@ -78,6 +74,6 @@ public sealed class CalendarTests
         // Ohne Google-Token füllt der Abgleich die Demo-Termine.
         var google = await calendar.SyncGoogleAsync();
         Assert.True(google.Imported > 0);
-        Assert.StartsWith("Kein Google-Token.", google.Message);
+        Assert.StartsWith("Google Calendar ist nicht verbunden", google.Message);
     }
 }

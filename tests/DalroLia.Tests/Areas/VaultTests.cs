@@ -1,4 +1,5 @@
-using DalroLia.Core.Ai;
+using DalroLia.Infrastructure.Ai;
+using DalroLia.Infrastructure.Secrets;
 using DalroLia.Core.Entities;
 using DalroLia.Core.Vault;
 using Xunit;
@@ -7,26 +8,19 @@ namespace DalroLia.Tests.Areas;
 
 public sealed class VaultTests
 {
-    /// <summary>Kein Server eingerichtet: so liefert der Anbieter keinen Zugang, und die Karten bleiben lokal.</summary>
-    private sealed class NoRemote : IVaultRemoteProvider
+    /// <summary>Wie App.xaml.cs, ohne Selleno-Token (die Karten bleiben lokal) und ohne API-Key (der Demo-Anbieter antwortet).</summary>
+    private static VaultService Vault(AreaStore store)
     {
-        public Task<IVaultRemote> GetAsync(CancellationToken cancellationToken = default) => Task.FromResult<IVaultRemote>(null!);
-    }
-
-    /// <summary>Ohne API-Key antwortet der Demo-Anbieter.</summary>
-    private sealed class NoKey : IAiProviderResolver
-    {
-        public Task<IReadOnlyList<AiProviderKind>> ListAvailableAsync(CancellationToken cancellationToken = default) =>
-            Task.FromResult<IReadOnlyList<AiProviderKind>>([AiProviderKind.Demo]);
-        public Task<IAiProvider> ResolveAsync(CancellationToken cancellationToken = default) => Task.FromResult<IAiProvider>(new DemoAiProvider());
+        var secrets = new DpapiSecretVault(Path.Combine(store.Folder, "secrets"));
+        return new VaultService(store.Factory, new VaultRemoteProvider(secrets, store.Factory), new AiProviderResolver(secrets, store.Factory),
+            filesDirectory: Path.Combine(store.Folder, "vault"));
     }
 
     [Fact]
     public async Task Cards_AreListed_Searched_AndDeleted()
     {
         using var store = await AreaStore.CreateAsync();
-        IVaultService vault = new VaultService(store.Factory, new NoRemote(), new NoKey(),
-            filesDirectory: Path.Combine(store.Folder, "vault"));
+        IVaultService vault = Vault(store);
         var flight = new VaultCardEntity { Category = "Flug & Bahn", Title = "  Flug Wien – Rom ", Reference = "ABC123" };
         var hotel = new VaultCardEntity { Category = "unbekannt", Title = "Hotel Roma", Place = "Via Nazionale" };
         var attachment = Path.Combine(store.Folder, "buchung.pdf");
@@ -56,7 +50,7 @@ public sealed class VaultTests
     public async Task Save_RefusesTooManyFiles_AndExtractWithoutKeyGivesNoCard()
     {
         using var store = await AreaStore.CreateAsync();
-        var vault = new VaultService(store.Factory, new NoRemote(), new NoKey(), filesDirectory: Path.Combine(store.Folder, "vault"));
+        var vault = Vault(store);
         var files = Enumerable.Range(0, 11).Select(i => Path.Combine(store.Folder, $"f{i}.txt")).ToList();
         foreach (var f in files) await File.WriteAllTextAsync(f, "x");
 
