@@ -5,8 +5,6 @@ namespace DalroLia.Core.Ai;
 /// <summary>Wie mit einem KI-Vorschlag verfahren wurde.</summary>
 public enum SuggestionStatus
 {
-    /// <summary>Vorgeschlagen, noch nicht entschieden.</summary>
-    Pending,
     Accepted,
     AcceptedWithEdits,
     Rejected,
