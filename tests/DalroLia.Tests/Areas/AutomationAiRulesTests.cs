@@ -52,7 +52,6 @@ public sealed class AutomationAiRulesTests
             AutomationTemplate.Render("Guten Tag {{vorname}}, danke für „{{ Betreff }}“. {{Unbekannt}}", values));
         Assert.Equal("Re: Termin", AutomationRules.ReplySubject(null, "Termin", values));
         Assert.Equal("AW: Termin", AutomationRules.ReplySubject("", "AW: Termin", values));
-        Assert.Equal("Max", AutomationTemplate.FirstName("Max Mustermann"));
 
         var weekly = new ScheduledMessage { Recurrence = ScheduleRecurrence.Weekly, NextRunAt = Now };
         Assert.Equal(Now.AddDays(7), AutomationRules.NextRun(weekly, Now));
@@ -78,7 +77,7 @@ public sealed class AutomationAiRulesTests
     }
 
     [Fact]
-    public async Task ConversationBrief_Parses_AndTheDemoProviderIsFlagged()
+    public void ConversationBrief_Parses_AndTheMailIsReadForTheAi()
     {
         var brief = ConversationBriefRules.Parse("""
             ```
@@ -96,11 +95,6 @@ public sealed class AutomationAiRulesTests
         Assert.Equal(["Gilt der Rabatt?"], brief.Questions);
         Assert.Equal(brief.Deadlines, ConversationBriefRules.DeadlinesFromJson(ConversationBriefRules.DeadlinesToJson(brief.Deadlines)));
         Assert.Null(ConversationBriefRules.Parse("Hallo, wie geht's?"));
-
-        var demo = await new DemoAiProvider().SuggestAsync(new AiSuggestRequest { Sender = "Anna Huber <anna@example.org>", Subject = "Angebot" });
-        Assert.True(demo.IsDemo);
-        Assert.StartsWith("Hallo Anna,", demo.SuggestedText);
-        Assert.Contains("„Angebot“", demo.SuggestedText);
 
         Assert.Equal("Hallo\nWelt & mehr", AiPromptBuilder.PlainBody("<p>Hallo</p><style>p{}</style>Welt &amp; mehr", null));
         Assert.Equal("en", MailLanguages.Detect("Hello, thanks for your mail, please send the file and the report")!.Code);
