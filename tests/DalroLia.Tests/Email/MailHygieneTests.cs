@@ -1,5 +1,7 @@
 using DalroLia.Core.Email;
 using DalroLia.Core.Entities;
+using DalroLia.Infrastructure.Email;
+using DalroLia.Infrastructure.Secrets;
 using Microsoft.EntityFrameworkCore;
 using Xunit;
 
@@ -56,8 +58,10 @@ public sealed class MailHygieneTests : IAsyncLifetime
         var spam = await _store.AddMailAsync(account, "Gewinn", "Spammer <Spam@Example.com>");
         var friend = await _store.AddMailAsync(account, "Hallo", "anna@example.com");
         var blocked = new BlockedSenderService(_store.Db);
-        // Listing reads only the store: the credential store and the server transport stay unused.
-        var inbox = new EmailInboxService(_store.Db, null!, null!);
+        // Joined as App.xaml.cs joins it; listing reads only the store.
+        var vault = new DpapiSecretVault(Path.Combine(Path.GetDirectoryName(_store.Path)!, "secrets"));
+        var inbox = new EmailInboxService(_store.Db, new EmailCredentialStore(vault, _store.Db),
+            new MailKitEmailTransport(new LazyEmailOAuthTokenProvider(() => new MsalEmailOAuthTokenProvider(vault))));
 
         await blocked.BlockAsync("Spammer <Spam@Example.com>", "Spammer");
 
