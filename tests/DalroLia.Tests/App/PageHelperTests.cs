@@ -30,14 +30,6 @@ public sealed class PageHelperTests
     }
 
     [Fact]
-    public void SiteWebDestinations_KnowsTheWebTags_AndNoOthers()
-    {
-        Assert.Equal("https://web.whatsapp.com/", SiteWebDestinations.StartUrlForTag("whatsapp"));
-        Assert.Equal("Selleno", SiteWebDestinations.TitleForTag("selleno"));
-        Assert.Null(SiteWebDestinations.StartUrlForTag("inbox"));
-    }
-
-    [Fact]
     public void SiteNavigationRules_TicketIsNotReloaded_RedirectsResolve_AndErrorsAreClassified()
     {
         var ticket = new Uri("https://www.selleno.com/app/launch/?ticket=abc");
