@@ -24,7 +24,6 @@ public sealed partial class MainWindow : Window
     private const string InboxTag = "inbox";
     private const string SettingsTag = "settings";
     private const string HelpTag = "help";
-    private const string MorningBriefingKey = "briefing.lastShownDate";
 
     /// <summary>Beschriftung und Symbol der festen Navigationseinträge.</summary>
     private static readonly Dictionary<string, (string Label, string Glyph)> Labels = new()
@@ -133,20 +132,18 @@ public sealed partial class MainWindow : Window
             return;
         }
 
-        var settings = App.Services.GetRequiredService<SettingsService>();
-        var today = DateTime.Now.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
-        if (await settings.GetPlainAsync(MorningBriefingKey).ConfigureAwait(true) == today)
+        var briefing = App.Services.GetRequiredService<IBriefingService>();
+        if (!await briefing.ConsumeFirstLaunchAsync(DateTimeOffset.Now).ConfigureAwait(true))
         {
             return;
         }
 
-        var lines = await App.Services.GetRequiredService<IBriefingService>().LoadAsync(DateTimeOffset.Now).ConfigureAwait(true);
+        var lines = await briefing.LoadAsync(DateTimeOffset.Now).ConfigureAwait(true);
         if (MorningBriefing.IsEmpty(lines))
         {
             return;
         }
 
-        await settings.SavePlainAsync(MorningBriefingKey, today).ConfigureAwait(true);
         if (ContentFrame.Content is not TodayPage)
         {
             NavigateTo(TodayTag);

@@ -21,6 +21,7 @@ using Xunit;
 namespace DalroLia.App.Tests.Start;
 
 /// <summary>The start as far as it runs off Windows: the container App builds, then the local store.</summary>
+[Collection(Jobs.AppRun.Collection)]
 public sealed class StartTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("dalrolia-start-").FullName;

@@ -59,7 +59,7 @@ public static class ContactDialog
             else
             {
                 Account account = from.SelectedItem as Account ?? accounts[0];
-                await App.Services.GetRequiredService<IEmailSendService>().SendAsync(new ComposeMessageRequest { AccountId = account.Id, To = "contact@support.example", Subject = draft.Subject, BodyText = draft.Body, AutoSubmitted = false });
+                await App.Services.GetRequiredService<IEmailSendService>().SendAsync(new ComposeMessageRequest { AccountId = account.Id, To = draft.Recipient, Subject = draft.Subject, BodyText = draft.Body, AutoSubmitted = false });
             }
             _lastSent = DateTimeOffset.Now; status.Text = Strings.Get("Contact_Thanks"); message.Text = string.Empty; subject.Text = string.Empty; diagnosis.IsChecked = false;
         }
