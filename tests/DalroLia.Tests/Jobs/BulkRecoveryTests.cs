@@ -1,0 +1,41 @@
+using DalroLia.Core.Bulk;
+using DalroLia.Core.Email;
+using DalroLia.Infrastructure.Email;
+using DalroLia.Tests.Mail;
+
+namespace DalroLia.Tests.Jobs;
+
+/// <summary>Job 12 (and the start, job 1): a campaign left running when the app ended is sent by the next start.</summary>
+public sealed class BulkRecoveryTests
+{
+    [Fact]
+    public async Task RunningCampaign_IsRecoveredAndSentAfterARestart()
+    {
+        await using var rig = new MailRig();
+        var alice = await rig.AddAccountAsync();
+        var anna = MailRig.NewAddress("anna");
+        var tag = Guid.NewGuid().ToString("N")[..8];
+        var table = new ImportedTable(["Name", "E-Mail"], [["Anna", anna]]);
+        var id = await rig.Bulk.CreateAsync(new BulkCampaignDraft
+        {
+            AccountId = alice.Id, Name = "Rundbrief", Subject = "Rundbrief {{Name}} " + tag, BodyHtml = "<p>Hallo {{Name}}</p>", RatePerMinute = 60,
+        }, BulkPlan.Build(table, BulkPlan.GuessEmailColumn(table)).Recipients);
+        await rig.Bulk.StartAsync(id); // no send loop ran before the app ended
+
+        // The next start, as App.xaml.cs runs it: a fresh service on the same store, RecoverAsync, then RunAsync.
+        var restarted = new BulkMailService(rig.Db, new BulkMailSender(
+            new TransportBulkMailSender(rig.Credentials, rig.Transport, rig.Signatures),
+            new GraphBulkMailSender(rig.Credentials, rig.GraphTokens, new HttpClient(), rig.Signatures),
+            rig.Credentials));
+        await restarted.RecoverAsync();
+        using var run = new CancellationTokenSource();
+        var loop = restarted.RunAsync(run.Token);
+
+        Assert.Single(await MailRig.WaitOnServerAsync(anna, "INBOX", "Rundbrief Anna " + tag));
+        for (var i = 0; i < 100 && (await restarted.GetAsync(id))!.Status != BulkCampaignStatus.Completed; i++)
+            await Task.Delay(100);
+        Assert.Equal((BulkCampaignStatus.Completed, 1), ((await restarted.GetAsync(id))!.Status, (await restarted.GetAsync(id))!.Sent));
+        run.Cancel();
+        await loop;
+    }
+}
