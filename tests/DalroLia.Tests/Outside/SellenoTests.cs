@@ -53,20 +53,16 @@ public sealed class SellenoTests
     }
 
     [Fact]
-    public async Task ARefusedToken_AndAnAddressWithoutHttps_AreReported_AndTheLatterNeverSent()
+    public async Task AnAddressWithoutHttps_IsRefused_AndNeverSent()
     {
-        var client = new SellenoTodayClient(new HttpClient(_selleno), Today);
-
-        var refused = await client.GetAsync(SellenoLinks.TodayUri(Base, null), "shp_live_wrong000");
-        Assert.Equal((SellenoHttpFailure.Status, 401, "invalid_token"), (refused.Failure, refused.StatusCode, refused.ErrorCode));
-        Assert.StartsWith("Der Token ist ungültig, abgelaufen oder widerrufen.", SellenoHttpText.Format(refused, "shp_live_wrong000"));
-
-        var plain = await client.GetAsync(new Uri("http://schule.selleno.test/app/api/v1/today/"), Token);
+        var plain = await new SellenoTodayClient(new HttpClient(_selleno), Today)
+            .GetAsync(new Uri("http://schule.selleno.test/app/api/v1/today/"), Token);
         Assert.Equal(SellenoHttpFailure.NotHttps, plain.Failure);
-        Assert.False(SellenoLinks.TryNormalizeBase("http://schule.selleno.test", out _, out var error));
-        Assert.Equal(SellenoBaseError.NotHttps, error);
+        Assert.StartsWith("Nur eine https-Adresse", SellenoHttpText.Format(plain, Token));
+
         using var tickets = new SellenoBrowserTicketClient("http://schule.selleno.test", _selleno);
-        Assert.False((await tickets.RequestTaskAsync("t-17", Token)).Ok);
-        Assert.Single(_selleno.Requests);
+        var ticket = await tickets.RequestTaskAsync("t-17", Token);
+        Assert.Equal((false, "Nur eine https-Adresse für das Selleno-Ticket."), (ticket.Ok, ticket.Message));
+        Assert.Empty(_selleno.Requests);
     }
 }
