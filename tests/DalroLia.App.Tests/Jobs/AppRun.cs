@@ -3,17 +3,14 @@ using DalroLia.App.Services;
 using Microsoft.Data.Sqlite;
 using Xunit;
 
-namespace DalroLia.App.Tests.Jobs;
+// The App's data folder is read from XDG_DATA_HOME, which these tests set: the App tests run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-/// <summary>Tests that build App's container share the data folder (XDG_DATA_HOME), so they run one after another.</summary>
-[CollectionDefinition(AppRun.Collection)]
-public sealed class AppRunCollection;
+namespace DalroLia.App.Tests.Jobs;
 
 /// <summary>App.xaml.cs's container on a temporary data folder, with the local store prepared as the start does.</summary>
 public sealed class AppRun : IDisposable
 {
-    public const string Collection = "App container";
-
     private readonly string _folder = Directory.CreateTempSubdirectory("dalrolia-app-").FullName;
     private readonly string? _dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
 

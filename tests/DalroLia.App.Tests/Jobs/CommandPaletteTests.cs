@@ -6,7 +6,6 @@ using Xunit;
 namespace DalroLia.App.Tests.Jobs;
 
 /// <summary>Job 24: the command palette's entries from App's container, searched as the palette searches them.</summary>
-[Collection(AppRun.Collection)]
 public sealed class CommandPaletteTests
 {
     [Fact]

@@ -6,7 +6,6 @@ using Xunit;
 namespace DalroLia.App.Tests.Jobs;
 
 /// <summary>Job 1: the background parts the start runs, taken from App's container as the start takes them.</summary>
-[Collection(AppRun.Collection)]
 public sealed class StartBackgroundTests
 {
     [Fact]

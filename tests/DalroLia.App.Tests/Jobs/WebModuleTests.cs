@@ -6,7 +6,6 @@ using Xunit;
 namespace DalroLia.App.Tests.Jobs;
 
 /// <summary>Job 25: a web module saved as the settings page saves it, shown by the navigation, opened by its tag, removed.</summary>
-[Collection(AppRun.Collection)]
 public sealed class WebModuleTests
 {
     [Fact]

@@ -21,7 +21,6 @@ using Xunit;
 namespace DalroLia.App.Tests.Start;
 
 /// <summary>The start as far as it runs off Windows: the container App builds, then the local store.</summary>
-[Collection(Jobs.AppRun.Collection)]
 public sealed class StartTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("dalrolia-start-").FullName;
