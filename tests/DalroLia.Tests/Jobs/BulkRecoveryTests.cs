@@ -5,11 +5,14 @@ using DalroLia.Tests.Mail;
 
 namespace DalroLia.Tests.Jobs;
 
-/// <summary>Job 12 (and the start, job 1): a campaign left running when the app ended is sent by the next start.</summary>
+/// <summary>
+/// Job 12 (and the start, job 1): a campaign left running when the app ended is sent by the next start; a paused one
+/// is not, and cancelling it skips its open recipients.
+/// </summary>
 public sealed class BulkRecoveryTests
 {
     [Fact]
-    public async Task RunningCampaign_IsRecoveredAndSentAfterARestart()
+    public async Task RunningCampaign_IsSentAfterARestart_APausedOneWaits_AndCancelSkipsItsRest()
     {
         await using var rig = new MailRig();
         var alice = await rig.AddAccountAsync();
@@ -21,6 +24,12 @@ public sealed class BulkRecoveryTests
             AccountId = alice.Id, Name = "Rundbrief", Subject = "Rundbrief {{Name}} " + tag, BodyHtml = "<p>Hallo {{Name}}</p>", RatePerMinute = 60,
         }, BulkPlan.Build(table, BulkPlan.GuessEmailColumn(table)).Recipients);
         await rig.Bulk.StartAsync(id); // no send loop ran before the app ended
+        var paused = await rig.Bulk.CreateAsync(new BulkCampaignDraft
+        {
+            AccountId = alice.Id, Name = "Später", Subject = "Später " + tag, BodyHtml = "<p>Hallo</p>", RatePerMinute = 60,
+        }, BulkPlan.Build(table, BulkPlan.GuessEmailColumn(table)).Recipients);
+        await rig.Bulk.ScheduleAsync(paused, DateTimeOffset.UtcNow.AddMinutes(-1));
+        await rig.Bulk.PauseAsync(paused);
 
         // The next start, as App.xaml.cs runs it: a fresh service on the same store, RecoverAsync, then RunAsync.
         var restarted = new BulkMailService(rig.Db, new BulkMailSender(
@@ -35,6 +44,11 @@ public sealed class BulkRecoveryTests
         for (var i = 0; i < 100 && (await restarted.GetAsync(id))!.Status != BulkCampaignStatus.Completed; i++)
             await Task.Delay(100);
         Assert.Equal((BulkCampaignStatus.Completed, 1), ((await restarted.GetAsync(id))!.Status, (await restarted.GetAsync(id))!.Sent));
+        Assert.Equal((BulkCampaignStatus.Paused, 1), ((await restarted.GetAsync(paused))!.Status, (await restarted.GetAsync(paused))!.Pending));
+
+        await restarted.CancelAsync(paused);
+        Assert.Equal(BulkCampaignStatus.Cancelled, (await restarted.GetAsync(paused))!.Status);
+        Assert.Equal(BulkRecipientStatus.Skipped, Assert.Single(await restarted.GetRecipientsAsync(paused)).Status);
         run.Cancel();
         await loop;
     }
