@@ -1,38 +1,20 @@
 using DalroLia.App.Services;
-using DalroLia.Core.Data;
-using DalroLia.Core.Email;
+using DalroLia.App.Tests.Jobs;
 using DalroLia.Core.Modules;
-using DalroLia.Core.Teams;
-using DalroLia.Infrastructure.Email;
-using DalroLia.Infrastructure.Secrets;
-using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace DalroLia.App.Tests.Modules;
 
-/// <summary>Job 20: modules on/off, through the App's own probe, joined as App.xaml.cs joins it.</summary>
-public sealed class ModuleActivationTests : IDisposable
+/// <summary>Job 20: modules on/off, through the App's own probe in App.xaml.cs's container.</summary>
+public sealed class ModuleActivationTests
 {
-    private readonly string _folder = Directory.CreateTempSubdirectory("dalrolia-modules-").FullName;
-
-    public void Dispose()
-    {
-        SqliteConnection.ClearAllPools();
-        Directory.Delete(_folder, recursive: true);
-    }
-
     [Fact]
     public async Task Activation_FollowsTheSettings_AndReportsChanges()
     {
-        var path = Path.Combine(_folder, DatabaseBootstrap.DatabaseFileName);
-        await DatabaseBootstrap.EnsureCreatedAsync(path);
-        Func<VelrorixDbContext> db = () => DatabaseBootstrap.Create(path);
-        var vault = new DpapiSecretVault(Path.Combine(_folder, "secrets"));
-        var settings = new SettingsService(db, vault);
-        var credentials = new EmailCredentialStore(vault, db);
-        IModuleActivationService modules = new ModuleActivationService(
-            new ModuleConfigurationProbe(settings, db, new Microsoft365AccountSource(new EmailAccountService(db, credentials), credentials)),
-            new DbModuleEnabledStore(db));
+        using var run = await AppRun.StartAsync();
+        var settings = run.Services.GetRequiredService<SettingsService>();
+        var modules = run.Services.GetRequiredService<IModuleActivationService>();
         var changes = new List<IReadOnlyList<ModuleStatus>>();
         modules.ActiveModulesChanged += changes.Add;
 
