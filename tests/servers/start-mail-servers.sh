@@ -33,8 +33,9 @@ install -m 644 "$here/dalrolia-mailboxes" /etc/postfix/dalrolia-mailboxes
 postconf -M submission/inet="submission inet n - n - - smtpd"
 postconf -F '*/*/chroot = n'
 
-if doveadm reload 2>/dev/null; then :; else dovecot; fi
-if postfix status 2>/dev/null; then postfix reload 2>/dev/null; else postfix start 2>/dev/null; fi
+# The daemons get no handle on this script's output, so that whoever reads it sees its end.
+if doveadm reload 2>/dev/null; then :; else dovecot </dev/null >/dev/null 2>&1; fi
+if postfix status 2>/dev/null; then postfix reload >/dev/null 2>&1; else postfix start </dev/null >/dev/null 2>&1; fi
 
 for port in 993 143 587 25; do
   for i in $(seq 50); do
