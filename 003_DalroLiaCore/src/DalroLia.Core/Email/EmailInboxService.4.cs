@@ -104,6 +104,11 @@ public sealed partial class EmailInboxService : IEmailInboxService
             FolderKey = t.Messages.OrderByDescending(m => m.SentAt).FirstOrDefault()?.FolderKey,
             LastSender = (t.Messages.OrderByDescending(m => m.SentAt).FirstOrDefault() is { } last)
                 ? (string.IsNullOrWhiteSpace(last.FromDisplay) ? last.FromAddress : last.FromDisplay!) : string.Empty,
+            SnoozedUntil = snoozes.TryGetValue(t.Id, out var wakeAt) ? wakeAt : null,
+            FollowUpUntil = followUps.TryGetValue(t.Id, out var followUp) ? followUp.Until : null,
+            TeamBadge = badges.GetValueOrDefault(t.Id)?.Badge ?? string.Empty,
+            TeamState = badges.GetValueOrDefault(t.Id)?.Status ?? default,
+            TeamAssigneeAddress = badges.GetValueOrDefault(t.Id)?.AssigneeAddress ?? string.Empty,
         }).OrderByDescending(t => t.LastMessageAt ?? DateTimeOffset.MinValue);
 
         return threads.Concat(draftItems)
