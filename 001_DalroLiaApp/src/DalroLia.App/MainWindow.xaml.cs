@@ -234,9 +234,12 @@ public sealed partial class MainWindow : Window
     /// <summary>Zeitleiste eines Kontakts.</summary>
     public void OpenPerson(string address) => ContentFrame.Navigate(typeof(PersonPage), address);
 
-    /// <summary>Der Warten-Ordner (Wiedervorlagen und Nachfassen) eines Kontos oder aller Konten.</summary>
-    public void OpenSnoozedInbox(Guid? accountId) =>
-        OpenMailbox(accountId ?? InboxShellState.AllAccounts, "later", null);
+    /// <summary>Der Posteingang eines Kontos oder aller Konten, gefiltert auf die zurückgestellten Unterhaltungen.</summary>
+    public void OpenSnoozedInbox(Guid? accountId)
+    {
+        InboxShellState.RequestTeamFilter(TeamFilter.Snoozed);
+        OpenMailbox(accountId ?? InboxShellState.AllAccounts, InboxTag, null);
+    }
 
     /// <summary>
     /// Öffnet eine Selleno-Stunde, -Aufgabe oder -Seite über ein BrowserTicket: in der Selleno-Ansicht
