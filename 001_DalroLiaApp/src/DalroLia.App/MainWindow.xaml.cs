@@ -10,6 +10,7 @@ using DalroLia.Infrastructure.Selleno;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media.Animation;
 
 namespace DalroLia.App;
@@ -411,6 +412,104 @@ public sealed partial class MainWindow : Window
             var account = (MailboxList.ItemsSource as ObservableCollection<InboxSidebarItem>)?
                 .FirstOrDefault(row => row.IsAccount && row.AccountId == accountId)?.Title ?? string.Empty;
             InboxShellState.SelectFolder(accountId, folderKey, item.Title, account);
+        }
+    }
+
+    /// <summary>Kontextmenü der Seitenleiste: Ordner im Konto anlegen, Server-Ordner umbenennen oder löschen.</summary>
+    private void MailboxList_RightTapped(object sender, RightTappedRoutedEventArgs e)
+    {
+        if (e.OriginalSource is not FrameworkElement { DataContext: InboxSidebarItem { AccountId: { } accountId } item } target)
+        {
+            return;
+        }
+
+        var menu = new MenuFlyout();
+        if (item.IsAccount)
+        {
+            menu.Items.Add(FolderMenuItem("Neuer Ordner …", async () =>
+            {
+                if (await AskFolderNameAsync("Neuer Ordner", string.Empty) is { } name)
+                    await RunFolderActionAsync(folders => folders.CreateAsync(accountId, name));
+            }));
+        }
+        else if (item.IsFolder && item.FolderKey is { } folderKey && MailboxFolderPolicy.CanRename(folderKey))
+        {
+            menu.Items.Add(FolderMenuItem("Umbenennen …", async () =>
+            {
+                if (await AskFolderNameAsync("Ordner umbenennen", item.Title) is { } name)
+                    await RunFolderActionAsync(folders => folders.RenameAsync(accountId, folderKey, name), folderKey);
+            }));
+            menu.Items.Add(FolderMenuItem("Löschen", async () =>
+            {
+                var confirm = new ContentDialog
+                {
+                    Title = "Ordner löschen",
+                    Content = $"„{item.Title}“ mit allen Mails darin auf dem Server löschen?",
+                    PrimaryButtonText = "Löschen",
+                    CloseButtonText = "Abbrechen",
+                    DefaultButton = ContentDialogButton.Close,
+                    XamlRoot = Content.XamlRoot,
+                };
+                if (await confirm.ShowAsync() == ContentDialogResult.Primary)
+                    await RunFolderActionAsync(folders => folders.DeleteAsync(accountId, folderKey), folderKey);
+            }));
+        }
+
+        if (menu.Items.Count > 0)
+        {
+            menu.ShowAt(target, e.GetPosition(target));
+            e.Handled = true;
+        }
+    }
+
+    private static MenuFlyoutItem FolderMenuItem(string text, Func<Task> action)
+    {
+        var item = new MenuFlyoutItem { Text = text };
+        item.Click += async (_, _) => await action();
+        return item;
+    }
+
+    private async Task<string?> AskFolderNameAsync(string title, string current)
+    {
+        var box = new TextBox { Text = current, PlaceholderText = "Ordnername" };
+        var dialog = new ContentDialog
+        {
+            Title = title,
+            Content = box,
+            PrimaryButtonText = "OK",
+            CloseButtonText = "Abbrechen",
+            DefaultButton = ContentDialogButton.Primary,
+            XamlRoot = Content.XamlRoot,
+        };
+        return await dialog.ShowAsync() == ContentDialogResult.Primary && !string.IsNullOrWhiteSpace(box.Text)
+            ? box.Text.Trim()
+            : null;
+    }
+
+    /// <summary>Führt die Ordneraktion aus; war der Ordner offen, zeigt die Liste danach den Posteingang.</summary>
+    private async Task RunFolderActionAsync(Func<IMailboxFolderService, Task> action, string? folderKey = null)
+    {
+        try
+        {
+            var folders = App.Services.GetRequiredService<IMailboxFolderService>();
+            await Task.Run(() => action(folders)).ConfigureAwait(true);
+            if (folderKey is not null && InboxShellState.FolderKey == folderKey && InboxShellState.AccountId is { } open)
+            {
+                InboxShellState.SelectFolder(open, InboxTag, string.Empty, InboxShellState.AccountLabel);
+            }
+
+            InboxShellState.NotifyMailboxesChanged();
+        }
+        catch (Exception ex)
+        {
+            AppLog.Error("E-Mail", "Ordneraktion fehlgeschlagen.", ex);
+            await new ContentDialog
+            {
+                Title = "Ordner",
+                Content = ex.Message,
+                CloseButtonText = "OK",
+                XamlRoot = Content.XamlRoot,
+            }.ShowAsync();
         }
     }
 }
