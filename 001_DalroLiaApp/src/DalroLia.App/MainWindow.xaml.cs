@@ -66,6 +66,9 @@ public sealed partial class MainWindow : Window
         InboxShellState.MailboxesChanged += (_, _) => DispatcherQueue.TryEnqueue(() => _ = LoadMailboxesAsync());
         InboxShellState.FolderChanged += (_, _) => DispatcherQueue.TryEnqueue(() => _ = LoadMailboxesAsync());
         BuildNavigation(Array.Empty<string>(), null);
+        var palette = new KeyboardAccelerator { Key = Windows.System.VirtualKey.K, Modifiers = Windows.System.VirtualKeyModifiers.Control };
+        palette.Invoked += Palette_Invoked;
+        RootGrid.KeyboardAccelerators.Add(palette);
     }
 
     /// <summary>Blendet den Startbildschirm aus, auf Wunsch mit einer kurzen Überblendung.</summary>
@@ -372,6 +375,67 @@ public sealed partial class MainWindow : Window
         if (args.InvokedItemContainer?.Tag is string tag)
         {
             NavigateTo(tag);
+        }
+    }
+
+    // ---------------------------------------------------------------- command palette (Strg+K)
+
+    /// <summary>Die Befehlspalette: Mails, Teams-Chats, Bücher, Einstellungen und WhatsApp durchsuchen und öffnen.</summary>
+    private async void Palette_Invoked(KeyboardAccelerator sender, KeyboardAcceleratorInvokedEventArgs args)
+    {
+        args.Handled = true;
+        IReadOnlyList<PaletteItem> items;
+        try
+        {
+            items = await App.Services.GetRequiredService<ICommandPaletteService>().LoadAsync().ConfigureAwait(true);
+        }
+        catch (Exception ex)
+        {
+            AppLog.Warning("Start", "Befehlspalette nicht geladen: " + ex.Message);
+            return;
+        }
+
+        var box = new AutoSuggestBox { PlaceholderText = "Mails, Chats, Bücher, Einstellungen …", DisplayMemberPath = nameof(PaletteItem.Title) };
+        var dialog = new ContentDialog { Title = "Suchen", Content = box, CloseButtonText = "Schließen", XamlRoot = Content.XamlRoot };
+        List<PaletteItem> Found(string text) => CommandPalette.Search(text, items).SelectMany(g => g.Items).ToList();
+        box.ItemsSource = Found(string.Empty);
+        box.TextChanged += (_, e) =>
+        {
+            if (e.Reason == AutoSuggestionBoxTextChangeReason.UserInput) box.ItemsSource = Found(box.Text);
+        };
+        PaletteItem? chosen = null;
+        box.QuerySubmitted += (_, e) =>
+        {
+            chosen = e.ChosenSuggestion as PaletteItem ?? Found(box.Text).FirstOrDefault();
+            dialog.Hide();
+        };
+        await dialog.ShowAsync();
+        if (chosen is not null)
+        {
+            OpenPaletteItem(chosen);
+        }
+    }
+
+    private void OpenPaletteItem(PaletteItem item)
+    {
+        switch (item.Kind)
+        {
+            case "mail" when item.Arg.Split('|') is [var account, var thread]
+                             && Guid.TryParse(account, out var accountId) && Guid.TryParse(thread, out var threadId):
+                OpenMailbox(accountId, InboxTag, threadId);
+                break;
+            case "teams" when Guid.TryParse(item.Arg, out var chatId):
+                OpenTeamsChat(chatId);
+                break;
+            case "book":
+                NavigateTo("books");
+                break;
+            case "settings":
+                OpenSettingsSection(item.Arg);
+                break;
+            case "whatsapp":
+                NavigateTo("whatsapp");
+                break;
         }
     }
 
