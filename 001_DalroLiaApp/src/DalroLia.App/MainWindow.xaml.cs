@@ -166,6 +166,12 @@ public sealed partial class MainWindow : Window
 
         _currentTag = tag;
         SelectNavItem(tag);
+        if (page == typeof(InboxPage) && InboxShellState.FolderKey is null)
+        {
+            // Noch kein Ordner gewählt: die Mailliste beginnt mit dem Posteingang aller Konten.
+            InboxShellState.SelectFolder(InboxShellState.AllAccounts, InboxTag, string.Empty, string.Empty);
+        }
+
         if (tag == "omers")
         {
             // Ömers Team: die Mailliste mit den mir zugewiesenen Unterhaltungen.
