@@ -5,8 +5,6 @@ namespace DalroLia.Core.Ai;
 /// <summary>Wie mit einem KI-Vorschlag verfahren wurde.</summary>
 public enum SuggestionStatus
 {
-    /// <summary>Vorgeschlagen, noch nicht entschieden.</summary>
-    Pending,
     Accepted,
     AcceptedWithEdits,
     Rejected,
@@ -29,6 +27,7 @@ public sealed class ReplySuggestionResult
 public sealed class ReplyDecisionResult
 {
     public SuggestionStatus Status { get; init; }
+    public string FinalText { get; init; } = string.Empty;
 }
 
 /// <summary>KI-Antwortvorschläge und die Entscheidung darüber.</summary>
