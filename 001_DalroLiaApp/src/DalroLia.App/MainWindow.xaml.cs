@@ -10,6 +10,7 @@ using DalroLia.Infrastructure.Selleno;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media.Animation;
 
 namespace DalroLia.App;
@@ -65,6 +66,9 @@ public sealed partial class MainWindow : Window
         InboxShellState.MailboxesChanged += (_, _) => DispatcherQueue.TryEnqueue(() => _ = LoadMailboxesAsync());
         InboxShellState.FolderChanged += (_, _) => DispatcherQueue.TryEnqueue(() => _ = LoadMailboxesAsync());
         BuildNavigation(Array.Empty<string>(), null);
+        var palette = new KeyboardAccelerator { Key = Windows.System.VirtualKey.K, Modifiers = Windows.System.VirtualKeyModifiers.Control };
+        palette.Invoked += Palette_Invoked;
+        RootGrid.KeyboardAccelerators.Add(palette);
     }
 
     /// <summary>Blendet den Startbildschirm aus, auf Wunsch mit einer kurzen Überblendung.</summary>
@@ -162,6 +166,12 @@ public sealed partial class MainWindow : Window
 
         _currentTag = tag;
         SelectNavItem(tag);
+        if (page == typeof(InboxPage) && InboxShellState.FolderKey is null)
+        {
+            // Noch kein Ordner gewählt: die Mailliste beginnt mit dem Posteingang aller Konten.
+            InboxShellState.SelectFolder(InboxShellState.AllAccounts, InboxTag, string.Empty, string.Empty);
+        }
+
         if (tag == "omers")
         {
             // Ömers Team: die Mailliste mit den mir zugewiesenen Unterhaltungen.
@@ -234,9 +244,12 @@ public sealed partial class MainWindow : Window
     /// <summary>Zeitleiste eines Kontakts.</summary>
     public void OpenPerson(string address) => ContentFrame.Navigate(typeof(PersonPage), address);
 
-    /// <summary>Der Warten-Ordner (Wiedervorlagen und Nachfassen) eines Kontos oder aller Konten.</summary>
-    public void OpenSnoozedInbox(Guid? accountId) =>
-        OpenMailbox(accountId ?? InboxShellState.AllAccounts, "later", null);
+    /// <summary>Der Posteingang eines Kontos oder aller Konten, gefiltert auf die zurückgestellten Unterhaltungen.</summary>
+    public void OpenSnoozedInbox(Guid? accountId)
+    {
+        InboxShellState.RequestTeamFilter(TeamFilter.Snoozed);
+        OpenMailbox(accountId ?? InboxShellState.AllAccounts, InboxTag, null);
+    }
 
     /// <summary>
     /// Öffnet eine Selleno-Stunde, -Aufgabe oder -Seite über ein BrowserTicket: in der Selleno-Ansicht
@@ -371,6 +384,67 @@ public sealed partial class MainWindow : Window
         }
     }
 
+    // ---------------------------------------------------------------- command palette (Strg+K)
+
+    /// <summary>Die Befehlspalette: Mails, Teams-Chats, Bücher, Einstellungen und WhatsApp durchsuchen und öffnen.</summary>
+    private async void Palette_Invoked(KeyboardAccelerator sender, KeyboardAcceleratorInvokedEventArgs args)
+    {
+        args.Handled = true;
+        IReadOnlyList<PaletteItem> items;
+        try
+        {
+            items = await App.Services.GetRequiredService<ICommandPaletteService>().LoadAsync().ConfigureAwait(true);
+        }
+        catch (Exception ex)
+        {
+            AppLog.Warning("Start", "Befehlspalette nicht geladen: " + ex.Message);
+            return;
+        }
+
+        var box = new AutoSuggestBox { PlaceholderText = "Mails, Chats, Bücher, Einstellungen …", DisplayMemberPath = nameof(PaletteItem.Title) };
+        var dialog = new ContentDialog { Title = "Suchen", Content = box, CloseButtonText = "Schließen", XamlRoot = Content.XamlRoot };
+        List<PaletteItem> Found(string text) => CommandPalette.Search(text, items).SelectMany(g => g.Items).ToList();
+        box.ItemsSource = Found(string.Empty);
+        box.TextChanged += (_, e) =>
+        {
+            if (e.Reason == AutoSuggestionBoxTextChangeReason.UserInput) box.ItemsSource = Found(box.Text);
+        };
+        PaletteItem? chosen = null;
+        box.QuerySubmitted += (_, e) =>
+        {
+            chosen = e.ChosenSuggestion as PaletteItem ?? Found(box.Text).FirstOrDefault();
+            dialog.Hide();
+        };
+        await dialog.ShowAsync();
+        if (chosen is not null)
+        {
+            OpenPaletteItem(chosen);
+        }
+    }
+
+    private void OpenPaletteItem(PaletteItem item)
+    {
+        switch (item.Kind)
+        {
+            case "mail" when item.Arg.Split('|') is [var account, var thread]
+                             && Guid.TryParse(account, out var accountId) && Guid.TryParse(thread, out var threadId):
+                OpenMailbox(accountId, InboxTag, threadId);
+                break;
+            case "teams" when Guid.TryParse(item.Arg, out var chatId):
+                OpenTeamsChat(chatId);
+                break;
+            case "book":
+                NavigateTo("books");
+                break;
+            case "settings":
+                OpenSettingsSection(item.Arg);
+                break;
+            case "whatsapp":
+                NavigateTo("whatsapp");
+                break;
+        }
+    }
+
     // ---------------------------------------------------------------- mailbox sidebar
 
     private async Task LoadMailboxesAsync()
@@ -408,6 +482,104 @@ public sealed partial class MainWindow : Window
             var account = (MailboxList.ItemsSource as ObservableCollection<InboxSidebarItem>)?
                 .FirstOrDefault(row => row.IsAccount && row.AccountId == accountId)?.Title ?? string.Empty;
             InboxShellState.SelectFolder(accountId, folderKey, item.Title, account);
+        }
+    }
+
+    /// <summary>Kontextmenü der Seitenleiste: Ordner im Konto anlegen, Server-Ordner umbenennen oder löschen.</summary>
+    private void MailboxList_RightTapped(object sender, RightTappedRoutedEventArgs e)
+    {
+        if (e.OriginalSource is not FrameworkElement { DataContext: InboxSidebarItem { AccountId: { } accountId } item } target)
+        {
+            return;
+        }
+
+        var menu = new MenuFlyout();
+        if (item.IsAccount)
+        {
+            menu.Items.Add(FolderMenuItem("Neuer Ordner …", async () =>
+            {
+                if (await AskFolderNameAsync("Neuer Ordner", string.Empty) is { } name)
+                    await RunFolderActionAsync(folders => folders.CreateAsync(accountId, name));
+            }));
+        }
+        else if (item.IsFolder && item.FolderKey is { } folderKey && MailboxFolderPolicy.CanRename(folderKey))
+        {
+            menu.Items.Add(FolderMenuItem("Umbenennen …", async () =>
+            {
+                if (await AskFolderNameAsync("Ordner umbenennen", item.Title) is { } name)
+                    await RunFolderActionAsync(folders => folders.RenameAsync(accountId, folderKey, name), folderKey);
+            }));
+            menu.Items.Add(FolderMenuItem("Löschen", async () =>
+            {
+                var confirm = new ContentDialog
+                {
+                    Title = "Ordner löschen",
+                    Content = $"„{item.Title}“ mit allen Mails darin auf dem Server löschen?",
+                    PrimaryButtonText = "Löschen",
+                    CloseButtonText = "Abbrechen",
+                    DefaultButton = ContentDialogButton.Close,
+                    XamlRoot = Content.XamlRoot,
+                };
+                if (await confirm.ShowAsync() == ContentDialogResult.Primary)
+                    await RunFolderActionAsync(folders => folders.DeleteAsync(accountId, folderKey), folderKey);
+            }));
+        }
+
+        if (menu.Items.Count > 0)
+        {
+            menu.ShowAt(target, e.GetPosition(target));
+            e.Handled = true;
+        }
+    }
+
+    private static MenuFlyoutItem FolderMenuItem(string text, Func<Task> action)
+    {
+        var item = new MenuFlyoutItem { Text = text };
+        item.Click += async (_, _) => await action();
+        return item;
+    }
+
+    private async Task<string?> AskFolderNameAsync(string title, string current)
+    {
+        var box = new TextBox { Text = current, PlaceholderText = "Ordnername" };
+        var dialog = new ContentDialog
+        {
+            Title = title,
+            Content = box,
+            PrimaryButtonText = "OK",
+            CloseButtonText = "Abbrechen",
+            DefaultButton = ContentDialogButton.Primary,
+            XamlRoot = Content.XamlRoot,
+        };
+        return await dialog.ShowAsync() == ContentDialogResult.Primary && !string.IsNullOrWhiteSpace(box.Text)
+            ? box.Text.Trim()
+            : null;
+    }
+
+    /// <summary>Führt die Ordneraktion aus; war der Ordner offen, zeigt die Liste danach den Posteingang.</summary>
+    private async Task RunFolderActionAsync(Func<IMailboxFolderService, Task> action, string? folderKey = null)
+    {
+        try
+        {
+            var folders = App.Services.GetRequiredService<IMailboxFolderService>();
+            await Task.Run(() => action(folders)).ConfigureAwait(true);
+            if (folderKey is not null && InboxShellState.FolderKey == folderKey && InboxShellState.AccountId is { } open)
+            {
+                InboxShellState.SelectFolder(open, InboxTag, string.Empty, InboxShellState.AccountLabel);
+            }
+
+            InboxShellState.NotifyMailboxesChanged();
+        }
+        catch (Exception ex)
+        {
+            AppLog.Error("E-Mail", "Ordneraktion fehlgeschlagen.", ex);
+            await new ContentDialog
+            {
+                Title = "Ordner",
+                Content = ex.Message,
+                CloseButtonText = "OK",
+                XamlRoot = Content.XamlRoot,
+            }.ShowAsync();
         }
     }
 }
