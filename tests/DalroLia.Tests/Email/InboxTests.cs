@@ -88,6 +88,27 @@ public sealed class InboxTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task ThreadList_CarriesSnoozeAndTeamState_TheChipsFilterOn()
+    {
+        var me = await AddAccountAsync("ich@example.org", "Ich");
+        var later = await AddThreadAsync(me, "Später", -2, Mail("anna@example.com", MessageDirection.In, -2, "Morgen"));
+        var team = await AddThreadAsync(me, "Auftrag", -1, Mail("bernd@example.com", MessageDirection.In, -1, "Bitte erledigen"));
+        var wakeAt = _now.AddDays(1);
+        await new SnoozeService(Db).SnoozeAsync(later, wakeAt);
+        await new TeamCollaborationService(Db).SetStatusAsync(team, TeamStatus.InProgress);
+
+        var list = await _rig.Inbox.GetThreadsAsync(me.Id);
+
+        var snoozed = Assert.Single(list, t => t.Id == later);
+        Assert.True(snoozed.IsSnoozedAt(_now));
+        Assert.Equal(string.Empty, snoozed.TeamBadge);
+        var assigned = Assert.Single(list, t => t.Id == team);
+        Assert.Equal(TeamStatus.InProgress, assigned.TeamState);
+        Assert.NotEqual(string.Empty, assigned.TeamBadge);
+        Assert.Null(assigned.SnoozedUntil);
+    }
+
+    [Fact]
     public void ThreadGrouping_KeysRepliesByTheirRootAndStripsReplyPrefixesOnlyAtTheStart()
     {
         var original = ThreadGrouping.BuildLocalThreadKey("Ich@Example.org", null, "<root@example.com>", "Termin");
