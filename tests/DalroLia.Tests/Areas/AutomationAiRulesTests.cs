@@ -57,7 +57,7 @@ public sealed class AutomationAiRulesTests
         Assert.Equal(Now.AddDays(7), AutomationRules.NextRun(weekly, Now));
         weekly.EndAt = Now.AddDays(3);
         Assert.Null(AutomationRules.NextRun(weekly, Now));
-        Assert.Null(AutomationRules.NextRun(new ScheduledMessage { Recurrence = ScheduleRecurrence.None, NextRunAt = Now }, Now));
+        Assert.Null(AutomationRules.NextRun(new ScheduledMessage { Recurrence = ScheduleRecurrence.Once, NextRunAt = Now }, Now));
     }
 
     [Fact]

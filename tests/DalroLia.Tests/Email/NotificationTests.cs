@@ -67,6 +67,27 @@ public sealed class NotificationTests : IAsyncLifetime
         Assert.DoesNotContain(await briefing.LoadAsync(now), l => l.Section == MorningBriefing.Held);
     }
 
+    [Fact]
+    public async Task Briefing_HoldsTodaysCalendarEvents_InTheCalendarArea()
+    {
+        var now = new DateTimeOffset(DateTime.Today.AddHours(12));
+        await using (var db = _store.Db())
+        {
+            db.CalendarEvents.AddRange(Event("Zahnarzt", now.AddHours(-3)), Event("Elternabend", now.AddHours(6)), Event("Friseur", now.AddDays(1)));
+            await db.SaveChangesAsync();
+        }
+
+        var lines = await new BriefingService(_store.Db).LoadAsync(now);
+
+        Assert.Equal(["Zahnarzt", "Elternabend"],
+            lines.Where(l => MorningBriefing.Area(l) == MorningBriefing.AreaCalendar).Select(l => l.Title));
+    }
+
+    private static CalendarEvent Event(string title, DateTimeOffset start) => new()
+    {
+        ExternalId = title, Title = title, Source = "IcsFile", StartUtc = start.ToUniversalTime(), EndUtc = start.ToUniversalTime().AddHours(1),
+    };
+
     private static NewMailInfo NewMail(Guid accountId, string from, string subject)
     {
         var open = from.IndexOf('<');

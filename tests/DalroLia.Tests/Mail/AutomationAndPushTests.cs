@@ -1,4 +1,5 @@
 using DalroLia.Core.Automation;
+using DalroLia.Core.Email;
 using DalroLia.Core.Email.Push;
 using DalroLia.Core.Entities;
 using DalroLia.Infrastructure.Email;
@@ -32,6 +33,22 @@ public sealed class AutomationAndPushTests
         var entry = Assert.Single(await automation.GetLogAsync());
         Assert.True(entry.Success);
         Assert.Contains("Rechnungen ablegen", entry.Summary);
+    }
+
+    [Fact]
+    public async Task NewMail_FromABlockedSender_IsNotHandedOnForANotice()
+    {
+        await using var rig = new MailRig();
+        var bob = await rig.AddAccountAsync();
+        await new BlockedSenderService(rig.Db).BlockAsync("spam@example.org", null);
+        var tag = Guid.NewGuid().ToString("N")[..8];
+        await MailRig.DeliverAsync(bob.AddressOrId, "Gewinn " + tag, from: "spam@example.org");
+        await MailRig.DeliverAsync(bob.AddressOrId, "Hallo " + tag, from: "freund@example.org");
+        await MailRig.WaitOnServerAsync(bob.AddressOrId, "INBOX", tag, count: 2);
+
+        var synced = await rig.Inbox.SyncNewAsync(bob.Id);
+
+        Assert.Equal("Hallo " + tag, Assert.Single(synced.Unread).Subject);
     }
 
     [Fact]

@@ -61,6 +61,7 @@ public sealed class ComposeTests
         }, due);
         Assert.Equal(0, await automation.RunDueScheduledAsync(due.AddMinutes(-1)));
         Assert.Equal(1, await automation.RunDueScheduledAsync(due.AddMinutes(1)));
+        Assert.Equal(0, await automation.RunDueScheduledAsync(due.AddDays(1).AddMinutes(1)));
 
         Assert.Single(await MailRig.WaitOnServerAsync(bob.AddressOrId, "INBOX", subject));
         Assert.Equal(1, Assert.Single(await automation.ListScheduledAsync()).SentCount);

@@ -36,6 +36,28 @@ public sealed class SendAndReadTests
     }
 
     [Fact]
+    public async Task Reply_JoinsTheThreadOfTheMailItAnswers()
+    {
+        await using var rig = new MailRig();
+        var bob = await rig.AddAccountAsync();
+        var subject = "Lageplan " + Guid.NewGuid().ToString("N")[..8];
+        var rootId = MimeKit.Utils.MimeUtils.GenerateMessageId();
+        await MailRig.DeliverAsync(bob.AddressOrId, subject, "Anbei der Plan.", "anna@example.org", m => m.MessageId = rootId);
+        await MailRig.WaitOnServerAsync(bob.AddressOrId, "INBOX", subject);
+        await rig.Inbox.SyncAccountAsync(bob.Id);
+        await MailRig.DeliverAsync(bob.AddressOrId, "Re: " + subject, "Korrigiert.", "anna@example.org", m =>
+        {
+            m.InReplyTo = rootId;
+            m.References.Add(rootId);
+        });
+        await MailRig.WaitOnServerAsync(bob.AddressOrId, "INBOX", "Re: " + subject);
+        await rig.Inbox.SyncAccountAsync(bob.Id);
+
+        var thread = Assert.Single(await rig.Inbox.GetThreadsAsync(bob.Id), t => t.Subject == subject);
+        Assert.Equal(2, (await rig.Inbox.GetThreadAsync(thread.Id))!.Messages.Count);
+    }
+
+    [Fact]
     public async Task LoadOlder_FetchesMailBeyondTheFirstSync_UntilNoneIsLeft()
     {
         await using var rig = new MailRig();

@@ -127,7 +127,7 @@ namespace DalroLia.Core.Automation
         /// </summary>
         public static DateTimeOffset? NextRun(ScheduledMessage message, DateTimeOffset now)
         {
-            if (message.Recurrence == ScheduleRecurrence.None)
+            if (message.Recurrence == ScheduleRecurrence.Once)
             {
                 return null;
             }

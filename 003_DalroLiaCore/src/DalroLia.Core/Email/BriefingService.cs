@@ -115,7 +115,15 @@ public sealed class BriefingService : IBriefingService
                 h.Title, h.Detail, h.At, OpenHeld(h, heldAccounts))).ToList(),
         };
 
-        return MorningBriefing.Compose(facts, now);
+        // Today's calendar events for the Today page's calendar card (area "Kalender").
+        var dayStart = new DateTimeOffset(now.LocalDateTime.Date);
+        var calendar = (await db.CalendarEvents.AsNoTracking().ToListAsync(cancellationToken).ConfigureAwait(false))
+            .Where(e => e.StartUtc < dayStart.AddDays(1) && e.EndUtc > dayStart)
+            .OrderBy(e => e.StartUtc)
+            .Select(e => new BriefingLine(MorningBriefing.AreaCalendar, e.Title,
+                e.IsAllDay ? "Ganztägig" : $"{e.StartUtc.ToLocalTime():HH:mm}–{e.EndUtc.ToLocalTime():HH:mm}", null, e.StartUtc));
+
+        return [.. MorningBriefing.Compose(facts, now), .. calendar];
     }
 
     /// <inheritdoc />

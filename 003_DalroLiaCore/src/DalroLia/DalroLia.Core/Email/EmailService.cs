@@ -240,7 +240,7 @@ public sealed partial class EmailInboxService : IEmailInboxService
                     Unread = added
                         // Nur neu eingegangene Nachrichten — Gesendetes und nur aktualisierte Mails
                         // lösen keinen Hinweis aus.
-                        .Where(a => a.Message.Direction == MessageDirection.In && !a.Updated)
+                        .Where(a => a.Message.Direction == MessageDirection.In && !a.Updated && a.Message.FolderKey != "blocked")
                         .OrderByDescending(a => a.Message.SentAt)
                         .Select(a => new NewMailInfo
                         {

@@ -2,7 +2,6 @@ namespace DalroLia.Core.Entities;
 
 public enum ScheduleRecurrence
 {
-    None,
     Once,
     Daily,
     Weekdays,
