@@ -402,7 +402,7 @@ public sealed partial class RichTextEditor : UserControl
             WebView2Environments.KeepDocumentLight(core);
 
             core.SetVirtualHostNameToFolderMapping(
-                "compose.omers.localhost", _sessionFolder, CoreWebView2HostResourceAccessKind.Allow);
+                ComposeHtml.EditorImageHost, _sessionFolder, CoreWebView2HostResourceAccessKind.Allow);
 
             core.WebMessageReceived += Core_WebMessageReceived;
             core.NavigationStarting += Core_NavigationStarting;

@@ -623,10 +623,10 @@ public static partial class ComposeHtml
     [GeneratedRegex(@"\s+contenteditable\s*=\s*(""[^""]*""|'[^']*'|[^\s>]+)", RegexOptions.IgnoreCase)]
     private static partial Regex ContentEditableAttributes();
 
-    [GeneratedRegex(@"<div\b[^>]*class\s*=\s*[""'][^""']*\bomers-quote\b", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"<div\b[^>]*class\s*=\s*[""'][^""']*\bvelrorix-quote\b", RegexOptions.IgnoreCase)]
     private static partial Regex QuoteStart();
 
-    [GeneratedRegex(@"<div\b[^>]*class\s*=\s*[""'][^""']*\bomers-signature\b", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"<div\b[^>]*class\s*=\s*[""'][^""']*\bvelrorix-signature\b", RegexOptions.IgnoreCase)]
     private static partial Regex SignatureStart();
 
     [GeneratedRegex(@"<\s*/?\s*(a|b|strong|i|em|u|br|p|div|span|ul|ol|li)\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
@@ -635,7 +635,7 @@ public static partial class ComposeHtml
     [GeneratedRegex(@"<(?<close>/)?div\b[^>]*>", RegexOptions.IgnoreCase)]
     private static partial Regex DivTags();
 
-    [GeneratedRegex(@"<div\b[^>]*class\s*=\s*[""'][^""']*\bomers-(?:quote|signature)\b", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"<div\b[^>]*class\s*=\s*[""'][^""']*\bvelrorix-(?:quote|signature)\b", RegexOptions.IgnoreCase)]
     private static partial Regex BoundaryStart();
 
     [GeneratedRegex(@"(?<prefix>\bsrc\s*=\s*[""']?)https://compose\.velrorix\.localhost/(?<file>[^""'\s>?#]+)", RegexOptions.IgnoreCase)]
