@@ -46,9 +46,12 @@ public sealed class BookLibraryTests : IDisposable
         Assert.Equal(1, result.DownloadedCount);
         Assert.Contains("Chemie 8", Assert.Single(result.Warnings));
         Assert.True(library.IsReady);
+        Assert.True(File.Exists(Path.Combine(_local, "reader", "index.html"))); // BooksVirtualHost.HasReadableShell
         Assert.Equal("<h1>Physik 7</h1>", File.ReadAllText(Path.Combine(_local, "physik", "index.html")));
         using var listed = JsonDocument.Parse(File.ReadAllText(Path.Combine(_local, "library.json")));
-        Assert.Equal(["physik"], listed.RootElement.GetProperty("books").EnumerateArray().Select(b => b.GetProperty("id").GetString()));
+        var listedBook = Assert.Single(listed.RootElement.GetProperty("books").EnumerateArray());
+        Assert.Equal("physik", listedBook.GetProperty("id").GetString());
+        Assert.Equal(["index.html"], listedBook.GetProperty("pages").EnumerateArray().Select(p => p.GetString())); // what the reader opens
 
         var asked = _catalog.Requests.Count;
         var again = await library.SyncAsync();

@@ -11,6 +11,9 @@ namespace DalroLia.Core.Books;
 public sealed class HtmlLibraryService : IHtmlLibraryService
 {
     private const string CompleteMarker = ".complete";
+    private const string ReaderResource = "DalroLia.Infrastructure.Books.reader.index.html";
+    private static readonly HashSet<string> PageExtensions =
+        new([".html", ".htm", ".png", ".jpg", ".jpeg", ".gif", ".webp", ".svg"], StringComparer.OrdinalIgnoreCase);
     private readonly IBookCatalogClient _catalog;
 
     public HtmlLibraryService(IBookCatalogClient? catalog = null, string? rootPath = null)
@@ -76,6 +79,7 @@ public sealed class HtmlLibraryService : IHtmlLibraryService
         }
 
         var catalogUpdated = await WriteLibraryAsync(manifest, cancellationToken).ConfigureAwait(false);
+        await WriteReaderAsync(cancellationToken).ConfigureAwait(false);
         progress?.Report(new BookDownloadProgress { Message = "Bibliothek aktuell.", OverallFraction = 1, IsComplete = true });
         return new BookSyncResult
         {
@@ -111,6 +115,23 @@ public sealed class HtmlLibraryService : IHtmlLibraryService
         return await _catalog.DownloadPagesAsync(book, folder, null, cancellationToken).ConfigureAwait(false) > 0;
     }
 
+    /// <summary>Die Seiten eines Buchs, wie sein Ordner sie hält: HTML- und Bilddateien, nach Namen geordnet.</summary>
+    private static string[] Pages(string folder) => Directory.EnumerateFiles(folder)
+        .Select(file => Path.GetFileName(file))
+        .Where(name => PageExtensions.Contains(Path.GetExtension(name)))
+        .Order(StringComparer.Ordinal)
+        .ToArray();
+
+    /// <summary>Legt den Leser (reader/index.html), der die library.json öffnet, in den Bibliotheksordner.</summary>
+    private async Task WriteReaderAsync(CancellationToken cancellationToken)
+    {
+        var folder = Path.Combine(RootPath, "reader");
+        Directory.CreateDirectory(folder);
+        await using var reader = typeof(HtmlLibraryService).Assembly.GetManifestResourceStream(ReaderResource)!;
+        await using var target = File.Create(Path.Combine(folder, "index.html"));
+        await reader.CopyToAsync(target, cancellationToken).ConfigureAwait(false);
+    }
+
     /// <summary>Schreibt library.json neu; true, wenn sich ihr Inhalt dabei geändert hat.</summary>
     private async Task<bool> WriteLibraryAsync(BooksManifest manifest, CancellationToken cancellationToken)
     {
@@ -122,6 +143,7 @@ public sealed class HtmlLibraryService : IHtmlLibraryService
                 title = string.IsNullOrWhiteSpace(b.Title) ? b.Id : b.Title,
                 path = Path.GetRelativePath(RootPath, BookFolder(b)).Replace('\\', '/'),
                 pageCount = b.PageCount,
+                pages = Pages(BookFolder(b)),
             });
         var json = JsonSerializer.Serialize(new { books }, new JsonSerializerOptions { WriteIndented = true });
         var path = Path.Combine(RootPath, "library.json");
