@@ -1,8 +1,7 @@
 using DalroLia.Core.Email;
 using DalroLia.Core.Teams;
-using DalroLia.Stubs;
 
-namespace DalroLia.Tests.Outside;
+namespace DalroLia.Stubs;
 
 /// <summary>
 /// Stands in for the MSAL sign-in (MsalEmailOAuthTokenProvider behind LazyGraphTokenProvider): the account's login

@@ -193,10 +193,22 @@ public sealed partial class MainWindow : Window
         }
 
         _lastParameter = parameter;
+        if (parameter is string key && _webModulePages.TryGetValue(key, out var kept) && kept.KeepAlive)
+        {
+            // „Seite im Hintergrund offen halten“: dieselbe Seite, die Webansicht lädt nicht neu.
+            ContentFrame.Content = kept;
+            return;
+        }
+
         ContentFrame.Navigate(page, parameter);
+        if (ContentFrame.Content is WebModulePage opened)
+        {
+            _webModulePages[tag] = opened;
+        }
     }
 
     private object? _lastParameter;
+    private readonly Dictionary<string, WebModulePage> _webModulePages = new(StringComparer.Ordinal);
 
     /// <summary>Öffnet ein Postfach-Ordner und, wenn angegeben, eine Konversation darin.</summary>
     public void OpenMailbox(Guid accountId, string folderKey, Guid? threadId)
@@ -378,7 +390,12 @@ public sealed partial class MainWindow : Window
 
     private void Nav_ItemInvoked(NavigationView sender, NavigationViewItemInvokedEventArgs args)
     {
-        if (args.InvokedItemContainer?.Tag is string tag)
+        if (args.InvokedItemContainer?.Tag is "selleno")
+        {
+            // Selleno beginnt an der gespeicherten Adresse, ohne sie an der Standardadresse.
+            _ = OpenSellenoPageAsync(null);
+        }
+        else if (args.InvokedItemContainer?.Tag is string tag)
         {
             NavigateTo(tag);
         }

@@ -21,6 +21,9 @@ public sealed partial class WebModulePage : Page
         InitializeComponent();
     }
 
+    /// <summary>Das Modul bleibt beim Verlassen offen („Seite im Hintergrund offen halten“).</summary>
+    public bool KeepAlive => View.Module?.KeepAlive == true;
+
     protected override async void OnNavigatedTo(NavigationEventArgs e)
     {
         base.OnNavigatedTo(e);
@@ -47,7 +50,10 @@ public sealed partial class WebModulePage : Page
     protected override void OnNavigatedFrom(NavigationEventArgs e)
     {
         // Beim Verlassen des Moduls wird die Webansicht freigegeben.
-        View.Close();
+        if (!KeepAlive)
+        {
+            View.Close();
+        }
         base.OnNavigatedFrom(e);
     }
 }

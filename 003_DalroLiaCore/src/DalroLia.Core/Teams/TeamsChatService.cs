@@ -624,7 +624,7 @@ public sealed class TeamsChatService : ITeamsChatService
     {
         TeamsChatKind.Group => "Gruppe",
         TeamsChatKind.Meeting => "Besprechung",
-        _ => "Chat",
+        _ => "1:1",
     };
 
     private static string Snippet(string text)
