@@ -37,12 +37,13 @@ public sealed partial class EmailInboxService : IEmailInboxService
         // A reply keyed by its root Message-Id joins the thread of that root mail while the key has no thread of its own.
         var roots = threadKeys.Where(k => k.StartsWith("msgid:", StringComparison.Ordinal) && !threads.ContainsKey(k))
             .Select(k => "<" + k[6..] + ">").ToList();
-        var rootThreads = (await db.Messages.Include(m => m.Thread)
-                .Where(m => m.Channel == "email" && m.Thread!.AccountId == account.Id && roots.Contains(m.ExternalId.ToLower()))
-                .ToListAsync(cancellationToken)
-                .ConfigureAwait(false))
-            .GroupBy(m => m.ExternalId.ToLowerInvariant(), StringComparer.Ordinal)
-            .ToDictionary(g => g.Key, g => g.First().Thread!, StringComparer.Ordinal);
+        foreach (var root in await db.Messages.Include(m => m.Thread)
+                     .Where(m => m.Channel == "email" && m.Thread!.AccountId == account.Id && roots.Contains(m.ExternalId.ToLower()))
+                     .ToListAsync(cancellationToken)
+                     .ConfigureAwait(false))
+        {
+            threads.TryAdd(ThreadGrouping.BuildLocalThreadKey(account.AddressOrId, root.ExternalId, null, null), root.Thread!);
+        }
 
         var externalIds = fetched.Select(m => m.ExternalId).Distinct(StringComparer.Ordinal).ToList();
         var existingMessages = (await db.Messages
@@ -57,13 +58,7 @@ public sealed partial class EmailInboxService : IEmailInboxService
         var importedExternalIds = new HashSet<string>(StringComparer.Ordinal);
         foreach (var (mail, threadKey) in keyed)
         {
-            if (!threads.TryGetValue(threadKey, out var thread)
-                && threadKey.StartsWith("msgid:", StringComparison.Ordinal)
-                && rootThreads.TryGetValue("<" + threadKey[6..] + ">", out thread))
-            {
-                threads[threadKey] = thread;
-            }
-            else if (thread is null)
+            if (!threads.TryGetValue(threadKey, out var thread))
             {
                 thread = new ThreadEntity
                 {
@@ -166,7 +161,8 @@ public sealed partial class EmailInboxService : IEmailInboxService
             added?.Add((message, mail.IsSeen));
             contacts?.AddRange(ContactIndex.Observe(message));
             existingMessages[mail.ExternalId] = message;
-            rootThreads.TryAdd(mail.ExternalId.ToLowerInvariant(), thread);
+            // The key a reply to this mail carries, for a reply later in the batch.
+            threads.TryAdd(ThreadGrouping.BuildLocalThreadKey(account.AddressOrId, mail.ExternalId, null, null), thread);
             if (direction == MessageDirection.In && !mail.IsSeen)
             {
                 thread.UnreadCount++;
