@@ -483,6 +483,9 @@ public sealed partial class BooksPage : Page
             return;
         }
 
+        if (args.WebErrorStatus == Microsoft.Web.WebView2.Core.CoreWebView2WebErrorStatus.OperationCanceled)
+            return;
+
         if (!BooksVirtualHost.HasReadableShell(_library.RootPath))
         {
             ShowError("Bücher-Reader nicht erreichbar (lokale Dateien fehlen). Bitte „Aktualisieren“ drücken.");
