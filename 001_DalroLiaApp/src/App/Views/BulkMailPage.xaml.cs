@@ -297,7 +297,7 @@ public sealed partial class BulkMailPage : Page
 
     private void EmailColumn_Changed(object sender, SelectionChangedEventArgs e)
     {
-        if (_table is null || EmailColumnCombo.SelectedIndex < 0) return;
+        if (_table is null || EmailColumnCombo.SelectedIndex < 0) { _plan = null; return; }
         _plan = BulkPlan.Build(_table, EmailColumnCombo.SelectedIndex);
 
         var summary = $"{_plan.Recipients.Count} Empfänger";
