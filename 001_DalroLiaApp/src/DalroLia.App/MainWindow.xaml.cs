@@ -197,6 +197,7 @@ public sealed partial class MainWindow : Window
         {
             // „Seite im Hintergrund offen halten“: dieselbe Seite, die Webansicht lädt nicht neu.
             ContentFrame.Content = kept;
+            MailboxList.Visibility = Visibility.Collapsed;
             return;
         }
 
