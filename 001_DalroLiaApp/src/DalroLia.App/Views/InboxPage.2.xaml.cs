@@ -205,9 +205,16 @@ public sealed partial class InboxPage
         var ids = ActionTargets().Where(t => t.FollowUpUntil is not null)
             .Select(t => t.Id).ToList();
         if (ids.Count == 0 && _selectedThreadId is { } current) ids.Add(current);
-        var follow = App.Services.GetRequiredService<IFollowUpService>();
-        foreach (var id in ids) await follow.ClearAsync(id);
-        await LoadSelectedFolderAsync();
+        try
+        {
+            var follow = App.Services.GetRequiredService<IFollowUpService>();
+            foreach (var id in ids) await follow.ClearAsync(id);
+            await LoadSelectedFolderAsync();
+        }
+        catch (Exception ex)
+        {
+            ShowStatus("Erinnerung aufheben fehlgeschlagen: " + ex.Message, AppLogLevel.Error, persist: true);
+        }
     }
 
     private async void BlockSender_Click(object sender, RoutedEventArgs e)
