@@ -135,6 +135,11 @@ public sealed partial class MappePage : Page
                 await ReloadAsync();
             }
         }
+        catch (Exception ex)
+        {
+            AppLog.Warning("E-Mail", $"Mappe: Text nicht gelesen: {ex.Message}");
+            StatusText.Text = "Der Text konnte nicht gelesen oder abgelegt werden.";
+        }
         finally
         {
             SetBusy(false);
@@ -895,8 +900,16 @@ public sealed partial class MappePage : Page
         var edit = new VaultFileEdit();
         if (await VaultCardDialog.ShowAsync(XamlRoot, copy, "Karte bearbeiten", "Speichern", edit))
         {
-            await SaveWithFilesAsync(copy, edit);
-            await ReloadAsync();
+            try
+            {
+                await SaveWithFilesAsync(copy, edit);
+                await ReloadAsync();
+            }
+            catch (Exception ex)
+            {
+                AppLog.Warning("E-Mail", $"Mappe: Karte nicht gespeichert: {ex.Message}");
+                StatusText.Text = "Die Karte konnte nicht gespeichert werden.";
+            }
         }
     }
 
@@ -965,8 +978,16 @@ public sealed partial class MappePage : Page
             return;
         }
 
-        await _vault.DeleteAsync(card.Id);
-        await ReloadAsync();
+        try
+        {
+            await _vault.DeleteAsync(card.Id);
+            await ReloadAsync();
+        }
+        catch (Exception ex)
+        {
+            AppLog.Warning("E-Mail", $"Mappe: Karte nicht gelöscht: {ex.Message}");
+            StatusText.Text = "Die Karte konnte nicht gelöscht werden.";
+        }
     }
 
     internal static DateTime? CardDate(VaultCardEntity c) => VaultExtractor.WhenAsDate(c.WhenText);
