@@ -319,12 +319,20 @@ public sealed partial class SettingsPage : Page
         var edit = IconButton("\uE70F", "Settings_SnippetEdit", (_, _) => LoadSnippet(snippet));
         var remove = IconButton("\uE74D", "Settings_SnippetDelete", async (_, _) =>
         {
-            await App.Services.GetRequiredService<ITextSnippetService>().DeleteAsync(snippet.Id).ConfigureAwait(true);
-            if (_editingSnippetId == snippet.Id)
+            try
             {
-                SnippetNew_Click(this, new RoutedEventArgs());
+                await App.Services.GetRequiredService<ITextSnippetService>().DeleteAsync(snippet.Id).ConfigureAwait(true);
+                if (_editingSnippetId == snippet.Id)
+                {
+                    SnippetNew_Click(this, new RoutedEventArgs());
+                }
+                await LoadSnippetsAsync().ConfigureAwait(true);
             }
-            await LoadSnippetsAsync().ConfigureAwait(true);
+            catch (Exception ex)
+            {
+                SnippetStatusText.Text = ex.Message;
+                DalroLia.Core.Diagnostics.AppLog.Warning("Einstellungen", "Textbaustein nicht entfernt: " + ex.Message);
+            }
         });
         Grid.SetColumn(bodyText, 1);
         Grid.SetColumn(edit, 2);
@@ -392,9 +400,18 @@ public sealed partial class SettingsPage : Page
                 var label = new TextBlock { Text = string.IsNullOrWhiteSpace(row.DisplayName) ? row.Address : row.DisplayName + " · " + row.Address, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
                 var unblock = IconButton("\uE74D", "Settings_Unblock", async (_, _) =>
                 {
-                    await App.Services.GetRequiredService<IBlockedSenderService>().UnblockAsync(row.Address).ConfigureAwait(true);
-                    InboxShellStateNotify();
-                    await LoadBlockedSendersAsync().ConfigureAwait(true);
+                    try
+                    {
+                        await App.Services.GetRequiredService<IBlockedSenderService>().UnblockAsync(row.Address).ConfigureAwait(true);
+                        InboxShellStateNotify();
+                        await LoadBlockedSendersAsync().ConfigureAwait(true);
+                    }
+                    catch (Exception ex)
+                    {
+                        BlockedPanel.Children.Clear();
+                        BlockedPanel.Children.Add(new TextBlock { Text = ex.Message, TextWrapping = TextWrapping.Wrap });
+                        DalroLia.Core.Diagnostics.AppLog.Warning("Einstellungen", "Absender nicht entsperrt: " + ex.Message);
+                    }
                 });
                 Grid.SetColumn(unblock, 1);
                 grid.Children.Add(label);
