@@ -28,7 +28,7 @@ public sealed partial class InboxPage : Microsoft.UI.Xaml.Controls.Page
     ];
 
     private bool IsExpanded(MessageViewModel m) => m.Id == _activeMessageId;
-    private bool IsCollapsed(MessageViewModel m) => m.Id == _activeMessageId;
+    private bool IsCollapsed(MessageViewModel m) => m.Id != _activeMessageId;
 
     // ---------- Server search ----------
     private static readonly Dictionary<Guid, bool> ServerHasMore = new();
