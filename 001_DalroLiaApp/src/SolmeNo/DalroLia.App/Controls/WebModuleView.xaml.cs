@@ -174,7 +174,7 @@ public sealed partial class WebModuleView : UserControl
     private void Home_Click(object sender, RoutedEventArgs e)
     {
         // "Zur Startseite" – wie beim Modulstart.
-        if (_module is not null) WebView.Source = new Uri(_module.Url);
+        if (_module is not null) _ = LoadAsync(new Uri(_module.Url));
     }
 
     private void OpenBrowser_Click(object sender, RoutedEventArgs e)
