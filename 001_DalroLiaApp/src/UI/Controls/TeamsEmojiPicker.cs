@@ -103,7 +103,12 @@ public sealed class TeamsEmojiPicker
         Loc.Apply(button, titleKey);
         button.Click += (_, _) =>
         {
-            _search.Text = string.Empty;
+            if (!string.IsNullOrEmpty(_search.Text))
+            {
+                _search.Text = string.Empty;
+                ShowAll();
+            }
+
             ScrollToSection(sectionKey);
         };
         return button;
