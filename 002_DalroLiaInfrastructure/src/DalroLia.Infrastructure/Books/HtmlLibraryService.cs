@@ -49,6 +49,12 @@ public sealed class HtmlLibraryService : IHtmlLibraryService
             var book = manifest.Books[i];
             var title = string.IsNullOrWhiteSpace(book.Title) ? book.Id : book.Title!;
             var folder = BookFolder(book);
+            if (!IsInsideRoot(folder))
+            {
+                warnings.Add($"„{title}“: ungültiger Buchpfad.");
+                continue;
+            }
+
             if (File.Exists(Path.Combine(folder, CompleteMarker)))
             {
                 continue;
@@ -94,6 +100,14 @@ public sealed class HtmlLibraryService : IHtmlLibraryService
     private string BookFolder(BookManifestEntry book)
         => Path.Combine(RootPath, string.IsNullOrWhiteSpace(book.Path) ? book.Id : book.Path.Trim('/'));
 
+    /// <summary>True, wenn der Ordner unterhalb des Bibliotheksordners liegt.</summary>
+    private bool IsInsideRoot(string folder)
+    {
+        var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(RootPath)) + Path.DirectorySeparatorChar;
+        return Path.GetFullPath(folder).StartsWith(root,
+            OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal);
+    }
+
     /// <summary>Erst das Archiv (falls vorhanden), sonst die Seiten einzeln; true, wenn etwas ankam.</summary>
     private async Task<bool> LoadBookAsync(BookManifestEntry book, string folder, CancellationToken cancellationToken)
     {
@@ -136,7 +150,7 @@ public sealed class HtmlLibraryService : IHtmlLibraryService
     private async Task<bool> WriteLibraryAsync(BooksManifest manifest, CancellationToken cancellationToken)
     {
         var books = manifest.Books
-            .Where(b => File.Exists(Path.Combine(BookFolder(b), CompleteMarker)))
+            .Where(b => IsInsideRoot(BookFolder(b)) && File.Exists(Path.Combine(BookFolder(b), CompleteMarker)))
             .Select(b => new
             {
                 id = b.Id,
