@@ -126,6 +126,14 @@ public sealed class HttpBookCatalogClient : IBookCatalogClient
             foreach (var ext in BookPagePathFormatter.DistinctExts(defaultExt))
             {
                 var fileName = BookPagePathFormatter.Format(pattern, page, ext);
+                var localPath = Path.GetFullPath(Path.Combine(destinationFolder, fileName));
+                var relativePath = Path.GetRelativePath(Path.GetFullPath(destinationFolder), localPath);
+                if (Path.IsPathRooted(relativePath) || relativePath == ".." ||
+                    relativePath.StartsWith(".." + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+                {
+                    throw new InvalidDataException("Seitenpfad liegt außerhalb des Zielordners.");
+                }
+
                 var pageUri = new Uri(baseUri, fileName);
                 using var response = await _http.GetAsync(
                         pageUri,
@@ -138,7 +146,6 @@ public sealed class HttpBookCatalogClient : IBookCatalogClient
                     continue;
                 }
 
-                var localPath = Path.Combine(destinationFolder, fileName);
                 await using var remote = await response.Content.ReadAsStreamAsync(cancellationToken)
                     .ConfigureAwait(false);
                 await using var local = File.Create(localPath);
