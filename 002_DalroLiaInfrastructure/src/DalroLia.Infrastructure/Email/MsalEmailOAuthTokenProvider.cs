@@ -67,8 +67,19 @@ public sealed class MsalEmailOAuthTokenProvider : IEmailOAuthTokenProvider, IGra
             catch (MsalServiceException ex) when (NeedsDomainTenant(ex, credentials.OAuthTenant, credentials.Login))
             {
                 var domainApp = GetApp(clientId, EmailAuthPolicy.DomainTenant(credentials.Login));
-                var result = await InteractiveAsync(domainApp, credentials.Login, browser.Token).ConfigureAwait(false);
-                return result.AccessToken;
+                try
+                {
+                    var result = await InteractiveAsync(domainApp, credentials.Login, browser.Token).ConfigureAwait(false);
+                    return result.AccessToken;
+                }
+                catch (MsalException retryEx) when (CancelReason(retryEx, cancellationToken.IsCancellationRequested) is { } retryReason)
+                {
+                    throw Canceled(retryReason, credentials.Login, retryEx);
+                }
+                catch (MsalException retryEx)
+                {
+                    throw new MailServerException(Describe(retryEx, credentials.Login, EmailAuthPolicy.DomainTenant(credentials.Login)), retryEx);
+                }
             }
             catch (MsalException ex) when (CancelReason(ex, cancellationToken.IsCancellationRequested) is { } reason)
             {
@@ -129,8 +140,19 @@ public sealed class MsalEmailOAuthTokenProvider : IEmailOAuthTokenProvider, IGra
             catch (MsalServiceException ex) when (NeedsDomainTenant(ex, credentials.OAuthTenant, credentials.Login))
             {
                 var domainApp = GetApp(clientId, EmailAuthPolicy.DomainTenant(credentials.Login));
-                var result = await InteractiveAsync(domainApp, credentials.Login, browser.Token, scopes).ConfigureAwait(false);
-                return result.AccessToken;
+                try
+                {
+                    var result = await InteractiveAsync(domainApp, credentials.Login, browser.Token, scopes).ConfigureAwait(false);
+                    return result.AccessToken;
+                }
+                catch (MsalException retryEx) when (CancelReason(retryEx, cancellationToken.IsCancellationRequested) is { } retryReason)
+                {
+                    throw Canceled(retryReason, credentials.Login, retryEx);
+                }
+                catch (MsalException retryEx)
+                {
+                    throw new MailServerException(Describe(retryEx, credentials.Login, EmailAuthPolicy.DomainTenant(credentials.Login)), retryEx);
+                }
             }
             catch (MsalException ex) when (CancelReason(ex, cancellationToken.IsCancellationRequested) is { } reason)
             {
