@@ -101,7 +101,12 @@ public sealed class GroqSpellCorrectionClient : ISpellCorrectionClient
             throw new InvalidOperationException($"Groq-API {(int)response.StatusCode}: {(raw.Length <= 200 ? raw : raw[..200] + "…")}");
         }
         var parsed = JsonSerializer.Deserialize<ChatResponse>(raw) ?? throw new InvalidOperationException("Leere Groq-Antwort.");
-        return parsed.Choices?.FirstOrDefault()?.Message?.Content
+        var choice = parsed.Choices?.FirstOrDefault();
+        if (string.Equals(choice?.FinishReason, "length", StringComparison.Ordinal))
+        {
+            throw new InvalidOperationException("Groq-Antwort wurde am Token-Limit abgeschnitten.");
+        }
+        return choice?.Message?.Content
             ?? throw new InvalidOperationException("Groq-Antwort ohne Text.");
     }
 
@@ -133,5 +138,6 @@ public sealed class GroqSpellCorrectionClient : ISpellCorrectionClient
     private sealed class ChatChoice
     {
         [JsonPropertyName("message")] public ChatMessage? Message { get; set; }
+        [JsonPropertyName("finish_reason")] public string? FinishReason { get; set; }
     }
 }
