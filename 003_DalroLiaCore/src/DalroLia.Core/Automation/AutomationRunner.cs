@@ -80,7 +80,7 @@ namespace DalroLia.Core.Automation
                             }
                         }
                     }
-                    catch (OperationCanceledException)
+                    catch (OperationCanceledException) when (token.IsCancellationRequested)
                     {
                         throw;
                     }
