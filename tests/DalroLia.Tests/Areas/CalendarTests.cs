@@ -14,6 +14,11 @@ public sealed class CalendarTests
         SUMMARY:Vertragsende Strom
         DTSTART:20300301T090000Z
         DTEND:20300301T100000Z
+        BEGIN:VALARM
+        ACTION:DISPLAY
+        SUMMARY:Erinnerung
+        TRIGGER:-PT15M
+        END:VALARM
         END:VEVENT
         BEGIN:VEVENT
         UID:urlaub-1

@@ -20,6 +20,7 @@ public static class IcsParser
 
         var results = new List<ParsedCalendarEvent>();
         Dictionary<string, string>? current = null;
+        var nestedDepth = 0;
 
         foreach (var rawLine in lines)
         {
@@ -27,6 +28,7 @@ public static class IcsParser
             if (line.Equals("BEGIN:VEVENT", StringComparison.OrdinalIgnoreCase))
             {
                 current = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                nestedDepth = 0;
                 continue;
             }
 
@@ -39,6 +41,23 @@ public static class IcsParser
             }
 
             if (current is null)
+                continue;
+
+            // Skip properties of nested components such as VALARM.
+            if (line.StartsWith("BEGIN:", StringComparison.OrdinalIgnoreCase))
+            {
+                nestedDepth++;
+                continue;
+            }
+
+            if (line.StartsWith("END:", StringComparison.OrdinalIgnoreCase))
+            {
+                if (nestedDepth > 0)
+                    nestedDepth--;
+                continue;
+            }
+
+            if (nestedDepth > 0)
                 continue;
 
             // Property may include params: DTSTART;TZID=Europe/Vienna:value
