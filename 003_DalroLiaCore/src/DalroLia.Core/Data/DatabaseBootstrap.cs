@@ -736,6 +736,9 @@ public static class DatabaseBootstrap
     {
         for (Exception? current = ex; current is not null; current = current.InnerException)
         {
+            if (current is SqliteException { SqliteErrorCode: SQLitePCL.raw.SQLITE_BUSY or SQLitePCL.raw.SQLITE_LOCKED })
+                return false;
+
             if (current is SqliteException or IOException or InvalidOperationException)
                 return true;
 
