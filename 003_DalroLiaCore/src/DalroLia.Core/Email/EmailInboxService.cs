@@ -476,7 +476,6 @@ public sealed partial class EmailInboxService : IEmailInboxService
 
             if (NeedsFolderMetadataEnrichment(db, accountId, remote.Changes))
             {
-                remote = EmailInitialSyncWindow.TakeNewest(remote, NewMailWindow);
                 foreach (var change in remote.Changes)
                 {
                     change.Message = await EnsureFolderMetadataAsync(
