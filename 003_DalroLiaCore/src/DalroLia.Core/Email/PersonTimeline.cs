@@ -47,7 +47,7 @@ public sealed class PersonTimelineService : IPersonTimelineService
             .Where(m => m.Channel == "email" || m.Channel == "teams")
             .ToListAsync(cancellationToken).ConfigureAwait(false);
 
-        var recent = rows.OrderByDescending(m => m.SentAt).Take(800).ToList();
+        var recent = rows.Where(m => Involves(m, canonical)).OrderByDescending(m => m.SentAt).Take(800).ToList();
 
         var events = new List<PersonEvent>();
         string display = string.Empty;
