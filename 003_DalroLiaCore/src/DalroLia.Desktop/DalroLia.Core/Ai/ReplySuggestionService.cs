@@ -180,7 +180,7 @@ public sealed class ReplySuggestionService : IReplySuggestionService
 
             var history = siblings
                 .OrderBy(m => m.SentAt)
-                .Take(8)
+                .TakeLast(8)
                 .ToList();
 
             var sb = new StringBuilder();
