@@ -98,6 +98,8 @@ public sealed class MailHygieneTests : IAsyncLifetime
 
         var first = await trust.DecideAsync("news@shop.example.com", "m1");
         Assert.False(first.Allow);
+        // The viewer's policy also stands in a mail that has a <header> but no <head>.
+        Assert.Contains("Content-Security-Policy", EmailHtml.WrapForWebView("<header>Angebot</header><p>Hallo</p>", first.Allow));
 
         trust.AllowOnce("m1");
         Assert.Equal(RemoteContentReason.ThisMail, (await trust.DecideAsync("news@shop.example.com", "m1")).Reason);

@@ -214,14 +214,7 @@ public static partial class EmailHtml
         foreach (var line in lines)
         {
             var isQuote = line.TrimStart().StartsWith('>');
-            var encoded = LinkifyRegex().Replace(System.Net.WebUtility.HtmlEncode(line), match =>
-            {
-                var value = match.Value;
-                var href = value.Contains('@') && !value.StartsWith("http", StringComparison.OrdinalIgnoreCase)
-                    ? "mailto:" + value
-                    : value;
-                return $"<a href=\"{href}\" style=\"color:#0B6BCB\">{value}</a>";
-            });
+            var encoded = LinkifyEncoded(line);
             if (isQuote)
             {
                 sb.Append("<div class=\"velrorix-quote\" style=\"border-left:3px solid #C9D8E6;padding-left:10px;margin:2px 0;color:#5A6B7A\">")
@@ -237,6 +230,24 @@ public static partial class EmailHtml
         return sb.ToString();
     }
 
+    private static string LinkifyEncoded(string line)
+    {
+        var sb = new System.Text.StringBuilder(line.Length * 2);
+        var last = 0;
+        foreach (Match match in LinkifyRegex().Matches(line))
+        {
+            sb.Append(WebUtility.HtmlEncode(line.Substring(last, match.Index - last)));
+            var value = WebUtility.HtmlEncode(match.Value);
+            var href = match.Value.Contains('@') && !match.Value.StartsWith("http", StringComparison.OrdinalIgnoreCase)
+                ? "mailto:" + value
+                : value;
+            sb.Append($"<a href=\"{href}\" style=\"color:#0B6BCB\">{value}</a>");
+            last = match.Index + match.Length;
+        }
+        sb.Append(WebUtility.HtmlEncode(line.Substring(last)));
+        return sb.ToString();
+    }
+
     /// <summary>
     /// Baut ein vollstaendiges HTML-Dokument fuer die WebView2-Mailansicht mit Content-Security-Policy;
     /// automatische Anfragen und Scripts werden entfernt. Wirft <see cref="System.ArgumentException"/>
@@ -249,7 +260,7 @@ public static partial class EmailHtml
         html = RemoteContentPolicy.StripAutomaticRequests(html);
         html = StripScripts(html);
 
-        if (html.Contains("<head", StringComparison.OrdinalIgnoreCase))
+        if (HeadOpenRegex().IsMatch(html))
         {
             // Body-Inhalt der Mail bleibt erhalten; die CSP-Meta-Tags folgen direkt auf <head>.
             return HeadOpenRegex().Replace(
