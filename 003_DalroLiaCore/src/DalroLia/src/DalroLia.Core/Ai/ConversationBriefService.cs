@@ -72,7 +72,7 @@ public sealed class ConversationBriefService : IConversationBriefService
             {
                 Channel = "email",
                 Subject = "Zusammenfassung",
-                IncomingText = Trim(transcript.ToString(), 12000),
+                IncomingText = transcript.Length <= 12000 ? transcript.ToString() : transcript.ToString(transcript.Length - 12000, 12000),
                 UserInstruction =
                     "Fasse die Konversation in genau drei kurzen deutschen Zeilen zusammen. " +
                     "Ziehe Fristen und offene Fragen heraus. Antworte ausschließlich in diesem " +
