@@ -236,7 +236,7 @@ public sealed class EmailAccountService : IEmailAccountService
                         "IMAP- und SMTP-Host sind für generische Konten erforderlich.");
                 }
 
-                if (draft.CredentialKind == EmailCredentialKind.OAuth
+                if (draft.CredentialKind is EmailCredentialKind.OAuth or EmailCredentialKind.OAuthPending
                     && EmailAuthPolicy.IsMicrosoftAccount(
                         draft.Provider, draft.ImapHost, draft.SmtpHost))
                 {
