@@ -87,7 +87,7 @@ public sealed partial class EmailInboxService : IEmailInboxService
         var blocked = new HashSet<string>(await blockedSenders.GetBlockedAddressesAsync(cancellationToken));
 
         // Threads mit aktivem Snooze oder Nachfass zeigen sich nur im Warten-Tab.
-        var excludeSnoozed = folderKey != "later" && folderKey != "done";
+        var excludeSnoozed = folderKey != "later";
         var query = db.Threads
             .AsNoTracking()
             .Where(t => excludeSnoozed
@@ -190,7 +190,7 @@ public sealed partial class EmailInboxService : IEmailInboxService
                         : string.IsNullOrWhiteSpace(latest.FromDisplay) ? latest.FromAddress : latest.FromDisplay,
                 };
             })
-            .Concat(drafts)
+            .Concat(skip > 0 ? new List<ThreadListItem>() : drafts)
             .OrderByDescending(t => t.LastMessageAt ?? DateTimeOffset.MinValue)
             .Select(item =>
             {
