@@ -31,7 +31,7 @@ public sealed class SellenoTests
               "user": { "type": "student", "display_name": "Mia Berg", "class_name": "7b" },
               "lessons": [ { "id": "l-1", "period": "1", "start": "08:00", "end": "08:45", "subject": "Mathematik", "room": "R12", "state": "next", "date": "2026-03-10" } ],
               "tasks_due_today": { "count": 1, "items": [ { "id": "t-17", "title": "Bruchrechnen Blatt 3", "subject": "Mathematik", "due": "2026-03-10", "link": "https://schule.selleno.test/app/tasks/17/" } ] },
-              "grades": { "subjects": [ { "id": "g-1", "name": "Deutsch", "current_grade": "2", "source": "calculated" } ] }
+              "grades": { "subjects": [ { "id": "g-1", "name": "Deutsch", "current_grade": "2", "source": "calculated" }, { "id": "g-2", "name": "Englisch", "current_grade": "2,5", "source": "calculated" } ] }
             }
             """);
 
@@ -42,7 +42,7 @@ public sealed class SellenoTests
         Assert.Equal("Mathematik", Assert.Single(board.Sections.Single(s => s.Key == "lessons").Rows).Subject);
         var task = Assert.Single(board.Sections.Single(s => s.Key == "tasks-due").Rows);
         Assert.Equal("Bruchrechnen Blatt 3", task.Title);
-        Assert.Equal("2", Assert.Single(board.Sections.Single(s => s.Key == "grades").Rows).GradeText);
+        Assert.Equal(["2", "2,5"], board.Sections.Single(s => s.Key == "grades").Rows.Select(r => r.GradeText));
 
         var open = new SellenoResourceOpen();
         using (var tickets = new SellenoBrowserTicketClient(Base, _selleno))

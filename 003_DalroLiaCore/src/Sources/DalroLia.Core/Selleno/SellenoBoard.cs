@@ -608,9 +608,7 @@ public static class SellenoBoard
     }
 
     private static int PeriodOrder(string? period) =>
-        int.TryParse(period?.Trim().TrimEnd('.'), NumberStyles.Integer, CultureInfo.InvariantCulture, out var value)
-            ? value
-            : int.MaxValue;
+        PeriodSpan(period)?.Start ?? int.MaxValue;
 
     private static void AddBucket(List<SellenoSection> sections, string key, SellenoBucket bucket, string? sectionLink, bool taskResource = true)
     {
@@ -697,7 +695,7 @@ public static class SellenoBoard
             return null;
         }
 
-        return decimal.TryParse(grade, NumberStyles.Number, CultureInfo.InvariantCulture, out var value)
+        return decimal.TryParse(grade.Replace(',', '.'), NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var value)
             ? value.ToString("0.##", CultureInfo.InvariantCulture).Replace('.', ',')
             : grade;
     }
