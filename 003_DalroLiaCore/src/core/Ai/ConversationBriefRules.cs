@@ -119,7 +119,7 @@ public static partial class ConversationBriefRules
             }
         }
 
-        return new DateTimeOffset(now.LocalDateTime.Date.AddDays(1).AddHours(8), now.Offset);
+        return new DateTimeOffset(now.Date.AddDays(1).AddHours(8), now.Offset);
     }
 
     /// "DATUM | Beschreibung" oder nur DATUM. Nur erkannte Datumswerte zählen;
