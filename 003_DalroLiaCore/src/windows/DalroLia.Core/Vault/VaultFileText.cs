@@ -2,6 +2,7 @@ using System.IO;
 using System.Text;
 using DalroLia.Core.Ai;
 using UglyToad.PdfPig;
+using UglyToad.PdfPig.Core;
 using UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor;
 
 namespace DalroLia.Core.Vault;
@@ -27,7 +28,7 @@ public static class VaultFileText
                 return value.Length == 0 ? null : VaultExtractor.Cap(value, VaultExtractor.MaxInputLength);
             }
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException or ArgumentException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException or ArgumentException or PdfDocumentFormatException)
         {
             return null;
         }
