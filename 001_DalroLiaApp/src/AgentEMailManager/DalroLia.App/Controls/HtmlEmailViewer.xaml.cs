@@ -562,7 +562,7 @@ public sealed partial class HtmlEmailViewer : UserControl
     {
         LoadingOverlay.Visibility = Visibility.Collapsed;
         StartHeightWatchdog();
-        if (!args.IsSuccess && _intendedHtml)
+        if (!args.IsSuccess && _intendedHtml && args.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled)
         {
             StatusText.Text = "HTML konnte nicht vollständig geladen werden.";
             LoadingOverlay.Visibility = Visibility.Visible;
