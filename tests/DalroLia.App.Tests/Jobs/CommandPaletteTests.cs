@@ -5,7 +5,7 @@ using Xunit;
 
 namespace DalroLia.App.Tests.Jobs;
 
-/// <summary>Job 24: the command palette's entries from App's container, searched as the palette searches them.</summary>
+/// <summary>The command palette's entries from App's container, searched as the palette searches them.</summary>
 public sealed class CommandPaletteTests
 {
     [Fact]

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace DalroLia.App.Tests.Jobs;
 
-/// <summary>Job 1: the background parts the start runs, taken from App's container as the start takes them.</summary>
+/// <summary>The background parts the start runs, taken from App's container as the start takes them.</summary>
 public sealed class StartBackgroundTests
 {
     [Fact]

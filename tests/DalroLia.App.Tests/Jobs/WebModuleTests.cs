@@ -5,7 +5,7 @@ using Xunit;
 
 namespace DalroLia.App.Tests.Jobs;
 
-/// <summary>Job 25: a web module saved as the settings page saves it, shown by the navigation, opened by its tag, removed.</summary>
+/// <summary>A web module saved as the settings page saves it, shown by the navigation, opened by its tag, removed.</summary>
 public sealed class WebModuleTests
 {
     [Fact]

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace DalroLia.App.Tests.Modules;
 
-/// <summary>Job 20: modules on/off, through the App's own probe in App.xaml.cs's container.</summary>
+/// <summary>Modules on/off, through the App's own probe in App.xaml.cs's container.</summary>
 public sealed class ModuleActivationTests
 {
     [Fact]

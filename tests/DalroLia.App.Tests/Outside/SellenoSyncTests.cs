@@ -8,7 +8,7 @@ using Xunit;
 namespace DalroLia.App.Tests.Outside;
 
 /// <summary>
-/// Job 16 from the settings page: Selleno's address and token tested against the Selleno stand-in (served over
+/// From the settings page: Selleno's address and token tested against the Selleno stand-in (served over
 /// HTTPS on this machine, the address being the setting) and saved only when the test succeeds.
 /// </summary>
 public sealed class SellenoSyncTests : IDisposable

@@ -53,7 +53,7 @@ public sealed class StartTests : IDisposable
         }
     }
 
-    /// <summary>Job 6: the undo-send window of the controller App registers.</summary>
+    /// <summary>The undo-send window of the controller App registers.</summary>
     [Fact]
     public void HeldMessage_CanBeTakenBackOnlyOnce_AndTheNextMessageCanBeHeldAgain()
     {

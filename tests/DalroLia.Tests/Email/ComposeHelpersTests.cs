@@ -4,7 +4,7 @@ using Xunit;
 
 namespace DalroLia.Tests.Email;
 
-/// <summary>Job 6 (text snippets, contact suggestions) and job 26 (signatures).</summary>
+/// <summary>Text snippets, contact suggestions and signatures.</summary>
 public sealed class ComposeHelpersTests : IAsyncLifetime
 {
     private readonly MailStore _store = new();

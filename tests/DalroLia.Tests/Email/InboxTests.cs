@@ -6,7 +6,7 @@ using Xunit;
 
 namespace DalroLia.Tests.Email;
 
-/// <summary>Job 3: the thread list and the account/folder tree, read from mails in the local store.</summary>
+/// <summary>The thread list and the account/folder tree, read from mails in the local store.</summary>
 public sealed class InboxTests : IAsyncLifetime
 {
     // EmailInboxService with the credential store and MailKit transport as App.xaml.cs joins them; the mail is put

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace DalroLia.Tests.Email;
 
-/// <summary>Job 9: snooze, follow-up, blocked senders, remote-content trust, phishing hints, newsletter bundle, VIPs.</summary>
+/// <summary>Snooze, follow-up, blocked senders, remote-content trust, phishing hints, newsletter bundle, VIPs.</summary>
 public sealed class MailHygieneTests : IAsyncLifetime
 {
     private readonly MailStore _store = new();

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace DalroLia.Tests.Email;
 
-/// <summary>Job 21 (notification gate: quiet hours, VIP only) and job 15 (briefing of held and snoozed mail).</summary>
+/// <summary>The notification gate (quiet hours, VIP only) and the briefing of held and snoozed mail.</summary>
 public sealed class NotificationTests : IAsyncLifetime
 {
     private readonly MailStore _store = new();

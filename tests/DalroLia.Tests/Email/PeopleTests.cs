@@ -4,7 +4,7 @@ using Xunit;
 
 namespace DalroLia.Tests.Email;
 
-/// <summary>Job 18 (person timeline with notes) and job 19 (team work on a thread).</summary>
+/// <summary>The person timeline with notes, and team work on a thread.</summary>
 public sealed class PeopleTests : IAsyncLifetime
 {
     private readonly MailStore _store = new();

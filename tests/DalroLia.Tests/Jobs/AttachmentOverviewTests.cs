@@ -4,7 +4,7 @@ using MimeKit;
 
 namespace DalroLia.Tests.Jobs;
 
-/// <summary>Job 22: the attachments overview lists synced attachments by file name and saves one from the server.</summary>
+/// <summary>The attachments overview lists synced attachments by file name and saves one from the server.</summary>
 public sealed class AttachmentOverviewTests
 {
     [Fact]

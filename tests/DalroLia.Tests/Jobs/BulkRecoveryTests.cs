@@ -6,7 +6,7 @@ using DalroLia.Tests.Mail;
 namespace DalroLia.Tests.Jobs;
 
 /// <summary>
-/// Job 12 (and the start, job 1): a campaign left running when the app ended is sent by the next start; a paused one
+/// Bulk mail and the start: a campaign left running when the app ended is sent by the next start; a paused one
 /// is not, and cancelling it skips its open recipients.
 /// </summary>
 public sealed class BulkRecoveryTests

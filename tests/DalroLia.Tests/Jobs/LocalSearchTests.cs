@@ -3,7 +3,7 @@ using DalroLia.Tests.Mail;
 
 namespace DalroLia.Tests.Jobs;
 
-/// <summary>Job 5: the local search of the inbox page over synced mail (the server search is in Mail/ComposeTests).</summary>
+/// <summary>The local search of the inbox page over synced mail (the server search is in Mail/ComposeTests).</summary>
 public sealed class LocalSearchTests
 {
     [Fact]

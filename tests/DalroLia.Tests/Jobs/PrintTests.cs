@@ -2,7 +2,7 @@ using DalroLia.Core.Email;
 
 namespace DalroLia.Tests.Jobs;
 
-/// <summary>Job 23: the print and PDF template the inbox page hands to MailPrintHost.</summary>
+/// <summary>The print and PDF template the inbox page hands to MailPrintHost.</summary>
 public sealed class PrintTests
 {
     [Fact]

@@ -4,7 +4,7 @@ using MailKit;
 
 namespace DalroLia.Tests.Jobs;
 
-/// <summary>Job 6: a reply and a forward as the compose page sends them (new mail and attachments are in Mail/SendAndReadTests).</summary>
+/// <summary>A reply and a forward as the compose page sends them (new mail and attachments are in Mail/SendAndReadTests).</summary>
 public sealed class ReplyForwardTests
 {
     [Fact]

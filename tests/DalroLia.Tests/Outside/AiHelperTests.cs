@@ -8,7 +8,7 @@ using Xunit;
 
 namespace DalroLia.Tests.Outside;
 
-/// <summary>Job 8: the AI helpers, joined as App.xaml.cs joins them, against the Anthropic stand-in.</summary>
+/// <summary>The AI helpers, joined as App.xaml.cs joins them, against the Anthropic stand-in.</summary>
 public sealed class AiHelperTests : IDisposable
 {
     private readonly OutsideStore _store = new();

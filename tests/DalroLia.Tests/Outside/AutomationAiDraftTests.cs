@@ -9,7 +9,7 @@ using Xunit;
 
 namespace DalroLia.Tests.Outside;
 
-/// <summary>Job 10: a rule that answers new mail with an AI draft (Anthropic stand-in), on the local mail server.</summary>
+/// <summary>A rule that answers new mail with an AI draft (Anthropic stand-in), on the local mail server.</summary>
 public sealed class AutomationAiDraftTests
 {
     [Fact]

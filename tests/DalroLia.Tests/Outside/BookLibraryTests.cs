@@ -7,7 +7,7 @@ using Xunit;
 
 namespace DalroLia.Tests.Outside;
 
-/// <summary>Job 17: the HTML book library synced from the catalog host (stand-in serving a folder) into the local folder.</summary>
+/// <summary>The HTML book library synced from the catalog host (stand-in serving a folder) into the local folder.</summary>
 public sealed class BookLibraryTests : IDisposable
 {
     private readonly string _server = Directory.CreateTempSubdirectory("dalrolia-catalog-").FullName;

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace DalroLia.Tests.Outside;
 
-/// <summary>Job 13: Mappe cards read by the AI (stand-in) from text and from a PDF, saved, and synced through Selleno (stand-in).</summary>
+/// <summary>Mappe cards read by the AI (stand-in) from text and from a PDF, saved, and synced through Selleno (stand-in).</summary>
 public sealed class MappeTests : IDisposable
 {
     private const string Token = "shp_live_mappe0001";

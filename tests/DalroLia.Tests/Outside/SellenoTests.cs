@@ -6,7 +6,7 @@ using Xunit;
 
 namespace DalroLia.Tests.Outside;
 
-/// <summary>Job 16: Selleno's today board and a resource opened through a browser ticket, against the Selleno stand-in.</summary>
+/// <summary>Selleno's today board and a resource opened through a browser ticket, against the Selleno stand-in.</summary>
 public sealed class SellenoTests
 {
     private const string Base = "https://schule.selleno.test";

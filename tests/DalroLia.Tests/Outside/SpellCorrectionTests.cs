@@ -5,7 +5,7 @@ using Xunit;
 
 namespace DalroLia.Tests.Outside;
 
-/// <summary>Job 7: spell correction of a draft through Groq (stand-in) and the coordinator the compose page drives.</summary>
+/// <summary>Spell correction of a draft through Groq (stand-in) and the coordinator the compose page drives.</summary>
 public sealed class SpellCorrectionTests : IDisposable
 {
     private readonly OutsideStore _store = new();

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace DalroLia.Tests.Outside;
 
-/// <summary>Job 14: Teams chats over Microsoft Graph (stand-in), joined as App.xaml.cs joins them.</summary>
+/// <summary>Teams chats over Microsoft Graph (stand-in), joined as App.xaml.cs joins them.</summary>
 public sealed class TeamsTests : IDisposable
 {
     private readonly OutsideStore _store = new();

@@ -8,7 +8,7 @@ using DalroLia.Core.Entities;
 namespace DalroLia.Core.Ai;
 
 /// <summary>
-/// Orchestrates a single reply suggestion (Spec §F-E):
+/// Orchestrates a single reply suggestion:
 /// 1) load the source message + recent thread context + attachment metadata,
 /// 2) fetch a handful of recent accepted sent-mails as few-shot style samples (via <see cref="ILearningStore"/>),
 /// 3) call the active provider via the resolver,
@@ -118,7 +118,7 @@ public sealed class ReplySuggestionService : IReplySuggestionService
             return new SuggestionContext(null, request.SubjectOverride ?? string.Empty, string.Empty, request.IncomingTextOverride, string.Empty, Array.Empty<AiAttachmentInfo>());
         }
 
-        // Spec §F-B: bevor Kontext gebaut wird, den Mail-Volltext bereitstellen.
+        // Bevor Kontext gebaut wird, den Mail-Volltext bereitstellen.
         await EnsureBodiesAsync(request, cancellationToken).ConfigureAwait(false);
 
         await using var db = _dbFactory();
@@ -164,7 +164,7 @@ public sealed class ReplySuggestionService : IReplySuggestionService
         var incoming = request.IncomingTextOverride ?? (source is null ? string.Empty : AiPromptBuilder.PlainBody(source.BodyHtml, source.BodyText));
         var sender = source is null ? string.Empty : FormatSender(source);
 
-        // Attachment metadata (and text excerpts for readable formats, §F-E).
+        // Attachment metadata (and text excerpts for readable formats).
         var attachments = source is null
             ? new List<AiAttachmentInfo>()
             : await LoadAttachmentsAsync(db, source.Id, cancellationToken).ConfigureAwait(false);
@@ -198,7 +198,7 @@ public sealed class ReplySuggestionService : IReplySuggestionService
     }
 
     /// <summary>
-    /// Spec §F-B: stellt vor der KI-Antwort sicher, dass der Mailtext der Quell-Mail bzw. des Threads
+    /// Stellt vor der KI-Antwort sicher, dass der Mailtext der Quell-Mail bzw. des Threads
     /// geladen ist, damit das Modell den echten Inhalt sieht. Fehler blockieren den
     /// Vorschlag nicht (die KI bekommt dann evtl. nur die Vorschau).
     /// </summary>

@@ -158,7 +158,7 @@ public sealed class RemoteContentTrustService : IRemoteContentTrustService
 
 /// <summary>
 /// Picks the message a Reply/Reply-all targets, and builds the addressee pair
-/// (spec 15-P: Im Verlauf antworten — Antwort/Allen antworten referenziert die
+/// (Im Verlauf antworten: Antwort/Allen antworten referenziert die
 /// ausgeklappte/letzte eingehende Nachricht).
 /// </summary>
 public static class ReplyRecipients

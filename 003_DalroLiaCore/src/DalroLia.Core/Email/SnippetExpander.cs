@@ -5,7 +5,7 @@ namespace DalroLia.Core.Email;
 public readonly record struct SnippetEdit(int Start, int Length, string Replacement, int Caret);
 
 /// <summary>
-/// Pure /shortcut expansion logic (spec 4-A §4): word-by-word shortcuts with
+/// Pure /shortcut expansion logic: word-by-word shortcuts with
 /// Tab/Space as delimiter. Detection works on the text before the caret only.
 /// </summary>
 public static class SnippetExpander
@@ -33,7 +33,7 @@ public static class SnippetExpander
     }
 
     /// <summary>
-    /// Tries to expand the word ending at <paramref name="caret"/> (spec 4-A §4).
+    /// Tries to expand the word ending at <paramref name="caret"/>.
     /// With <paramref name="triggerInserted"/> the character just before the caret
     /// must be a tab or space; it counts as the trigger and is replaced together
     /// with the token. The expansion ends with a space, except for block snippets

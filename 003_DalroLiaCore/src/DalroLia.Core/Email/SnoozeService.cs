@@ -4,7 +4,7 @@ using DalroLia.Core.Entities;
 
 namespace DalroLia.Core.Email;
 
-/// <summary>Local reminders engine (spec 10-W): persisted wake-up timestamps,
+/// <summary>Local reminders engine: persisted wake-up timestamps,
 /// searched by the engine loop; no exchange semantics.</summary>
 public sealed class SnoozeService : ISnoozeService
 {

@@ -2,12 +2,12 @@ using DalroLia.Core.Entities;
 
 namespace DalroLia.Core.Email;
 
-/// <summary>Denormalized team information of one email thread (spec 08-A):
+/// <summary>Denormalized team information of one email thread:
 /// the single shared status of the conversation, who works on it, and its
-/// internal notes — the main payload of the per-thread Team panel (08-A §4).</summary>
+/// internal notes — the main payload of the per-thread Team panel.</summary>
 public sealed class ThreadTeamInfo
 {
-    /// <summary>Shared thread status (8-D).</summary>
+    /// <summary>Shared thread status.</summary>
     public TeamStatus Status { get; init; }
 
     /// <summary>Assigned member, or null for no assignment.</summary>
@@ -17,6 +17,6 @@ public sealed class ThreadTeamInfo
     /// unassigned.</summary>
     public string? AssignedToName { get; init; }
 
-    /// <summary>Shared internal notes (08-A §4 thread timeline).</summary>
+    /// <summary>Shared internal notes (thread timeline).</summary>
     public IReadOnlyList<ThreadNote> Notes { get; init; } = [];
 }

@@ -4,7 +4,7 @@ namespace DalroLia.Core.Entities;
 
 /// <summary>
 /// Local record of something the user accepted into the outbox — the corpus the
-/// style retriever (Phase 5) draws from. Nothing is ever sent to a model here.
+/// style retriever draws from. Nothing is ever sent to a model here.
 /// </summary>
 public sealed class StyleSample
 {
