@@ -1,8 +1,8 @@
 namespace DalroLia.Core.Email;
 
 /// <summary>
-/// Fixed E-Mail-App-Tastenkürzel-Katalog fürs Hilfe-Fenster
-/// (<c>specs/app-help/spec.md</c>). Reine Anzeige; hier ist nur die E-Mail-App
+/// Fixed E-Mail-App-Tastenkürzel-Katalog fürs Hilfe-Fenster.
+/// Reine Anzeige; hier ist nur die E-Mail-App
 /// abgedeckt.
 /// </summary>
 public static class AppShortcutCatalog

@@ -1,8 +1,7 @@
 namespace DalroLia.Core.Email;
 
 /// <summary>
-/// Shared local UI theme setting (<c>ui.theme</c> in plain local settings)
-/// (<c>specs/theme-settings/spec.md</c>).
+/// Shared local UI theme setting (<c>ui.theme</c> in plain local settings).
 /// The stored value is English; legacy German values normalize on read.
 /// </summary>
 public static class AppThemePreference

@@ -5,7 +5,7 @@ using DalroLia.Core.Data;
 namespace DalroLia.Core.Email;
 
 /// <summary>
-/// Loads the attachment overview rows (<c>specs/attachments-overview/spec.md</c>):
+/// Loads the attachment overview rows:
 /// cached attachments joined with their message, newest first, bounded at
 /// <see cref="MaxRows"/>. Email only — no server query.
 /// </summary>

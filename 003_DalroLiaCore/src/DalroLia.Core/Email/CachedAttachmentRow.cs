@@ -5,7 +5,7 @@ using Microsoft.EntityFrameworkCore;
 namespace DalroLia.Core.Email;
 
 /// <summary>
-/// One row of the attachment overview (<c>specs/attachments-overview/spec.md</c>):
+/// One row of the attachment overview:
 /// one cached attachment with its message context. Read-only view model — the
 /// row's mail still lives in the cache, the entity is never touched.
 /// </summary>

@@ -16,7 +16,7 @@ public sealed partial class EmailInboxService : IEmailInboxService
     private readonly IEmailSyncTransport _syncTransport;
     private readonly string _attachmentRoot;
 
-    /// <summary>First sync window / default page size (US-001).</summary>
+    /// <summary>First sync window / default page size.</summary>
     public const int NewMailWindow = 20;
 
     public EmailInboxService(
@@ -693,7 +693,7 @@ public sealed partial class EmailInboxService : IEmailInboxService
         }
     }
 
-    /// <summary>MS365 display name → SSoT role (US-005).</summary>
+    /// <summary>MS365 display name → SSoT role.</summary>
     private static ProviderFolderRole ResolveMs365SubfolderRole(
         string? displayName,
         string providerId,

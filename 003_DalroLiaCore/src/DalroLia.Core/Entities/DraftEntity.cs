@@ -3,7 +3,7 @@ using System;
 namespace DalroLia.Core.Entities;
 
 /// <summary>
-/// An unsent outgoing message (see <c>specs/drafts/spec.md</c>): the editor's
+/// An unsent outgoing message: the editor's
 /// fields plus file attachments, saved locally so the editor can be closed and
 /// reopened without losing anything. Discarding the draft deletes its row — the
 /// draft is not mail.
@@ -35,13 +35,12 @@ public sealed class DraftEntity
     public Guid? ReplyToThreadId { get; set; }
 
     /// <summary>
-    /// When forwarding: the cached message whose attachments were carried over
-    /// (see <c>specs/forwarding/spec.md</c>).
+    /// When forwarding: the cached message whose attachments were carried over.
     /// </summary>
     public Guid? ForwardOfMessageId { get; set; }
 
     /// <summary>
-    /// The thread being forwarded (<c>specs/inline-forward/spec.md</c>): carried
+    /// The thread being forwarded: carried
     /// rows are fetched server-verifiably from this thread when the draft opens,
     /// so forwarding survives restarts as long as the Sent copy is unchanged.
     /// </summary>
@@ -49,7 +48,7 @@ public sealed class DraftEntity
 
     /// <summary>
     /// The synced Drafts/ copy's IMAP uid (decimal), cached by the last
-    /// <c>DraftSyncAsync</c> run (<c>specs/imap-draft-sync/spec.md</c>).
+    /// <c>DraftSyncAsync</c> run.
     /// </summary>
     public string? ServerUid { get; set; }
 

@@ -3,7 +3,7 @@ using System;
 namespace DalroLia.Core.Entities;
 
 /// <summary>
-/// A discovered IMAP folder of an account (<c>specs/mailboxes/spec.md</c>):
+/// A discovered IMAP folder of an account:
 /// refreshed by the folder sync and browsable like the own folders.
 /// </summary>
 public sealed class MailboxFolderEntity

@@ -2,7 +2,7 @@ using System;
 
 namespace DalroLia.Core.Entities;
 
-/// <summary>One local team member for delegation (<c>specs/team-members/spec.md</c>).</summary>
+/// <summary>One local team member for delegation.</summary>
 public sealed class TeamMember
 {
     public Guid Id { get; set; } = Guid.NewGuid();

@@ -3,7 +3,7 @@ using System;
 namespace DalroLia.Core.Entities;
 
 /// <summary>
-/// A local text snippet (<c>specs/text-snippets/spec.md</c>): a short trigger
+/// A local text snippet: a short trigger
 /// token (<c>/lg</c>, <c>/bh</c>) that expands into full text while typing in the
 /// message editor, and a row in the settings page to fill and edit. Lives ONLY
 /// in local storage — no syncing, roaming, backup/restore, import/export, and

@@ -13,20 +13,20 @@ public sealed class ThreadEntity
     public string ParticipantsJson { get; set; } = "[]";
     public DateTimeOffset? LastMessageAt { get; set; }
     /// <summary>
-    /// Maintained unread count (<c>specs/performance/spec.md</c>): equals the
+    /// Maintained unread count: equals the
     /// number of inbound messages with <c>IsSeen == false</c>.
     /// </summary>
     public int UnreadCount { get; set; }
     /// <summary>
     /// True for mail-channel threads located in the newsletter folder (own archive
-    /// of archivable bulk mail, <c>specs/newsletters/spec.md</c>). Sticky while in
+    /// of archivable bulk mail). Sticky while in
     /// that folder — a user's manual archive/folder-back overrides server changes.
     /// </summary>
     public bool IsNewsletter { get; set; }
 
     /// <summary>
     /// Provider category labels (Outlook) as a JSON array, e.g.
-    /// <c>["Wichtig","Rechnungen"]</c> (<c>specs/flags/spec.md</c>).
+    /// <c>["Wichtig","Rechnungen"]</c>.
     /// </summary>
     public string? Labels { get; set; }
 

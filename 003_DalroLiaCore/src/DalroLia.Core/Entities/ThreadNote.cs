@@ -4,7 +4,7 @@ namespace DalroLia.Core.Entities;
 
 /// <summary>
 /// A local-only team note attached to a thread: never synced to any mail
-/// account (<c>specs/team-notes/spec.md</c>).
+/// account.
 /// </summary>
 public sealed class ThreadNote
 {

@@ -3,8 +3,8 @@ using System;
 namespace DalroLia.Core.Entities;
 
 /// <summary>
-/// Local team moderation state of a thread
-/// (<c>specs/responsibility/spec.md</c>): a quiet status and a per-user
+/// Local team moderation state of a thread:
+/// a quiet status and a per-user
 /// responsibility label on top of the ownerless shared mailbox.
 /// </summary>
 public sealed class ThreadTeamState

@@ -3,8 +3,8 @@ using System;
 namespace DalroLia.Core.Entities;
 
 /// <summary>
-/// An explicitly trusted sender or domain for inline image loading (local setting,
-/// <c>specs/inline-images/spec.md</c>): email domain (normalized, no "@"), Teams
+/// An explicitly trusted sender or domain for inline image loading (local setting):
+/// email domain (normalized, no "@"), Teams
 /// tenant id, or Teams AAD user id (stable within a tenant).
 /// </summary>
 public sealed class TrustedSender

@@ -3,7 +3,7 @@ using System;
 namespace DalroLia.Core.Entities;
 
 /// <summary>
-/// A local record of a List-Unsubscribe attempt (<c>specs/newsletters/spec.md</c>):
+/// A local record of a List-Unsubscribe attempt:
 /// which method was used and what the sender's endpoint answered. Local-only;
 /// the recipient receives the sender's confirmation, not this row.
 /// </summary>
